@@ -1,0 +1,27 @@
+using System;
+using System.Linq.Expressions;
+using Jalrinix.DeviceManagement.DeviceCheck.Dtos;
+using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Application.Services;
+using Microsoft.AspNetCore.Authorization;
+using Volo.Abp.Application.Dtos;
+
+namespace Jalrinix.DeviceManagement.DeviceCheck
+{
+    /// <summary>
+    /// Standard create, read, update and delete for inspection results; the same DTO serves both
+    /// create and update.
+    /// </summary>
+    public class DeviceCheckResultAppService:CrudAppService<DeviceCheckResult, DeviceCheckResultDto, Guid, PagedAndSortedResultRequestDto, CreateUpdateDeviceCheckResultDto,CreateUpdateDeviceCheckResultDto>,IDeviceCheckResultAppService
+    {
+        private readonly IDeviceCheckResultRepository _repository;
+        /// <summary>
+        /// The repository is passed to the base class, which performs all the operations exposed
+        /// here.
+        /// </summary>
+        public DeviceCheckResultAppService(IDeviceCheckResultRepository repository) : base(repository)
+        {
+            _repository = repository;
+        }
+    }
+}
