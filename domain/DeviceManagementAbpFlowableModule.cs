@@ -1,0 +1,9 @@
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.DeviceManagement
+{
+    [DependsOn(typeof(DeviceManagementDomainModule))]
+    public class DeviceManagementAbpFlowableModule : AbpModule
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Jalrinix.DeviceManagement.Localization
+{
+    /// <summary>The texts of this resource are DeviceManagementResource.json beside it (key: text).</summary>
+    public class DeviceManagementResource
+    {
+    }
+}
