@@ -207,13 +207,14 @@ namespace Volo.Abp.BackgroundJobs
 
     public class AbpBackgroundJobsAbstractionsModule : AbpModule
     {
-        public override void PreConfigureServices(ServiceConfigurationContext context)
+        public override void PostConfigureServices(ServiceConfigurationContext context)
         {
+            // Jobs and event handlers are found among the registered types, once every module has registered its own.
+            var types = context.Services.Select(d => d.ImplementationType).Where(t => t != null && t.IsClass && !t.IsAbstract).Distinct().ToList();
             var jobTypes = new List<(Type Args, Type Job)>();
             var handlers = new List<Type>();
-            context.Services.OnRegistered(registration =>
+            foreach (var type in types)
             {
-                var type = registration.ImplementationType;
                 foreach (var i in type.GetInterfaces().Where(i => i.IsGenericType))
                 {
                     var definition = i.GetGenericTypeDefinition();
@@ -226,7 +227,7 @@ namespace Volo.Abp.BackgroundJobs
                         handlers.Add(type);
                     }
                 }
-            });
+            }
             context.Services.Configure<AbpBackgroundJobOptions>(o =>
             {
                 foreach (var (args, job) in jobTypes)
