@@ -1,0 +1,28 @@
+using Jalrinix.DeviceManagement.DeviceMainteabces.Dtos;
+using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
+using Volo.Abp.Application.Dtos;
+
+namespace Jalrinix.DeviceManagement.DeviceMainteabces.Packagess.Dtos
+{
+    public class DeviceMainteabcePackageDto : EntityDto<Guid>
+    {
+        public Guid DeviceMainteabceId { get; set; }
+        public DeviceMainteabceDto Mainteabce { get; set; }
+        public DateTime BeginTime { get; set; }
+        public DateTime EndTime { get; set; }
+        public DeviceMainteabcePackageState State { get; set; }
+        public List<DeviceMainteabcePackageDeviceDto> Devices { get; set; }
+    }
+
+    public class DeviceMainteabcePackageDeviceDto
+    {
+        public Guid DeviceId { get; set; }
+        public DeviceMainteabcePackageState State { get; set; }
+        public DateTime Begin { get; set; }
+        public DateTime End { get; set; }
+        public string Group { get; set; }
+
+        /// <summary>The plan detail's device fields (DeviceMainteabceDetail.GetDeviceInfo()).</summary>
+        public Dictionary<string, object> DeviceInfos { get; set; }
+    }
+}

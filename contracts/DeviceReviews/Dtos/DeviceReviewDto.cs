@@ -1,0 +1,8 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Jalrinix.DeviceManagement.DeviceReviews.Dtos
+{
+    public class DeviceReviewDto : EntityDto<Guid>
+    {
+    }
+}
