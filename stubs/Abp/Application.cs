@@ -152,6 +152,10 @@ namespace Volo.Abp.Application.Services
         public virtual async Task<TEntityDto> UpdateAsync(TKey id, TUpdateInput input)
         {
             var entity = await Repository.GetAsync(id);
+            if (input is IEntityDto<TKey> entityDto)
+            {
+                entityDto.Id = entity.Id;
+            }
             ObjectMapper.Map(input, entity);
             await Repository.UpdateAsync(entity, autoSave: true);
             return ObjectMapper.Map<TEntity, TEntityDto>(entity);

@@ -1,0 +1,6 @@
+namespace Jalrinix.DeviceManagement.Audits;
+
+/// <summary>审批类型</summary>
+public enum AuditEntityType
+{
+}
