@@ -1,0 +1,9 @@
+namespace Jalrinix.DeviceManagement.Audits
+{
+    public enum AuditState
+    {
+        Checking,
+        Approved,
+        Audited
+    }
+}
