@@ -262,7 +262,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
 namespace Volo.Abp.Localization
 {
-    /// <summary>Localizer over a resource type's texts: an embedded "{Name}.json" object of key/text pairs beside the type.</summary>
+    /// <summary>Localizer over a resource type's texts: the embedded "{Name}.json" and "{Name}.{Part}.json" objects of key/text pairs beside the type.</summary>
     public class JsonStringLocalizerFactory : IStringLocalizerFactory
     {
         private readonly ConcurrentDictionary<Type, IStringLocalizer> _localizers = new ConcurrentDictionary<Type, IStringLocalizer>();
@@ -274,13 +274,16 @@ namespace Volo.Abp.Localization
         private static Dictionary<string, string> Load(Type resourceType)
         {
             var assembly = resourceType.Assembly;
-            var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("." + resourceType.Name + ".json"));
-            if (name == null)
+            var texts = new Dictionary<string, string>();
+            foreach (var name in assembly.GetManifestResourceNames().Where(n => n.Contains("." + resourceType.Name + ".") && n.EndsWith(".json")))
             {
-                return new Dictionary<string, string>();
+                using var stream = assembly.GetManifestResourceStream(name)!;
+                foreach (var text in JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? new Dictionary<string, string>())
+                {
+                    texts[text.Key] = text.Value;
+                }
             }
-            using var stream = assembly.GetManifestResourceStream(name)!;
-            return JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? new Dictionary<string, string>();
+            return texts;
         }
     }
 
