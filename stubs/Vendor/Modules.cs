@@ -1,4 +1,7 @@
 // Stand-ins for the vendor's modules that the application module depends on; each registers its own assembly's services.
+using AutoMapper.Configuration.Annotations;
+using AutoMapper.Internal;
+using Volo.Abp.AutoMapper;
 using Volo.Abp.Modularity;
 
 namespace Jalrinix.AbpExtensions
@@ -40,5 +43,21 @@ namespace Jalrinix.AttachmentManagement
 {
     public class AttachmentManagementApplicationModule : AbpModule
     {
+        public override void ConfigureServices(ServiceConfigurationContext context)
+        {
+            // The stand-in modules' own maps (Attachment → AttachmentDto); DTO members marked [Ignore]
+            // (list items' attachments, filled by the callers) are left out of every map.
+            Configure<AbpAutoMapperOptions>(o =>
+            {
+                o.AddMaps<AttachmentManagementApplicationModule>(validate: true);
+                o.Configurators.Add(c => c.Internal().ForAllMaps((map, e) =>
+                {
+                    foreach (var property in map.DestinationType.GetProperties().Where(p => p.IsDefined(typeof(IgnoreAttribute), true)))
+                    {
+                        e.ForMember(property.Name, m => m.Ignore());
+                    }
+                }));
+            });
+        }
     }
 }
