@@ -14,7 +14,8 @@ namespace Jalrinix.DeviceManagement
     {
         public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
-            ReferenceHandler = ReferenceHandler.IgnoreCycles
+            ReferenceHandler = ReferenceHandler.IgnoreCycles,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
         public static void MapRemoteServices(this WebApplication app, IEnumerable<Assembly> assemblies)
