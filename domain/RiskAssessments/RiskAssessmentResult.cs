@@ -48,6 +48,11 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
         {
             RiskLatidudeName = riskLatitudeName;
         }
+
+        public virtual void SetRiskAssessmentName(string riskAssessmentName)
+        {
+            RiskAssessmentName = riskAssessmentName;
+        }
     }
 
     public interface IRiskAssessmentResultRepository : IRepository<RiskAssessmentResult, Guid>

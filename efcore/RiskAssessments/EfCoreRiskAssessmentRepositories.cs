@@ -61,6 +61,25 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 .ToListAsync();
     }
 
+    public class EfCoreRiskAssessmentCalcResultRepository : EfCoreRepository<RiskAssessmentCalcResult, Guid>, IRiskAssessmentCalcResultRepository, ITransientDependency
+    {
+        public EfCoreRiskAssessmentCalcResultRepository(IUnitOfWorkManager unitOfWorkManager) : base(unitOfWorkManager)
+        {
+        }
+
+        public async Task<RiskAssessmentCalcResult> FindBySubmiterAsync(Guid submiterId, string businessDataId, string businessTypeName)
+            => (await GetListAsync(businessDataId, businessTypeName, submiterId)).FirstOrDefault();
+
+        public async Task<List<RiskAssessmentCalcResult>> GetListAsync(string businessDataId, string businessTypeName = null, Guid? submiterId = null, Guid? riskAssessmentId = null)
+            => await (await GetQueryableAsync())
+                .Where(x => businessDataId == null || x.BusinessDataId == businessDataId)
+                .Where(x => businessTypeName == null || x.BusinessTypeName == businessTypeName)
+                .Where(x => submiterId == null || x.SubmiterId == submiterId)
+                .Where(x => riskAssessmentId == null || x.RiskAssessmentId == riskAssessmentId)
+                .OrderBy(x => x.CreationTime)
+                .ToListAsync();
+    }
+
     public class RiskLatitudeScopeConfiguration : IEntityTypeConfiguration<RiskLatitudeScope>
     {
         public void Configure(EntityTypeBuilder<RiskLatitudeScope> b)

@@ -84,11 +84,11 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 await CheckNameExists(input.Name);
 
                 //修改 不为系统数据 才去修改同步到 风险结果表
-                var resultModel = await _riskAssessmentResultRepository.GetListAsync(null, null, null, null, id);
+                var resultModel = await _riskAssessmentResultRepository.GetListAsync(null, null, null, id);
 
                 foreach (var item in resultModel)
                 {
-                    item.SetRiskLatitudeName(input.Name);
+                    item.SetRiskAssessmentName(input.Name);
                 }
                 if (resultModel != null && resultModel.Any()) await _riskAssessmentResultRepository.UpdateManyAsync(resultModel);
             }

@@ -123,7 +123,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 scope,
                 CurrentUser.GetId(),
                 CurrentUser.SurName + CurrentUser.Name,
-                rank.Name, rank.Color,
+                rank?.Name, rank?.Color,
                 CurrentTenant.Id
                 );
             await _riskAssessmentCalcResultRepository.InsertAsync(calcResult);
