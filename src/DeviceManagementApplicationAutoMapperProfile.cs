@@ -12,8 +12,11 @@ using Jalrinix.DeviceManagement.DeviceMainteabces.Groups;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Groups.Dtos;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packagess.Dtos;
+using Jalrinix.DeviceManagement.DeviceModels.Dtos;
 using Jalrinix.DeviceManagement.DeviceReviews;
 using Jalrinix.DeviceManagement.DeviceReviews.Dtos;
+using Jalrinix.DeviceManagement.Devices;
+using Jalrinix.DeviceManagement.Devices.Dtos;
 using Jalrinix.DeviceManagement.FaultReviewing;
 using Jalrinix.DeviceManagement.FaultReviewing.Dtos;
 using Jalrinix.DeviceManagement.ProcessInstances;
@@ -132,6 +135,25 @@ public class DeviceManagementApplicationAutoMapperProfile : Profile
         // Suppliers used as lookup options show their Name as DisplayName; the key type is a
         // nullable Guid.
         CreateMap<Supplier, Shared.LookupDto<Guid?>>().ForMember(dest => dest.DisplayName, opt => opt.MapFrom(src => src.Name));
+
+        CreateMap<Device, DeviceDto>();
+        CreateMap<DeviceCreateDto, Device>().IgnoreFullAuditedObjectProperties().Ignore(x => x.ExtraProperties)
+            .Ignore(x => x.ConcurrencyStamp).Ignore(x => x.Id).Ignore(x => x.TenantId);
+        CreateMap<DeviceUpdateDto, Device>().IgnoreFullAuditedObjectProperties().Ignore(x => x.ExtraProperties)
+            .Ignore(x => x.ConcurrencyStamp).Ignore(x => x.Id).Ignore(x => x.TenantId);
+        CreateMap<DeviceCategory, DeviceCategoryDto>();
+        CreateMap<DeviceCategoryCreateDto, DeviceCategory>().IgnoreFullAuditedObjectProperties().Ignore(x => x.ExtraProperties)
+            .Ignore(x => x.ConcurrencyStamp).Ignore(x => x.Id).Ignore(x => x.TenantId);
+        CreateMap<DeviceCategoryUpdateDto, DeviceCategory>().IgnoreFullAuditedObjectProperties().Ignore(x => x.ExtraProperties)
+            .Ignore(x => x.ConcurrencyStamp).Ignore(x => x.Id).Ignore(x => x.TenantId);
+        CreateMap<DeviceCategory, Shared.LookupDto<Guid?>>().ForMember(dest => dest.DisplayName, opt => opt.MapFrom(src => src.Name));
+        // SOP checklists: the owner id and the items' attachments are filled by the services.
+        CreateMap<ListData, DeviceSopDto>().Ignore(x => x.DeviceId);
+        CreateMap<ListDataItem, DeviceSopItemDto>().Ignore(x => x.Attachments);
+        CreateMap<ListDataWithDetails, DeviceSopWithDetailDto>();
+        CreateMap<ListData, DeviceModelSopDto>().Ignore(x => x.DeviceModelId);
+        CreateMap<ListDataItem, DeviceModelSopItemDto>().Ignore(x => x.Attachments);
+        CreateMap<ListDataWithDetails, DeviceModelSopWithDetailDto>();
 
         CreateMap<RiskRank, RiskRankDto>();
         

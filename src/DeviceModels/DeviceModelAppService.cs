@@ -228,7 +228,7 @@ public class DeviceModelAppService : DeviceManagementAppService, IDeviceModelApp
 
 
         //添加新附件
-        foreach (var att in item.Attachments)
+        foreach (var att in item.Attachments ?? new())
         {
             // Attachments are matched by FileToken only. A token already linked is skipped, so
             // changed name, size or order on it are not saved.

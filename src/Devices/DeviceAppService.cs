@@ -360,11 +360,9 @@ namespace Jalrinix.DeviceManagement.Devices
                 var removeAtts = attachments.Select(a => a.FileToken).Where(x => !item.Attachments.Select(a => a.FileToken).Contains(x)).ToArray();
                 await _listDataManager.RemoveAttachmentAsync(listDataItem, removeAtts);
             }
-            // A null Attachments list is skipped by the removal step above but is still enumerated
-            // here, so removal and addition do not share one empty-input rule. When the list is
-            // non-empty, files already linked are skipped by token, so resending the same token
-            // creates no duplicate link.
-            foreach (var att in item.Attachments)
+            // Files already linked are skipped by token, so resending the same token creates no
+            // duplicate link.
+            foreach (var att in item.Attachments ?? new())
             {
                 if (attachments.Any(x => x.FileToken == att.FileToken)) continue;
                 Attachment attachment = new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize,att.SortNum, CurrentTenant.Id);

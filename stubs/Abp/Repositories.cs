@@ -74,6 +74,11 @@ namespace Volo.Abp.Domain.Repositories
 
         public virtual async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
+            // As ABP does: an entity inserted without a Guid id (mapped from a DTO) gets a new one.
+            if (entity is Entity<Guid> { Id: var id } && id == Guid.Empty)
+            {
+                typeof(Entity<Guid>).GetProperty(nameof(Entity<Guid>.Id))!.SetValue(entity, Guid.NewGuid());
+            }
             await DbSet.AddAsync(entity, cancellationToken);
             await SaveIfAsync(autoSave, cancellationToken);
             return entity;
