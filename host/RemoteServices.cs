@@ -2,9 +2,9 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.AspNetCore.Authorization;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
+using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Uow;
 
@@ -44,13 +44,9 @@ namespace Jalrinix.DeviceManagement
                     return Error(StatusCodes.Status404NotFound, $"No method {method} on {service}.");
                 }
                 var target = candidates[0];
-                var denied = await AuthorizeAsync(http, serviceType, target);
-                if (denied != null)
-                {
-                    return denied;
-                }
                 try
                 {
+                    await MethodAuthorization.CheckAsync(http.RequestServices, http.User, serviceType, target);
                     var arguments = target.GetParameters().Select(p => Bind(body.RootElement, p)).ToArray();
                     var instance = http.RequestServices.GetRequiredService(serviceType);
                     object result;
@@ -60,6 +56,10 @@ namespace Jalrinix.DeviceManagement
                         await uow.CompleteAsync();
                     }
                     return result == null ? Results.NoContent() : Results.Json(result, JsonOptions);
+                }
+                catch (AbpAuthorizationException e)
+                {
+                    return Error(e.IsSignedIn ? StatusCodes.Status403Forbidden : StatusCodes.Status401Unauthorized, e.Message);
                 }
                 catch (Exception e) when (e is IBusinessException || e is IUserFriendlyException)
                 {
@@ -114,32 +114,6 @@ namespace Jalrinix.DeviceManagement
                 return parameter.DefaultValue;
             }
             return parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null;
-        }
-
-        private static async Task<IResult> AuthorizeAsync(HttpContext http, Type serviceType, MethodInfo method)
-        {
-            var attributes = serviceType.GetCustomAttributes<AuthorizeAttribute>(true)
-                .Concat(method.GetCustomAttributes<AuthorizeAttribute>(true)).ToList();
-            if (attributes.Count == 0)
-            {
-                return null;
-            }
-            if (http.User.Identity?.IsAuthenticated != true)
-            {
-                return Error(StatusCodes.Status401Unauthorized, "Not signed in.");
-            }
-            var authorization = http.RequestServices.GetRequiredService<IAuthorizationService>();
-            foreach (var attribute in attributes)
-            {
-                var result = attribute.Policy == null
-                    ? await authorization.AuthorizeAsync(http.User, null, new Microsoft.AspNetCore.Authorization.Infrastructure.DenyAnonymousAuthorizationRequirement())
-                    : await authorization.AuthorizeAsync(http.User, attribute.Policy);
-                if (!result.Succeeded)
-                {
-                    return Error(StatusCodes.Status403Forbidden, $"Permission required: {attribute.Policy}.");
-                }
-            }
-            return null;
         }
 
         private static async Task<object> InvokeAsync(object instance, MethodInfo method, object[] arguments)

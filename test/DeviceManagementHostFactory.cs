@@ -1,7 +1,9 @@
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.MultiTenancy;
@@ -50,12 +52,14 @@ namespace Jalrinix.DeviceManagement
             return string.IsNullOrEmpty(text) ? default : JsonSerializer.Deserialize<T>(text, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
 
-        /// <summary>Runs the action in-process, as the test tenant and user, in a scope and unit of work of its own.</summary>
+        /// <summary>Runs the action in-process, as the test tenant and user (with the user's granted permissions), in a scope and unit of work of its own.</summary>
         public async Task<T> InProcessAsync<T>(Func<IServiceProvider, Task<T>> action, Guid? userId = null)
         {
             using var scope = Services.CreateScope();
-            using var user = CurrentUser.Change(new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity(
-                new[] { new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.NameIdentifier, (userId ?? UserId).ToString()) }, "Test")));
+            var id = (userId ?? UserId).ToString();
+            var granted = Services.GetRequiredService<IConfiguration>()[$"Permissions:Users:{id}"] ?? Services.GetRequiredService<IConfiguration>()["Permissions:Default"];
+            using var user = CurrentUser.Change(new ClaimsPrincipal(new ClaimsIdentity(granted.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => new Claim(HeaderSignInMiddleware.PermissionClaimType, p)).Append(new Claim(ClaimTypes.NameIdentifier, id)), "Test")));
             using var tenant = scope.ServiceProvider.GetRequiredService<ICurrentTenant>().Change(TenantId);
             using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin(requiresNew: true);
             var result = await action(scope.ServiceProvider);

@@ -80,6 +80,16 @@ namespace Jalrinix.DeviceManagement
         }
 
         [Fact]
+        public async Task Suppliers_refuse_a_caller_without_the_permission()
+        {
+            var refused = await Assert.ThrowsAsync<Volo.Abp.Authorization.AbpAuthorizationException>(() => _host.InProcessAsync(
+                sp => sp.GetRequiredService<ISupplierAppService>().CreateAsync(new SupplierCreateDto { Name = "无权供应商" }),
+                DeviceManagementHostFactory.UnprivilegedUserId));
+
+            Assert.Contains("ProductTreeManagement.Suppliers", refused.Message);
+        }
+
+        [Fact]
         public async Task Devices_get_a_new_code_on_every_create_and_look_up_categories_and_suppliers()
         {
             var pump = await Call<IDeviceCategoryAppService, DeviceCategoryDto>(s => s.CreateAsync(new DeviceCategoryCreateDto { Name = "离心泵" }));

@@ -1,7 +1,10 @@
-// Stand-in for Volo.Abp.Autofac: Autofac as the container, with property injection for the application's own types.
+// Stand-in for Volo.Abp.Autofac: Autofac as the container, with property injection for the application's own types and [Authorize] on app services resolved by interface.
 using Autofac;
 using Autofac.Core.Resolving.Pipeline;
+using Autofac.Core;
 using Autofac.Extensions.DependencyInjection;
+using Volo.Abp.Application.Services;
+using Volo.Abp.Authorization;
 
 namespace Volo.Abp.Autofac
 {
@@ -25,6 +28,11 @@ namespace Volo.Abp.Autofac
                         if (context.Instance != null)
                         {
                             context.InjectUnsetProperties(context.Instance);
+                        }
+                        if (context.Instance is ApplicationService && context.Service is IServiceWithType { ServiceType.IsInterface: true } typed)
+                        {
+                            context.Instance = AuthorizationInterceptor.ProxyGenerator.CreateInterfaceProxyWithTargetInterface(typed.ServiceType,
+                                context.Instance, new AuthorizationInterceptor(context.Resolve<IServiceProvider>()));
                         }
                     });
             });

@@ -35,23 +35,25 @@ namespace Volo.Abp.Users
     /// <summary>The caller of the current async flow; the host's sign-in stand-in sets it.</summary>
     public class CurrentUser : ICurrentUser, ISingletonDependency
     {
-        private static readonly AsyncLocal<ClaimsPrincipal> Principal = new AsyncLocal<ClaimsPrincipal>();
+        private static readonly AsyncLocal<ClaimsPrincipal> PrincipalValue = new AsyncLocal<ClaimsPrincipal>();
+
+        public static ClaimsPrincipal Principal => PrincipalValue.Value;
 
         public static IDisposable Change(ClaimsPrincipal principal)
         {
-            var previous = Principal.Value;
-            Principal.Value = principal;
-            return new DisposeAction(() => Principal.Value = previous);
+            var previous = PrincipalValue.Value;
+            PrincipalValue.Value = principal;
+            return new DisposeAction(() => PrincipalValue.Value = previous);
         }
 
         public bool IsAuthenticated => Id.HasValue;
-        public Guid? Id => Principal.Value?.FindUserId();
+        public Guid? Id => PrincipalValue.Value?.FindUserId();
         public string UserName => FindClaim(ClaimTypes.Name)?.Value;
         public string Name => FindClaim(ClaimTypes.GivenName)?.Value;
         public string SurName => FindClaim(ClaimTypes.Surname)?.Value;
         public Guid? TenantId => Guid.TryParse(FindClaim("tenantid")?.Value, out var id) ? id : null;
-        public string[] Roles => Principal.Value?.FindAll(ClaimTypes.Role).Select(c => c.Value).ToArray() ?? Array.Empty<string>();
-        public Claim FindClaim(string claimType) => Principal.Value?.FindFirst(claimType);
+        public string[] Roles => PrincipalValue.Value?.FindAll(ClaimTypes.Role).Select(c => c.Value).ToArray() ?? Array.Empty<string>();
+        public Claim FindClaim(string claimType) => PrincipalValue.Value?.FindFirst(claimType);
     }
 
     public static class CurrentUserExtensions
