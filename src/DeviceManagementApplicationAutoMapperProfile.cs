@@ -17,6 +17,10 @@ using Jalrinix.DeviceManagement.DeviceReviews.Dtos;
 using Jalrinix.DeviceManagement.FaultReviewing;
 using Jalrinix.DeviceManagement.FaultReviewing.Dtos;
 using Jalrinix.DeviceManagement.ProcessInstances;
+using Jalrinix.DeviceManagement.Products;
+using Jalrinix.DeviceManagement.Products.Dtos;
+using Jalrinix.DeviceManagement.ProductTemplates;
+using Jalrinix.DeviceManagement.ProductTemplates.Dtos;
 using Jalrinix.DeviceManagement.Professions;
 using Jalrinix.DeviceManagement.Professions.Dtos;
 using Jalrinix.DeviceManagement.RiskAssessments;
@@ -56,6 +60,28 @@ public class DeviceManagementApplicationAutoMapperProfile : Profile
         CreateMap<ListDataItem, ListDataItemDto>().ForMember(x => x.EntityId,
             x => x.MapFrom(d => d.EntityId));
         CreateMap<ListDataWithDetails, ListDataWithDetailsDto>();
+
+        CreateMap<Product, ProductDto>();
+        CreateMap<ProductLevel, ProductLevelDto>();
+        CreateMap<ProductCategory, ProductCategoryDto>();
+        CreateMap<ProductCategory, Shared.LookupDto<Guid>>().ForMember(x => x.DisplayName, x => x.MapFrom(d => d.Name));
+        // Inputs set only the members they have; ids, tenants and audit members stay the entity's.
+        CreateMap<CreateProductCategoryDto, ProductCategory>(MemberList.None);
+        CreateMap<UpdateProductCategoryDto, ProductCategory>(MemberList.None);
+        CreateMap<OptionalDeviceVersion, OptionalDeviceVersionDto>();
+        CreateMap<ProductTree, ProductTreeDto>().ForMember(x => x.AssetCodes, x => x.MapFrom(d => d.ProductTreeAssets.Select(a => a.AssetCode)));
+        CreateMap<ProductTree, ProductTreeChildrenDto>().IncludeBase<ProductTree, ProductTreeDto>();
+        CreateMap<CreateProductTreeDto, ProductTree>(MemberList.None);
+        CreateMap<UpdateProductTreeDto, ProductTree>(MemberList.None);
+        CreateMap<ProductTemplate, ProductTemplateDto>();
+        CreateMap<ProductTreeTemplate, ProductTreeTemplateDto>();
+        CreateMap<ProductTreeTemplate, ProductTreeTemplateChildrenDto>();
+        CreateMap<ListData, ProductTreeSopDto>();
+        CreateMap<ListDataItem, ProductTreeSopItemDto>();
+        CreateMap<ListDataWithDetails, ProductTreeSopWithDetailDto>();
+        CreateMap<ListData, ProductTreeTemplateSopDto>();
+        CreateMap<ListDataItem, ProductTreeTemplateSopItemDto>();
+        CreateMap<ListDataWithDetails, ProductTreeTemplateSopWithDetailDto>();
 
         CreateMap<Profession, ProfessionDto>();
 

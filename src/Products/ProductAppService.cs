@@ -137,7 +137,9 @@ namespace Jalrinix.DeviceManagement.Products
                         if (parent != null)
                         {
                             var productTree = productTrees.FirstOrDefault(x => x.FromProductTreeId == parent.Id);
-                            await _productTemplateManager.CopySubTreesAsync(productTreeTemplate.Id, productTree.Id);
+                            // No copy of the parent yet: it was copied above with its whole subtree.
+                            if (productTree != null)
+                                await _productTemplateManager.CopySubTreesAsync(productTreeTemplate.Id, productTree.Id);
                         }
                     }
                 }

@@ -501,7 +501,7 @@ namespace Jalrinix.DeviceManagement.Products
                 await _listDataManager.RemoveAttachmentAsync(listDataItem, removeTokens);
             }
 
-            foreach (var att in item.Attachments)
+            foreach (var att in item.Attachments ?? new())
             {
                 if (!attachments.Any(x => x.FileToken == att.FileToken))
                 {

@@ -74,6 +74,11 @@ namespace Volo.Abp.Domain.Repositories
 
         public virtual async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
+            // As ABP does, an entity inserted without its Guid id (e.g. made by the object mapper) gets a new one.
+            if (entity is IEntity<Guid> { Id: var id } && id == Guid.Empty)
+            {
+                DbContext.Entry(entity).Property(nameof(IEntity<Guid>.Id)).CurrentValue = Guid.NewGuid();
+            }
             await DbSet.AddAsync(entity, cancellationToken);
             await SaveIfAsync(autoSave, cancellationToken);
             return entity;
