@@ -74,10 +74,10 @@ namespace Volo.Abp.Domain.Repositories
 
         public virtual async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            // As ABP does: an entity inserted without a Guid id (mapped from a DTO) gets a new one.
-            if (entity is Entity<Guid> { Id: var id } && id == Guid.Empty)
+            // As ABP does, an entity inserted without its Guid id (e.g. made by the object mapper) gets a new one.
+            if (entity is IEntity<Guid> { Id: var id } && id == Guid.Empty)
             {
-                typeof(Entity<Guid>).GetProperty(nameof(Entity<Guid>.Id))!.SetValue(entity, Guid.NewGuid());
+                DbContext.Entry(entity).Property(nameof(IEntity<Guid>.Id)).CurrentValue = Guid.NewGuid();
             }
             await DbSet.AddAsync(entity, cancellationToken);
             await SaveIfAsync(autoSave, cancellationToken);

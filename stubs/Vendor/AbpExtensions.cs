@@ -1,4 +1,4 @@
-// Stand-in for the vendor's ABP extension library (entity keys): an entity id is a dictionary stored as JSON.
+// Stand-in for the vendor's AbpExtensions library: entity keys (an entity id is a dictionary stored as JSON, an owner is a type/id pair) and namespaces src imports without using a type of them.
 using System.Text.Json;
 using Volo.Abp.DependencyInjection;
 
@@ -13,5 +13,26 @@ namespace Jalrinix.AbpExtensions.Core.EntityExtensions
     public static class DictionaryExtensions
     {
         public static string GetString(this Dictionary<string, object> values) => EntityTypeHelper.GetString(values);
+    }
+
+    /// <summary>An owner key: entity type name and entity id.</summary>
+    public class EntityTypeDto
+    {
+        public string EntityTypeName { get; set; }
+        public string EntityId { get; set; }
+    }
+}
+
+namespace Jalrinix.AbpExtensions.Utils
+{
+    public static class UtilsNamespace
+    {
+    }
+}
+
+namespace Jalrinix.Common.Dtos
+{
+    public static class CommonDtosNamespace
+    {
     }
 }
