@@ -22,10 +22,12 @@ namespace Jalrinix.DeviceManagement
             var tenantId = Guid.TryParse(context.Request.Headers["X-Tenant-Id"], out var tenant) ? tenant : (Guid?)null;
             if (Guid.TryParse(context.Request.Headers["X-User-Id"], out var userId))
             {
+                var userName = context.Request.Headers["X-User-Name"].FirstOrDefault() ?? userId.ToString();
                 var claims = new List<Claim>
                 {
                     new Claim(ClaimTypes.NameIdentifier, userId.ToString()),
-                    new Claim(ClaimTypes.Name, context.Request.Headers["X-User-Name"].FirstOrDefault() ?? userId.ToString())
+                    new Claim(ClaimTypes.Name, userName),
+                    new Claim(ClaimTypes.GivenName, userName)
                 };
                 if (tenantId.HasValue)
                 {
