@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Volo.Abp;
 using Volo.Abp.BackgroundJobs;
+using Volo.Abp.DependencyInjection;
 using Volo.Abp.Guids;
 using Volo.Abp.MultiTenancy;
 using Microsoft.Extensions.Options;
@@ -17,7 +18,7 @@ namespace Jalrinix.DeviceManagement.AuditProcessJobs
     /// Background job that starts an approval process remotely and then records the link between
     /// the business record and the process instance.
     /// </summary>
-    public class AuditStartProcessCreateScheduleJob : RemoteServiceBase,IAsyncBackgroundJob<AuditStartProcessCreateScheduleJobArgs>
+    public class AuditStartProcessCreateScheduleJob : RemoteServiceBase,IAsyncBackgroundJob<AuditStartProcessCreateScheduleJobArgs>, ITransientDependency
     {
         private readonly IProcessInstanceRelationRepository _processInstanceRelations;
         public ICurrentTenant CurrentTenant { get; set; }

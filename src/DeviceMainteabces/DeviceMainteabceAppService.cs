@@ -5,11 +5,9 @@ using System.Threading.Tasks;
 using DataPipeline.Application.Contracts.Users;
 using Jalrinix.AbpFlowable.ProcessInstances;
 using Jalrinix.AbpFlowable.ProcessInstances.Dtos;
-using Jalrinix.Attachment;
 using Jalrinix.AttachmentManagement.Attachments;
 using Jalrinix.BasalSettings;
 using Jalrinix.ConfigureManage.TimeStrategies;
-using Jalrinix.Device;
 using Jalrinix.DeviceInspectionList;
 using Jalrinix.DeviceManagement.Audits;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Dtos;
@@ -211,7 +209,7 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
             {
                 model.Details.FirstOrDefault(x => x.DeviceId == device.DeviceId)!.Update(device.DeviceId,
                     device.DeviceName, device.DeviceCode, device.DevicePosition, device.DeviceOrganizationUnit,
-                    device.Begin, device.End, device.Group, 0);
+                    device.Begin, device.End, device.Group, model.Details.First(x => x.DeviceId == device.DeviceId).Sort);
             }
         }
 

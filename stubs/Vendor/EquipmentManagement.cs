@@ -5,3 +5,11 @@ namespace Jalrinix.EquipmentManagement.Devices.Dtos
     {
     }
 }
+
+namespace Jalrinix.EquipmentManagement.Application.Contracts.Device
+{
+    // Only imported by src.
+    internal static class DeviceNamespace
+    {
+    }
+}
