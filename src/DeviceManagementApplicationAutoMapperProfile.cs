@@ -54,6 +54,10 @@ public class DeviceManagementApplicationAutoMapperProfile : Profile
             .Ignore(t => t.Scope);
         CreateMap<RiskAssessmentResult, RiskAssessmentResultDto>();
         CreateMap<RiskRankScope,RiskRankScopeDto>();
+        CreateMap<FailureModes.FailureMode, FailureModes.Dtos.FailureModeDto>();
+        CreateMap<FailureModes.FailureReason, FailureModes.Dtos.FailureReasonDto>();
+        CreateMap<FailureModes.FailureReasonMeasure, FailureModes.Dtos.FailureReasonMeasureDto>().Ignore(x => x.Files);
+        CreateMap<DeviceFailures.DeviceFailureLogging, DeviceFailures.Dtos.DeviceFailureLoggingDto>();
 
         CreateMap<ProcessInstanceRelation, ProcessInstanceRelationDto>();
         CreateMap<DeviceAccessory, DeviceAccessoryDto>();

@@ -39,12 +39,15 @@ public enum FailureObject
 {
     ProductTreeTemplate,
     ProductTree,
+    /// <summary>The product tree node as its bill of parts: the same owner as ProductTree.</summary>
+    备件清单 = ProductTree,
     TypeInstance,
-    备件清单,
     空间
 }
 
 public interface IFailureModeRepository : IRepository<FailureMode, Guid>
 {
     Task<List<FailureMode>> GetListAllAsync(string entityTypeName, string entityId);
+    Task<long> GetCountAsync(string entityTypeName, string entityId, string filter);
+    Task<List<FailureMode>> GetListAsync(string entityTypeName, string entityId, string filter, string sorting, int maxResultCount, int skipCount);
 }

@@ -128,14 +128,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
                         {
                             if (entityModel.FailureMeasureFileRelations != null && item.FileInfos != null)
                             {
-                                // When the file count differs, all existing file links are dropped
-                                // before the sent files are attached again. With equal counts
-                                // nothing is dropped, so the sent files are attached on top of the
-                                // existing ones.
-                                if (item.FileInfos.Count != entityModel.FailureMeasureFileRelations.Count)
-                                {
-                                    entityModel.RemoveAllFile();
-                                }
+                                // The sent files replace all existing file links.
+                                entityModel.RemoveAllFile();
                             }
 
                             // Every sent file is uploaded again as a new attachment, even one that

@@ -36,3 +36,13 @@ namespace Jalrinix.Common.Dtos
     {
     }
 }
+
+namespace Jalrinix.AbpExtensions.Charts.Contracts.Dataseries.Dtos
+{
+    /// <summary>A named chart series.</summary>
+    public class LineDto
+    {
+        public string Name { get; set; }
+        public List<Volo.Abp.NameValue> Data { get; set; } = new List<Volo.Abp.NameValue>();
+    }
+}

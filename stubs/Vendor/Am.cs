@@ -8,13 +8,22 @@ namespace Am.AssetProperty
 {
     public class Asset : Entity<Guid>
     {
+        public virtual string Code { get; protected set; }
+
         protected Asset()
         {
         }
 
-        public Asset(Guid id) : base(id)
+        public Asset(Guid id, string code = null) : base(id)
         {
+            Code = code;
         }
+    }
+
+    public interface IAssetPropertyAppService
+    {
+        /// <summary>The asset, or null when no asset has the code.</summary>
+        Task<Dto.AssetPropertyDto> GetByCodeAsync(string code);
     }
 }
 
@@ -41,7 +50,7 @@ namespace Jalrinix.Am.AssetProperty
         Task<Dto.AssetPropertyDto> GetAssetPropertyById(Guid id);
     }
 
-    public class AssetPropertyAppService : IAssetPropertyAppService, ITransientDependency
+    public class AssetPropertyAppService : IAssetPropertyAppService, global::Am.AssetProperty.IAssetPropertyAppService, ITransientDependency
     {
         private readonly IRepository<global::Am.AssetProperty.Asset, Guid> _assets;
 
@@ -52,5 +61,8 @@ namespace Jalrinix.Am.AssetProperty
 
         public async Task<Dto.AssetPropertyDto> GetAssetPropertyById(Guid id)
             => await _assets.FindAsync(id) == null ? null : new Dto.AssetPropertyDto { Id = id };
+
+        public async Task<global::Am.AssetProperty.Dto.AssetPropertyDto> GetByCodeAsync(string code)
+            => await _assets.FindAsync(x => x.Code == code) is { } asset ? new global::Am.AssetProperty.Dto.AssetPropertyDto { Id = asset.Id } : null;
     }
 }

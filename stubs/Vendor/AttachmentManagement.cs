@@ -111,7 +111,7 @@ namespace Jalrinix.AttachmentManagement.Attachments
         /// <summary>Stores an attachment bound to no owner; callers keep its Id.</summary>
         public async Task<AttachmentDto> CreateAsync(CreateAttachmentDto input)
             => ObjectMapper.Map<Attachment, AttachmentDto>(await _attachments.InsertAsync(
-                new Attachment(GuidGenerator.Create(), input.FileToken, input.FileName, input.FileType, input.FileSize, input.SortNum, CurrentTenant.Id)));
+                new Attachment(GuidGenerator.Create(), input.FileToken, input.FileName, input.FileType, input.FileSize, input.SortNum, CurrentTenant.Id), autoSave: true));
 
         public async Task<ListResultDto<AttachmentDto>> GetListAsync(GetAttachmentInput input)
         {

@@ -74,3 +74,10 @@ namespace Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos
         public int Sort { get; set; }
     }
 }
+
+namespace Jalrinix.ExtendPropertyManagement.Domain.Shared.Extend
+{
+    public static class ExtendNamespace
+    {
+    }
+}
