@@ -15,6 +15,9 @@ using Microsoft.Extensions.Configuration;
 using Jalrinix.AbpExtensions.Permissions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Jalrinix.DeviceManagement.DeviceMainteabces.Workers;
+using Volo.Abp.BackgroundWorkers;
+using Volo.Abp.Threading;
 
 namespace Jalrinix.DeviceManagement
 {
@@ -53,6 +56,7 @@ namespace Jalrinix.DeviceManagement
 
         public override void OnPostApplicationInitialization(ApplicationInitializationContext context)
         {
+            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<WorkOrderResultAynchronizer>());
         }
     }
 }

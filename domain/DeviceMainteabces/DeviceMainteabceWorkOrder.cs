@@ -1,3 +1,4 @@
+using Jalrinix.AbpExtensions.Core.EntityExtensions;
 using Jalrinix.DeviceManagement.Audits;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabceWorkOrders;
 using Volo.Abp.Data;
@@ -108,6 +109,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             ProcessDefinitionId = processDefinitionId;
             ProcessInstanceId = processInstanceId;
         }
+
+        /// <summary>The order's key as the work list keeps it: {"WorkOrderId": id} (JSON).</summary>
+        public virtual string GetEntityId() => EntityTypeHelper.EntityIdToString(new() { { "WorkOrderId", Id } });
     }
 
     public class DeviceMainteabceWorkOrderDevice : Entity

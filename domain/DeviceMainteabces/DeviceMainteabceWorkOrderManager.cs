@@ -17,6 +17,13 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         /// </summary>
         Task<DeviceMainteabceWorkOrder> CreateWorkOrderByDeviceReviewAsync(DeviceMainteabce mainteabce, WorkOrderState state,
             DateTime? beginTime = null);
+
+        /// <summary>The order's SOP items (by Sort) under its first list.</summary>
+        Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId);
+
+        Task<ListDataWithDetails> GetListDataAsync(DeviceMainteabceWorkOrder workOrder);
+
+        Task<List<ListDataItem>> GetListDataItemsAsync(Guid workOrderId);
     }
 
     public class DeviceMainteabceWorkOrderManager : IDeviceMainteabceWorkOrderManager, ITransientDependency
@@ -79,5 +86,17 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             await _listDataItemRepository.InsertManyAsync(items);
             return await _workOrderRepository.InsertAsync(order);
         }
+
+        public async Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId)
+        {
+            var lists = await _listDataRepository.GetListAsync(x => x.EntityTypeName == DeviceMainteabceWorkOrder.FullTypeName && x.EntityId == workOrderId.ToString());
+            var listIds = lists.Select(x => x.Id).ToList();
+            var items = await _listDataItemRepository.GetListAsync(x => listIds.Contains(x.ListDataId));
+            return new ListDataWithDetails { List = lists.FirstOrDefault(), Items = items.OrderBy(x => x.Sort).ToList() };
+        }
+
+        public Task<ListDataWithDetails> GetListDataAsync(DeviceMainteabceWorkOrder workOrder) => GetListDataAsync(workOrder.Id);
+
+        public async Task<List<ListDataItem>> GetListDataItemsAsync(Guid workOrderId) => (await GetListDataAsync(workOrderId)).Items;
     }
 }

@@ -29,7 +29,6 @@ using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.SettingManagement;
-using Volo.Abp.UnitOfWork;
 using Volo.Abp.Users;
 
 namespace Jalrinix.DeviceManagement.DeviceMainteabces {
@@ -133,7 +132,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces {
                         null,
                         null,
                         CurrentTenant.Id));
-                    var orderAttachmentContents = await _listDataItemRepository.GetListAsync(detail.Id);
+                    var orderAttachmentContents = await _listDataItemRepository.GetListAsync(workOrderAttachment.Id);
                     foreach (var orderAttachmentContent in orderAttachmentContents) {
                         workOrderListItems.Add(new WorkList.ListDefine.ListDataItem(
                             GuidGenerator.Create(),
@@ -291,7 +290,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces {
             
             organizationUnitIds = organizationUnitIds.Distinct().ToList();
             var begin = input.Begin == null ? null : (DateTime?)input.Begin.Value.Begin();
-            var end = input.End == null ? null : (DateTime?)input.End.Value.Begin();
+            var end = input.End == null ? null : (DateTime?)input.End.Value.End();
 
             var count = await _deviceMainteabceWorkOrderRepository.GetCountAsync(
                 input.Filter, states.ToArray(), input.WorkOrderType,
@@ -517,7 +516,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces {
                         },
                     },
                     ExtraProperties = dictionary,
-                    EntityId = listDataItem.EntityId,
+                    EntityId = listDataItem.Id.ToString(),
                     EntityTypeName = listDataItem.EntityTypeName,
                     DataType = "DeviceMainteabce",
                     DataId = EntityTypeHelper.EntityIdToString(new Dictionary<string, object>(deviceInfo) { { "ListDataItemId", listDataItem.Id } })

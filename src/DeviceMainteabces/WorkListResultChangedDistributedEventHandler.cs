@@ -1,5 +1,6 @@
 using Jalrinix.AbpExtensions.Core.EntityExtensions;
 using Jalrinix.AttachmentManagement.Attachments;
+using Jalrinix.DeviceManagement.Audits;
 using Jalrinix.DeviceManagement.DeviceFailures;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Dtos;
 using Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers;

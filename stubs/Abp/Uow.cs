@@ -219,11 +219,3 @@ namespace Volo.Abp.Uow
         }
     }
 }
-
-namespace Volo.Abp.UnitOfWork
-{
-    // ABP has no such namespace; one src file imports it.
-    internal static class UnitOfWorkNamespace
-    {
-    }
-}

@@ -8,6 +8,10 @@ namespace Jalrinix.AbpExtensions.Core.EntityExtensions
     {
         /// <summary>The dictionary as compact JSON, keys in insertion order: equal keys give equal strings.</summary>
         public static string GetString(Dictionary<string, object> values) => JsonSerializer.Serialize(values);
+
+        public static string EntityIdToString(Dictionary<string, object> values) => GetString(values);
+
+        public static T GetEntityId<T>(string entityId) => JsonSerializer.Deserialize<T>(entityId);
     }
 
     public static class DictionaryExtensions
@@ -20,6 +24,34 @@ namespace Jalrinix.AbpExtensions.Core.EntityExtensions
     {
         public string EntityTypeName { get; set; }
         public string EntityId { get; set; }
+    }
+}
+
+namespace Jalrinix.AbpExtensions.Core.Extensions
+{
+    public static class EnumExtensions
+    {
+        /// <summary>The member's [Description], else its name.</summary>
+        public static string GetDescription(this Enum value)
+            => value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false)
+                .Cast<System.ComponentModel.DescriptionAttribute>().FirstOrDefault()?.Description ?? value.ToString();
+    }
+}
+
+namespace Jalrinix.AbpExtensions.Users.Extensions
+{
+    public static class CurrentUserExtensions
+    {
+        /// <summary>Surname and name, else the user name.</summary>
+        public static string GetFullName(this Volo.Abp.Users.ICurrentUser user)
+            => string.IsNullOrWhiteSpace(user.SurName + user.Name) ? user.UserName : user.SurName + user.Name;
+    }
+}
+
+namespace Jalrinix.Abp.Extensions
+{
+    public static class AbpExtensionsNamespace
+    {
     }
 }
 

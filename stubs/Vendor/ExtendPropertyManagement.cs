@@ -11,7 +11,17 @@ namespace Jalrinix.ExtendPropertyManagement.ExtendProperties
 {
     public enum ExtendPropertyDataTypes
     {
-        Text
+        Text,
+        String
+    }
+
+    /// <summary>Injected by the work-order result service, not called.</summary>
+    public interface IExtendPropertyValueAppService
+    {
+    }
+
+    public class ExtendPropertyValueAppService : IExtendPropertyValueAppService, ITransientDependency
+    {
     }
 
     /// <summary>An extra field (FieldName, shown as DisplayName) defined for the entities of EntityTypeName.</summary>
@@ -72,5 +82,23 @@ namespace Jalrinix.ExtendPropertyManagement.ExtendProperties.Dtos
         public string DisplayName { get; set; }
         public ExtendPropertyDataTypes DataType { get; set; }
         public int Sort { get; set; }
+    }
+
+    /// <summary>Extend-property values submitted with an entity (a work list item's device code and name).</summary>
+    public class SubmitValueBatchWithPropertyDefineDto
+    {
+        public List<SubmitValueWithPropertyDefineDto> Items { get; set; }
+    }
+
+    public class SubmitValueWithPropertyDefineDto
+    {
+        public string DisplayName { get; set; }
+        public string FieldName { get; set; }
+        public string Value { get; set; }
+        public int Sort { get; set; }
+        public ExtendPropertyDataTypes DataType { get; set; }
+        public string EntityTypeName { get; set; }
+        public Dictionary<string, string> EntityId { get; set; }
+        public Dictionary<string, string> ValueEntityId { get; set; }
     }
 }

@@ -10,6 +10,7 @@ using Volo.Abp.Data;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
 
@@ -520,10 +521,12 @@ namespace Jalrinix.WorkList.Works
         }
     }
 
+    /// <summary>Same values as the work orders' result state (converted by number).</summary>
     public enum WorkListItemResultState
     {
-        Normal = 0,
-        Abnormal = 1
+        None = 0,
+        Normal = 1,
+        Abnormal = 2
     }
 
     public class CreateWorkListDto
@@ -612,6 +615,7 @@ namespace Jalrinix.WorkList.Works
         Task<WorkListDto> GetAsync(Guid id);
         Task ReDoAsync(Guid id);
         Task<SubmitWorkListItemResultEventData> GetWorkListResultAsync(string workListId, string listDataItemId);
+        Task SubmitResultAsync(Guid workListItemId, WorkListItemResultEto result);
     }
 
     /// <summary>
@@ -680,20 +684,38 @@ namespace Jalrinix.WorkList.Works
             {
                 return null;
             }
-            return new SubmitWorkListItemResultEventData
+            return ToEventData(work, item, new WorkListItemResultEto
             {
-                WorkList = new WorkListEto { Id = work.Id, TenantId = work.TenantId, EntityTypeName = work.EntityTypeName, EntityId = work.EntityId },
-                WorkListItem = new WorkListItemEto { Id = item.Id, EntityTypeName = item.EntityTypeName, EntityId = item.EntityId, DataType = item.DataType, DataId = item.DataId },
-                Result = new WorkListItemResultEto
-                {
-                    CompletedTime = item.CompletedTime,
-                    ResultState = item.ResultState,
-                    Remark = item.Remark,
-                    ExtraResult = item.ExtraResult,
-                    Attachments = ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(await _attachmentManager.GetListAsync(ItemTypeName, item.Id.ToString()))
-                }
-            };
+                CompletedTime = item.CompletedTime,
+                ResultState = item.ResultState,
+                Remark = item.Remark,
+                ExtraResult = item.ExtraResult,
+                Attachments = ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(await _attachmentManager.GetListAsync(ItemTypeName, item.Id.ToString()))
+            });
         }
+
+        /// <summary>The executor submits an item's result: it is kept on the item and published on the distributed bus.</summary>
+        public async Task SubmitResultAsync(Guid workListItemId, WorkListItemResultEto result)
+        {
+            var item = await _items.GetAsync(workListItemId);
+            item.CompletedTime = result.CompletedTime ??= Clock.Now;
+            item.ResultState = result.ResultState;
+            item.Remark = result.Remark;
+            item.ExtraResult = result.ExtraResult;
+            foreach (var att in result.Attachments)
+            {
+                await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id),
+                    ItemTypeName, item.Id.ToString());
+            }
+            await LazyServiceProvider.LazyGetRequiredService<IDistributedEventBus>().PublishAsync(ToEventData(await _works.GetAsync(item.WorkId), item, result));
+        }
+
+        private static SubmitWorkListItemResultEventData ToEventData(Work work, WorkListItem item, WorkListItemResultEto result) => new()
+        {
+            WorkList = new WorkListEto { Id = work.Id, TenantId = work.TenantId, EntityTypeName = work.EntityTypeName, EntityId = work.EntityId },
+            WorkListItem = new WorkListItemEto { Id = item.Id, EntityTypeName = item.EntityTypeName, EntityId = item.EntityId, DataType = item.DataType, DataId = item.DataId },
+            Result = result
+        };
     }
 }
 

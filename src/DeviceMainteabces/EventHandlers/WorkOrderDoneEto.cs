@@ -14,5 +14,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
         /// results.
         /// </summary>
         public Guid WorkOrderId { get; set; }
+
+        public Guid? TenantId { get; set; }
     }
 }

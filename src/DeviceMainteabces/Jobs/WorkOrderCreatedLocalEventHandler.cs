@@ -43,7 +43,7 @@ public class WorkOrderCreatedLocalEventHandler :
             // Only the tenant and work order ids go into the job args, so the job must reload the
             // work order itself.
             await _backgroundJobManager.EnqueueAsync(
-                new DeviceMainteabceWorkOrderNotificationJobArgs
+                new WorkOrderNotificationJobArgs
                 {
                     TenantId = eventData.Entity.TenantId,
                     WorkOrderId = eventData.Entity.Id

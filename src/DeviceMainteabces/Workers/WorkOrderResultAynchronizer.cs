@@ -17,6 +17,7 @@ using Jalrinix.AbpExtensions.Core.EntityExtensions;
 using Microsoft.Extensions.DependencyInjection;
 using Jalrinix.DeviceManagement.AbpFlowable;
 using Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers;
+using Jalrinix.DeviceManagement.Audits;
 using Volo.Abp.MultiTenancy;
 using System.Linq;
 using System.Linq.Dynamic.Core;

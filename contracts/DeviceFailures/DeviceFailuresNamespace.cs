@@ -1,0 +1,7 @@
+// A namespace the work-order result handler imports without using a type of it.
+namespace Jalrinix.DeviceManagement.DeviceFailures
+{
+    public static class DeviceFailuresNamespace
+    {
+    }
+}
