@@ -212,7 +212,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                         // The local handler runs in the same unit of work and starts or restarts
                         // the approval workflow, setting WorkflowInstanceId on this same tracked
                         // work order.
-                        _localEventBus.PublishAsync(new WorkOrderDoneEto { WorkOrderId = workOrder.Id }).GetAwaiter().GetResult();
+                        _localEventBus.PublishAsync(new WorkOrderDoneEto { WorkOrderId = workOrder.Id, TenantId = workOrder.TenantId }).GetAwaiter().GetResult();
 
                         _deviceMainteabceWorkOrders.UpdateAsync(workOrder).GetAwaiter().GetResult();
                     }

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Options;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.EventBus.Local;
+using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
 
 namespace Volo.Abp.EventBus
@@ -65,7 +66,10 @@ namespace Volo.Abp.EventBus
 
         protected abstract void Defer(IUnitOfWork unitOfWork, object eventData);
 
-        /// <summary>Runs every registered handler whose event type the event is assignable to, each in a new scope inside the ambient unit of work.</summary>
+        /// <summary>
+        /// Runs every registered handler whose event type the event is assignable to, each in a new scope inside the ambient unit of work;
+        /// as ABP does, event data that is IMultiTenant is handled in its tenant.
+        /// </summary>
         public async Task TriggerHandlersAsync(Type eventType, object eventData)
         {
             foreach (var handlerType in _handlerTypes.Distinct())
@@ -75,6 +79,7 @@ namespace Volo.Abp.EventBus
                                          && i.GenericTypeArguments[0].IsAssignableFrom(eventType)))
                 {
                     using var scope = _scopeFactory.CreateScope();
+                    using var tenant = eventData is IMultiTenant multiTenant ? scope.ServiceProvider.GetRequiredService<ICurrentTenant>().Change(multiTenant.TenantId) : null;
                     var handler = scope.ServiceProvider.GetRequiredService(handlerType);
                     using var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin();
                     try

@@ -638,10 +638,10 @@ namespace Jalrinix.WorkList.Works
 
         public async Task<WorkListDto> CreateAsync(CreateWorkListDto input)
         {
-            var work = await _works.InsertAsync(new Work(GuidGenerator.Create(), input, CurrentTenant.Id));
+            var work = await _works.InsertAsync(new Work(GuidGenerator.Create(), input, CurrentTenant.Id), autoSave: true);
             foreach (var itemDto in input.Items)
             {
-                var item = await _items.InsertAsync(new WorkListItem(GuidGenerator.Create(), work.Id, itemDto, CurrentTenant.Id));
+                var item = await _items.InsertAsync(new WorkListItem(GuidGenerator.Create(), work.Id, itemDto, CurrentTenant.Id), autoSave: true);
                 foreach (var att in itemDto.Attachments)
                 {
                     await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id),

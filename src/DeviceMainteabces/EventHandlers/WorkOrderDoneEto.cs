@@ -1,5 +1,6 @@
 using System;
 using Volo.Abp.EventBus;
+using Volo.Abp.MultiTenancy;
 
 namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
 {
@@ -7,7 +8,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
     /// 工单完成事件
     /// </summary>
     [EventName("Jalrinix.DeviceManagement.WorkOrder.Done")]
-    public class WorkOrderDoneEto
+    public class WorkOrderDoneEto : IMultiTenant
     {
         /// <summary>
         /// This is the Id of the device maintenance work order whose checklist items all have
