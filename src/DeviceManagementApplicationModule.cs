@@ -7,6 +7,10 @@ using Volo.Abp.Caching;
 using Volo.Abp.Modularity;
 using Jalrinix.AttachmentManagement;
 using Jalrinix.DeviceManagement.DeviceMainteabces;
+using Jalrinix.DeviceManagement.DeviceMainteabces.DailyDeviceMainteabces.Packagess;
+using Jalrinix.DeviceManagement.DeviceMainteabces.Packagess;
+using Volo.Abp.BackgroundWorkers;
+using Volo.Abp.Threading;
 using Jalrinix.ExtendPropertyManagement;
 using Jalrinix.AbpExtensions.BackgroundWorker;
 using Jalrinix.AbpExtensions.Users.Application;
@@ -53,6 +57,8 @@ namespace Jalrinix.DeviceManagement
 
         public override void OnPostApplicationInitialization(ApplicationInitializationContext context)
         {
+            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<PackageStateAynchronizer>());
+            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<PackageAutoAffirmBackgroundWorker>());
         }
     }
 }

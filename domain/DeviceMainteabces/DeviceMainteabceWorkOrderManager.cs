@@ -17,6 +17,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         /// </summary>
         Task<DeviceMainteabceWorkOrder> CreateWorkOrderByDeviceReviewAsync(DeviceMainteabce mainteabce, WorkOrderState state,
             DateTime? beginTime = null);
+
+        /// <summary>The order's SOP list and its items (by Sort); empty when it has none.</summary>
+        Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId);
     }
 
     public class DeviceMainteabceWorkOrderManager : IDeviceMainteabceWorkOrderManager, ITransientDependency
@@ -79,5 +82,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             await _listDataItemRepository.InsertManyAsync(items);
             return await _workOrderRepository.InsertAsync(order);
         }
+    
+        public async Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId)
+            => (await _listDataRepository.GetListWithDetailsByEntityTypeAsync(DeviceMainteabceWorkOrder.FullTypeName, workOrderId.ToString(), "SOP"))
+                .FirstOrDefault() ?? new ListDataWithDetails();
     }
 }

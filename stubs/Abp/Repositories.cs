@@ -30,6 +30,10 @@ namespace Volo.Abp.Domain.Repositories
         Task DeleteAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
         Task DeleteManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
         Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default);
+
+        // A member rather than an extension, so that callers without a using of this namespace reach it, as they do in ABP.
+        Task EnsureCollectionLoadedAsync<TProperty>(TEntity entity, Expression<Func<TEntity, IEnumerable<TProperty>>> propertyExpression,
+            CancellationToken cancellationToken = default) where TProperty : class;
     }
 
     public interface IRepository<TEntity, TKey> : IRepository<TEntity> where TEntity : class, IEntity<TKey>
@@ -57,6 +61,16 @@ namespace Volo.Abp.Domain.Repositories
         public virtual Task<DbContext> GetDbContextAsync() => Task.FromResult(DbContext);
 
         public virtual Task<IQueryable<TEntity>> GetQueryableAsync() => Task.FromResult<IQueryable<TEntity>>(DbSet);
+
+        public virtual async Task EnsureCollectionLoadedAsync<TProperty>(TEntity entity, Expression<Func<TEntity, IEnumerable<TProperty>>> propertyExpression,
+            CancellationToken cancellationToken = default) where TProperty : class
+        {
+            var entry = DbContext.Entry(entity);
+            if (entry.State != EntityState.Detached)
+            {
+                await entry.Collection(propertyExpression).LoadAsync(cancellationToken);
+            }
+        }
 
         public virtual Task<List<TEntity>> GetListAsync(bool includeDetails = false, CancellationToken cancellationToken = default)
             => DbSet.ToListAsync(cancellationToken);
@@ -190,21 +204,6 @@ namespace Volo.Abp.Domain.Repositories
         public static async Task<bool> AnyAsync<TEntity>(this IReadOnlyRepository<TEntity> repository, Expression<Func<TEntity, bool>> predicate)
             where TEntity : class, IEntity
             => await (await repository.GetQueryableAsync()).AnyAsync(predicate);
-
-        public static async Task EnsureCollectionLoadedAsync<TEntity, TProperty>(this IRepository<TEntity> repository, TEntity entity,
-            Expression<Func<TEntity, IEnumerable<TProperty>>> propertyExpression, CancellationToken cancellationToken = default)
-            where TEntity : class, IEntity
-            where TProperty : class
-        {
-            if (repository is EfCoreRepository<TEntity> efCore)
-            {
-                var entry = (await efCore.GetDbContextAsync()).Entry(entity);
-                if (entry.State != EntityState.Detached)
-                {
-                    await entry.Collection(propertyExpression).LoadAsync(cancellationToken);
-                }
-            }
-        }
 
         public static async Task EnsurePropertyLoadedAsync<TEntity, TProperty>(this IRepository<TEntity> repository, TEntity entity,
             Expression<Func<TEntity, TProperty>> propertyExpression, CancellationToken cancellationToken = default)

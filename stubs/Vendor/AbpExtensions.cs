@@ -36,3 +36,45 @@ namespace Jalrinix.Common.Dtos
     {
     }
 }
+
+namespace Jalrinix.AbpExtensions.Paging
+{
+    public static class PagingNamespace
+    {
+    }
+}
+
+namespace Jalrinix.AbpExtensions.EpPlus
+{
+    /// <summary>A generated file, stored under the temp folder by its token.</summary>
+    public class FileDto
+    {
+        public string FileName { get; set; }
+        public string FileType { get; set; }
+        public string FileToken { get; set; }
+    }
+
+    public abstract class EpPlusExcelExporterBase : Volo.Abp.DependencyInjection.ITransientDependency
+    {
+        protected EpPlusExcelExporterBase(Microsoft.Extensions.Hosting.IHostEnvironment hostEnvironment)
+        {
+        }
+
+        public static string GetFilePath(string fileToken) => Path.Combine(Path.GetTempPath(), fileToken);
+
+        /// <summary>Creates the workbook, lets the callback fill it and saves it as "{fileName}.xlsx".</summary>
+        protected FileDto CreateExcelPackage(string fileName, Action<OfficeOpenXml.ExcelPackage> creator)
+        {
+            var file = new FileDto
+            {
+                FileName = fileName + ".xlsx",
+                FileType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+                FileToken = Guid.NewGuid().ToString("N")
+            };
+            using var excelPackage = new OfficeOpenXml.ExcelPackage();
+            creator(excelPackage);
+            excelPackage.SaveAs(new FileInfo(GetFilePath(file.FileToken)));
+            return file;
+        }
+    }
+}

@@ -94,8 +94,9 @@ public class DeviceMainteabceExportAppService : DeviceManagementAppService, IDev
                     _ => "已作废"
                 }
             };
-            // Only devices past 未执行 and not voided get an order row; this comparison depends on
-            // the enum's numeric order.
+            result.PmOrders.Add(pmOrder);
+            // Only devices past 未执行 and not voided get an order block; the others keep a status
+            // row. This comparison depends on the enum's numeric order.
             if (pmPkgDevice.State > DeviceMainteabcePackageState.未执行 && pmPkgDevice.State != DeviceMainteabcePackageState.已作废)
             {
                 var order =
@@ -184,7 +185,6 @@ public class DeviceMainteabceExportAppService : DeviceManagementAppService, IDev
                 pmOrder.OrderSops = orderSops;
                 pmOrder.OrderSpareParts = orderSpareParts;
                 pmOrder.OrderAuditRecord = orderAuditRecord;
-                result.PmOrders.Add(pmOrder);
             }
         }
 

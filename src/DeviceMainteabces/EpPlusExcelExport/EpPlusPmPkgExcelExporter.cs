@@ -20,9 +20,6 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
     public EpPlusPmPkgExcelExporter(IHostEnvironment hostEnvironment, ILogger<EpPlusPmPkgExcelExporter> logger) :
         base(hostEnvironment)
     {
-        // EPPlus refuses to open a package until a license context is set; this sets it
-        // process-wide each time an exporter is built.
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         Logger = logger;
     }
 
@@ -37,8 +34,8 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                 var worksheet = excelPackage.Workbook.Worksheets.Add("Sheet1");
                 worksheet.Cells.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center; // 水平居中
                 worksheet.Cells.Style.VerticalAlignment = ExcelVerticalAlignment.Center; // 垂直居中
-                // Drives the merge heights below, so the step header and every full order block
-                // assume each order has this many steps.
+                // Drives the merge height of the package's step list; each order block is sized by
+                // its own steps.
                 var pmStepCount = input.PmSops.Count;
                 // Row 1 stays empty; the title goes in row 2 and the border later starts at row 2.
                 var rowNum = 1;
@@ -229,7 +226,7 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                             // Merges the whole order block: status row, time row, step header, the
                             // steps, parts header, and at least one part row. With 3 steps and 2
                             // parts that is rowNum to rowNum + 8, nine rows.
-                            using (var range = worksheet.Cells[rowNum, 1, rowNum + 3 + pmStepCount + (sparePartCount == 0 ? 1 : sparePartCount), 1])
+                            using (var range = worksheet.Cells[rowNum, 1, rowNum + 3 + pmOrder.OrderSops.Count + (sparePartCount == 0 ? 1 : sparePartCount), 1])
                             {
                                 range.Merge = true;
                                 range.Value = pmOrder.Name ?? "";
@@ -288,10 +285,7 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                                 range.Value = pmOrder.RealBeginTime ?? "";
                             }
 
-                            // Step block height comes from the package step count, while the loop
-                            // below writes the order's own steps; the two only line up when the
-                            // counts match.
-                            using (var range = worksheet.Cells[rowNum + 2, 2, rowNum + 2 + pmStepCount, 2])
+                            using (var range = worksheet.Cells[rowNum + 2, 2, rowNum + 2 + pmOrder.OrderSops.Count, 2])
                             {
                                 range.Merge = true;
                                 range.Value = "维保任务";
@@ -348,8 +342,8 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                             }
 
                             // Moves to the parts header row: two info rows, the step header and
-                            // pmStepCount step rows.
-                            rowNum += 3 + pmStepCount;
+                            // the order's step rows.
+                            rowNum += 3 + pmOrder.OrderSops.Count;
 
 
                             // Covers the header plus one row per part, or one placeholder row when
