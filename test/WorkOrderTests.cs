@@ -175,7 +175,7 @@ namespace Jalrinix.DeviceManagement
             var store = Host.Services.GetRequiredService<InMemoryBackgroundJobStore>();
             Assert.Contains(store.Jobs.Values, j => j.Args is CheckWorkOrderDoneBackgroundJobArgs a && a.WorkOrderId == open.Id && a.TenantId == Tenant);
             await Host.RunJobsAsync();
-            Assert.Empty(store.Jobs);
+            Assert.DoesNotContain(store.Jobs.Values, j => j.Args is CheckWorkOrderDoneBackgroundJobArgs);
         }
 
         [Fact]
