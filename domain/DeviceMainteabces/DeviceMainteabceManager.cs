@@ -1,6 +1,8 @@
+using Jalrinix.DeviceManagement.DeviceReviews;
 using Jalrinix.WorkList.ListDefine;
 using Volo.Abp;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Guids;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Uow;
 
@@ -13,6 +15,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
 
         /// <summary>Refuses a plan that already has work orders.</summary>
         Task DeleteAsync(Guid id);
+
+        /// <summary>A non-plan record for the review's device executing the SOP items of its results' lists; links record and review both ways.</summary>
+        Task<DeviceMainteabce> CreateDeviceMainteabceByDeviceReviewAsync(Guid deviceReviewId, Guid? defaultOrganizationUnitId);
     }
 
     public class DeviceMainteabceManager : IDeviceMainteabceManager, ITransientDependency
@@ -57,6 +62,30 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             }
 
             await _deviceMainteabceRepository.DeleteAsync(id);
+        }
+
+        public IDeviceReviewRepository DeviceReviewRepository { get; set; }
+        public IDeviceReviewResultRepository DeviceReviewResultRepository { get; set; }
+        public IGuidGenerator GuidGenerator { get; set; }
+
+        public async Task<DeviceMainteabce> CreateDeviceMainteabceByDeviceReviewAsync(Guid deviceReviewId, Guid? defaultOrganizationUnitId)
+        {
+            var review = await DeviceReviewRepository.GetAsync(deviceReviewId);
+            var mainteabce = new DeviceMainteabce(GuidGenerator.Create(), null, review.DeviceName + "设备回顾维保", 0,
+                defaultOrganizationUnitId, DeviceMainteabceType.NonPlan, null, null, null, null, null, null, null, review.TenantId);
+            foreach (var result in await DeviceReviewResultRepository.GetListAllAsync(deviceReviewId))
+            {
+                var list = await _listDataRepository.FindAsync(x => x.EntityTypeName == DeviceReviewResult.EntityTypeName && x.EntityId == result.GetEntityId());
+                var items = list == null ? new List<ListDataItem>() : await _listDataItemRepository.GetListAsync(x => x.ListDataId == list.Id
+                    && (x.EntityTypeName == DeviceReviewResult.EntityTypeName || x.EntityTypeName == DeviceReviewResult.EntityTypeName + ".UserDefine"));
+                items.OrderBy(x => x.Sort).ToList().ForEach(x => mainteabce.AddSop(list.Id, x.Id));
+            }
+            mainteabce.AddDetail(new DeviceMainteabceDetail(GuidGenerator.Create(), review.DeviceId, mainteabce.Id, review.DeviceName,
+                review.DeviceCode, review.DevicePosition, review.DeviceOrganizationUnit, review.BeginTime, review.EndTime, null, 0, review.TenantId));
+            mainteabce.DeviceReviewId = review.Id;
+            review.DeviceMainteabceId = mainteabce.Id;
+            await DeviceReviewRepository.UpdateAsync(review);
+            return await _deviceMainteabceRepository.InsertAsync(mainteabce);
         }
     }
 }

@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;
-using FailureModes = Jalrinix.FailureModeManagement.FailureModes;
+using FailureModes = Jalrinix.DeviceManagement.FailureModes;
 
 namespace Jalrinix.DeviceManagement.FaultReviewing
 {

@@ -8,6 +8,17 @@ namespace Jalrinix.AbpExtensions.Core.EntityExtensions
     {
         /// <summary>The dictionary as compact JSON, keys in insertion order: equal keys give equal strings.</summary>
         public static string GetString(Dictionary<string, object> values) => JsonSerializer.Serialize(values);
+
+        /// <summary>The owner key of an entity of the kind: the kind's name and the id.</summary>
+        public EntityTypeDto GetEntityTypeDto(EntityType entityType, Guid entityId)
+            => new() { EntityTypeName = entityType.ToString(), EntityId = entityId.ToString() };
+    }
+
+    /// <summary>The kinds of entity a record can be on.</summary>
+    public enum EntityType
+    {
+        Device,
+        ProductTree
     }
 
     public static class DictionaryExtensions
@@ -34,5 +45,16 @@ namespace Jalrinix.Common.Dtos
 {
     public static class CommonDtosNamespace
     {
+    }
+}
+
+namespace Jalrinix.AbpExtensions.Charts.Contracts.Dataseries.Dtos
+{
+    /// <summary>A named chart series.</summary>
+    public class LineDto
+    {
+        public string Name { get; set; }
+        public object Value { get; set; }
+        public List<Volo.Abp.NameValue> Data { get; set; } = new List<Volo.Abp.NameValue>();
     }
 }
