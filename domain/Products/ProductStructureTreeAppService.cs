@@ -8,6 +8,7 @@ using Volo.Abp.Domain.Repositories;
 namespace Jalrinix.DeviceManagement.Products;
 
 /// <summary>The product-structure service over the own product trees: a device's tree is the node its asset code is bound to.</summary>
+[ExposeServices(typeof(IProductTreeAppService))]
 public class ProductStructureTreeAppService : IProductTreeAppService, ITransientDependency
 {
     private readonly IProductTreeRepository _productTreeRepository;
