@@ -1,11 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Jalrinix.EquipmentManagement.Devices;
+using EquipmentDevice = Jalrinix.EquipmentManagement.Devices.Device;
 
 namespace Jalrinix.DeviceManagement.Devices;
 
 /// <summary>The equipment service's devices beside the own Device table.</summary>
-public class EquipmentDeviceConfiguration : IEntityTypeConfiguration<Device>
+public class EquipmentDeviceConfiguration : IEntityTypeConfiguration<EquipmentDevice>
 {
-    public void Configure(EntityTypeBuilder<Device> b) => b.ToTable("EquipmentDevice");
+    public void Configure(EntityTypeBuilder<EquipmentDevice> b) => b.ToTable("EquipmentDevice");
 }
