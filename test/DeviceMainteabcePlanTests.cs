@@ -114,7 +114,7 @@ namespace Jalrinix.DeviceManagement
             var lines = await Plans(s => s.GetPlanDevicesWithOrderDetailAsync(new GetPlanDeviceListInput { DeviceMainteabcePlanId = plan.Id, Filter = "副", IsMainteabce = true, MaxResultCount = 1 }));
             Assert.Equal((1, "副机"), (lines.TotalCount, lines.Items.Single().DeviceMainteabcePlanDevice.DeviceName));
             var withAsset = await Plans(s => s.GetDeviceMainteabcePlanDeviceWithDetailAsync(new GetPlanDeviceWithDetailListInput { PlanDeviceFilter = "T1", MaxResultCount = 10 }));
-            Assert.Equal(("资产T1", "年度维保"), (withAsset.Items.Single().DeviceWithAsset.AssetName, withAsset.Items.Single().DeviceMainteabcePlan.Name));
+            Assert.Equal(("资产T1", "年度维保"), (withAsset.Items.Single().DeviceWithAsset.Asset.Name, withAsset.Items.Single().DeviceMainteabcePlan.Name));
 
             // Without an enabled workflow a submitted plan passes at once; only a passed plan is published, only a draft edited.
             Assert.Equal("请审核后再发布！", await Refused(() => Plans(s => s.PublishAsync(plan.Id))));

@@ -12,6 +12,17 @@ namespace Jalrinix.AbpExtensions.Core.EntityExtensions
         public static string EntityIdToString(Dictionary<string, object> values) => GetString(values);
 
         public static T GetEntityId<T>(string entityId) => JsonSerializer.Deserialize<T>(entityId);
+
+        /// <summary>The owner key of an entity of the kind: the kind's name and the id.</summary>
+        public EntityTypeDto GetEntityTypeDto(EntityType entityType, Guid entityId)
+            => new() { EntityTypeName = entityType.ToString(), EntityId = entityId.ToString() };
+    }
+
+    /// <summary>The kinds of entity a record can be on.</summary>
+    public enum EntityType
+    {
+        Device,
+        ProductTree
     }
 
     public static class DictionaryExtensions
@@ -75,6 +86,7 @@ namespace Jalrinix.AbpExtensions.Charts.Contracts.Dataseries.Dtos
     public class LineDto
     {
         public string Name { get; set; }
+        public object Value { get; set; }
         public List<Volo.Abp.NameValue> Data { get; set; } = new List<Volo.Abp.NameValue>();
     }
 }
