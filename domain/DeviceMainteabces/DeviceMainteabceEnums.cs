@@ -49,3 +49,11 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         Abnormal = 2
     }
 }
+
+namespace Jalrinix.DeviceManagement.DeviceMainteabces.Sops
+{
+    // Only imported by src (WorkLists/RemoteWorkListProvider.cs).
+    public static class SopsNamespace
+    {
+    }
+}
