@@ -31,6 +31,14 @@ namespace Volo.Abp.EntityFrameworkCore
 
         protected AbpDbContextBase(DbContextOptions options) : base(options)
         {
+            // As ABP does, an entity gets its tenant and creation audit properties as soon as it is added, not only on save.
+            ChangeTracker.Tracked += (_, e) =>
+            {
+                if (e.Entry.State == EntityState.Added)
+                {
+                    SetCreationProperties(e.Entry, ServiceProvider?.GetService<IClock>()?.Now ?? DateTime.Now, ServiceProvider?.GetService<ICurrentUser>()?.Id);
+                }
+            };
         }
 
         protected bool IsSoftDeleteFilterEnabled => ServiceProvider?.GetService<IDataFilter<ISoftDelete>>()?.IsEnabled ?? true;
@@ -135,19 +143,7 @@ namespace Volo.Abp.EntityFrameworkCore
                 switch (entry.State)
                 {
                     case EntityState.Added:
-                        if (entity is IMultiTenant && entry.Metadata.FindProperty("TenantId") != null
-                            && entry.Property("TenantId").CurrentValue == null && CurrentTenantId.HasValue)
-                        {
-                            entry.Property("TenantId").CurrentValue = CurrentTenantId;
-                        }
-                        if (entity is IHasCreationTime && entry.Property("CreationTime").CurrentValue is DateTime time && time == default)
-                        {
-                            entry.Property("CreationTime").CurrentValue = now;
-                        }
-                        if (entity is IMayHaveCreator && entry.Property("CreatorId").CurrentValue == null && userId.HasValue)
-                        {
-                            entry.Property("CreatorId").CurrentValue = userId;
-                        }
+                        SetCreationProperties(entry, now, userId);
                         AddEntityEvent(typeof(EntityCreatedEventData<>), entity);
                         break;
                     case EntityState.Modified:
@@ -185,6 +181,24 @@ namespace Volo.Abp.EntityFrameworkCore
                     generator.ClearLocalEvents();
                     generator.ClearDistributedEvents();
                 }
+            }
+        }
+
+        private void SetCreationProperties(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, DateTime now, Guid? userId)
+        {
+            var entity = entry.Entity;
+            if (entity is IMultiTenant && entry.Metadata.FindProperty("TenantId") != null
+                && entry.Property("TenantId").CurrentValue == null && CurrentTenantId.HasValue)
+            {
+                entry.Property("TenantId").CurrentValue = CurrentTenantId;
+            }
+            if (entity is IHasCreationTime && entry.Property("CreationTime").CurrentValue is DateTime time && time == default)
+            {
+                entry.Property("CreationTime").CurrentValue = now;
+            }
+            if (entity is IMayHaveCreator && entry.Property("CreatorId").CurrentValue == null && userId.HasValue)
+            {
+                entry.Property("CreatorId").CurrentValue = userId;
             }
         }
 
