@@ -20,8 +20,6 @@ using Jalrinix.AbpExtensions.Permissions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Workers;
-using Volo.Abp.BackgroundWorkers;
-using Volo.Abp.Threading;
 
 namespace Jalrinix.DeviceManagement
 {

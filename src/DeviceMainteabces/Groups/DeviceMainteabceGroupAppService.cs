@@ -258,14 +258,13 @@ public class DeviceMainteabceGroupAppService : DeviceManagementAppService, IDevi
         }
 
         // Runs after the loop, so work orders issued above may already have moved the group to
-        // Released. If any item in the group lacks the IsDispatch property, the group stays
-        // Audited, so the rest can still be dispatched. A group is left at Released only when
-        // every item has been dispatched.
+        // Released. If any item in the group lacks the IsDispatch property, the group drops back
+        // to Auditing. A group is left at Released only when every item has been dispatched.
         if (group.State >= DeviceMainteabceGroupState.Audited)
         {
             if (deviceMainteabces.Any(x => !x.HasProperty("IsDispatch")))
             {
-                group.SetAuditState(DeviceMainteabceGroupState.Audited);
+                group.SetAuditState(DeviceMainteabceGroupState.Auditing);
             }
         }
 
