@@ -28,11 +28,6 @@ namespace Volo.Abp.BackgroundJobs
         High = 25
     }
 
-    public interface IBackgroundJob<in TArgs>
-    {
-        void Execute(TArgs args);
-    }
-
     public interface IAsyncBackgroundJob<in TArgs>
     {
         Task ExecuteAsync(TArgs args);

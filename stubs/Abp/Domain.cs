@@ -288,35 +288,11 @@ namespace Volo.Abp.Data
         }
     }
 
-    public interface IDataFilter
-    {
-        IDisposable Enable<TFilter>() where TFilter : class;
-        IDisposable Disable<TFilter>() where TFilter : class;
-        bool IsEnabled<TFilter>() where TFilter : class;
-    }
-
     public interface IDataFilter<TFilter> where TFilter : class
     {
         IDisposable Enable();
         IDisposable Disable();
         bool IsEnabled { get; }
-    }
-
-    public class DataFilter : IDataFilter, Volo.Abp.DependencyInjection.ISingletonDependency
-    {
-        private readonly IServiceProvider _serviceProvider;
-
-        public DataFilter(IServiceProvider serviceProvider)
-        {
-            _serviceProvider = serviceProvider;
-        }
-
-        public IDisposable Enable<TFilter>() where TFilter : class => GetFilter<TFilter>().Enable();
-        public IDisposable Disable<TFilter>() where TFilter : class => GetFilter<TFilter>().Disable();
-        public bool IsEnabled<TFilter>() where TFilter : class => GetFilter<TFilter>().IsEnabled;
-
-        private IDataFilter<TFilter> GetFilter<TFilter>() where TFilter : class
-            => (IDataFilter<TFilter>)_serviceProvider.GetService(typeof(IDataFilter<TFilter>));
     }
 
     public class DataFilter<TFilter> : IDataFilter<TFilter> where TFilter : class

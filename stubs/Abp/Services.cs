@@ -94,13 +94,11 @@ namespace Volo.Abp.Timing
     public interface IClock
     {
         DateTime Now { get; }
-        DateTime Normalize(DateTime dateTime);
     }
 
     public class Clock : IClock, ISingletonDependency
     {
         public virtual DateTime Now => DateTime.Now;
-        public virtual DateTime Normalize(DateTime dateTime) => dateTime;
     }
 }
 
@@ -166,15 +164,6 @@ namespace Volo.Abp.AutoMapper
             if (validate)
             {
                 ValidatingProfiles.AddRange(profiles);
-            }
-        }
-
-        public void AddProfile<TProfile>(bool validate = false) where TProfile : Profile, new()
-        {
-            Configurators.Add(c => c.AddProfile<TProfile>());
-            if (validate)
-            {
-                ValidatingProfiles.Add(typeof(TProfile));
             }
         }
     }

@@ -70,9 +70,6 @@ namespace Volo.Abp.Uow
             Ambient.Value = uow;
             return uow;
         }
-
-        public static bool IsUnitOfWorkMethod(System.Reflection.MethodInfo method)
-            => method.IsDefined(typeof(UnitOfWorkAttribute), true) || method.DeclaringType!.IsDefined(typeof(UnitOfWorkAttribute), true);
     }
 
     public class UnitOfWork : IUnitOfWork
@@ -197,25 +194,6 @@ namespace Volo.Abp.Uow
 
         public void Dispose()
         {
-        }
-    }
-
-    public static class UnitOfWorkManagerExtensions
-    {
-        /// <summary>Runs the action in a unit of work (joins the ambient one unless requiresNew) and completes it.</summary>
-        public static async Task RunAsync(this IUnitOfWorkManager manager, Func<Task> action, bool requiresNew = false)
-        {
-            using var uow = manager.Begin(requiresNew);
-            await action();
-            await uow.CompleteAsync();
-        }
-
-        public static async Task<T> RunAsync<T>(this IUnitOfWorkManager manager, Func<Task<T>> action, bool requiresNew = false)
-        {
-            using var uow = manager.Begin(requiresNew);
-            var result = await action();
-            await uow.CompleteAsync();
-            return result;
         }
     }
 }
