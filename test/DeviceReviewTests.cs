@@ -112,7 +112,8 @@ namespace Jalrinix.DeviceManagement
                 await sp.GetRequiredService<IRepository<HdUserOrganizationUnit, Guid>>().InsertAsync(new HdUserOrganizationUnit(Guid.NewGuid(), DeviceManagementHostFactory.UserId, unitId));
             });
             var id = await CreateReviewAsync(await SeedDeviceAsync(_host));
-            await _host.CallAsync<JsonElement>("DeviceReview", "Submit", new { input = new { Id = id, Results = new[] { Result("高风险", new { Name = "更换轴承" }) }, BeginTime = "2026-01-01", EndTime = "2026-01-31" } });
+            var submit = new { input = new { Id = id, Results = new[] { Result("高风险", new { Name = "更换轴承" }) }, BeginTime = "2026-01-01", EndTime = "2026-01-31" } };
+            await _host.CallAsync<JsonElement>("DeviceReview", "Submit", submit);
 
             Assert.True(await _host.RunJobsAsync() >= 1);
 
@@ -124,6 +125,12 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(unitId, sops.OrganizationUnitId);
             Assert.Single(sops.Sops);
             Assert.Contains("维保方案必须是草稿状态", await (await _host.PostAsync("DeviceReview", "SubmitState", new { id })).Content.ReadAsStringAsync());
+
+            // Submitting the published review again, unchanged, raises its publish event once more: a new record is made.
+            await _host.CallAsync<JsonElement>("DeviceReview", "Submit", submit);
+            Assert.Equal(1, await _host.RunJobsAsync());
+            var again = (await _host.CallAsync<JsonElement>("DeviceReview", "Get", new { id })).GetProperty("deviceReview").GetProperty("deviceMainteabceId").GetGuid();
+            Assert.NotEqual(record.GetProperty("id").GetGuid(), again);
         }
 
         [Fact]

@@ -3,8 +3,11 @@ using Jalrinix.DeviceManagement.FaultReviewing;
 using Jalrinix.DeviceManagement.FaultReviewing.Dtos;
 using Jalrinix.DeviceManagement.Products;
 using Jalrinix.DeviceManagement.RiskAssessments;
+using Jalrinix.AssetManagement.Assets;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Domain.Repositories;
 using Xunit;
+using EquipmentDevice = Jalrinix.EquipmentManagement.Devices.Device;
 
 namespace Jalrinix.DeviceManagement
 {
@@ -17,9 +20,18 @@ namespace Jalrinix.DeviceManagement
             _host = host;
         }
 
-        private async Task<(Guid OrderId, Guid DeviceId, Guid NodeId)> CreateFaultAsync(Guid? modelId = null)
+        private async Task<(Guid OrderId, Guid DeviceId, Guid NodeId)> CreateFaultAsync(Guid? modelId = null, string assetPlace = null)
         {
             var deviceId = await DeviceReviewTests.SeedDeviceAsync(_host, true, modelId);
+            if (assetPlace != null)
+            {
+                await _host.InProcessAsync(async sp =>
+                {
+                    var asset = await sp.GetRequiredService<IRepository<Asset, Guid>>().InsertAsync(new Asset(Guid.NewGuid()) { PlaceOfStorage = assetPlace });
+                    var devices = sp.GetRequiredService<IRepository<EquipmentDevice, Guid>>();
+                    (await devices.GetAsync(deviceId)).AssetId = asset.Id;
+                });
+            }
             var nodeId = await _host.InProcessAsync(async sp => (await sp.GetRequiredService<Jalrinix.ProductStructureManagement.ProductStructures.IProductTreeAppService>()
                 .GetTreeByProductTypeAsync(default, deviceId, false, false)).Id);
             var orderId = Guid.NewGuid();
@@ -77,6 +89,14 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal("1", charts.Item2.Items[0].Data.Single().Value);
             Assert.Equal("高风险", charts.Item2.Items[1].Data.Single().Name);
             Assert.Equal("高风险", charts.Item3.Items.Single(x => x.Name == nodeId.ToString()).Data.Single().Name);
+        }
+
+        [Fact]
+        public async Task A_fault_on_a_device_bound_to_an_asset_keeps_the_assets_place_of_storage()
+        {
+            var (orderId, _, _) = await CreateFaultAsync(assetPlace: "二号库房");
+            var fault = await _host.CallAsync<JsonElement>("DeviceFaultReview", "GetByOrderId", new { orderId });
+            Assert.Equal("二号库房", fault.GetProperty("placeOfStorage").GetString());
         }
 
         [Fact]

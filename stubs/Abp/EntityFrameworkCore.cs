@@ -174,7 +174,7 @@ namespace Volo.Abp.EntityFrameworkCore
                         AddEntityEvent(typeof(EntityDeletedEventData<>), entity);
                         break;
                 }
-                if (entry.State != EntityState.Unchanged && entity is IGeneratesDomainEvents generator)
+                if (entity is IGeneratesDomainEvents generator)
                 {
                     _localEvents.AddRange(generator.GetLocalEvents());
                     _distributedEvents.AddRange(generator.GetDistributedEvents());

@@ -95,7 +95,7 @@ namespace Jalrinix.EquipmentManagement.Devices
             return new DeviceWithAssetDto
             {
                 Device = ToDto(device),
-                Asset = new AssetDto { Name = asset?.Name, AssetCode = asset?.AssetCode ?? device.AssetCode, PlaceOfStorage = device.PlaceOfStorage }
+                Asset = new AssetDto { Name = asset?.Name, AssetCode = asset?.AssetCode ?? device.AssetCode, PlaceOfStorage = asset?.PlaceOfStorage ?? device.PlaceOfStorage }
             };
         }
 
