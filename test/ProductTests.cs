@@ -94,6 +94,44 @@ namespace Jalrinix.DeviceManagement
         }
 
         [Fact]
+        public async Task The_disposal_sync_gives_the_product_nodes_the_SOP_lists_added_to_the_template_once()
+        {
+            var (template, _, child) = await CreateTemplateAsync("冷却风机");
+            Task TemplateSopAsync(string name) => CallAsync("ProductTreeTemplate", "CreateSop", new
+            {
+                input = new { List = new { Name = name, ProductTreeTemplateId = child }, Items = new[] { new { Name = "测温", Sort = 1, Attachments = new[] { new { FileToken = name, FileName = "a.png", FileType = "png", FileSize = 1 } } } } }
+            });
+            await TemplateSopAsync("电机点检");
+            await CallAsync("ProductTemplate", "CreateInstance", new { id = template, input = new { Number = 1 } });
+            await _host.RunJobsAsync();
+            await TemplateSopAsync("电机巡检");
+
+            var product = (await ProductsOfAsync(template)).GetProperty("items")[0];
+            await CallAsync("Product", "SyncProductTree", new { input = new { ProductId = Id(product), Action = 0 } });
+            var node = (await CallAsync("ProductTree", "GetListSameLevelAll", new { treeId = Id(product, "treeId") })).GetProperty("items")[1];
+            var sops = (await CallAsync("ProductTree", "GetSops", new { input = new { ProductTreeId = Id(node) } })).GetProperty("items").EnumerateArray();
+            Assert.Equal(new[] { "电机点检", "电机巡检" }, sops.Select(x => x.GetProperty("list").GetProperty("name").GetString()).Order());
+            Assert.Equal("电机巡检", sops.Single(x => x.GetProperty("list").GetProperty("name").GetString() == "电机巡检").GetProperty("items")[0].GetProperty("attachments")[0].GetProperty("fileToken").GetString());
+        }
+
+        [Fact]
+        public async Task The_category_lookup_and_the_unbound_SOP_lists_count_only_what_matches_the_filter()
+        {
+            await CallAsync("ProductCategory", "Create", new { input = new { Name = "离心泵" } });
+            await CallAsync("ProductCategory", "Create", new { input = new { Name = "隔膜泵" } });
+            var lookup = await CallAsync("ProductTree", "GetProductCategoryLookup", new { input = new { Filter = "泵", MaxResultCount = 1 } });
+            Assert.Equal(2, lookup.GetProperty("totalCount").GetInt64());
+
+            var node = Id(await CallAsync("ProductTree", "Create", new { input = new { NodeName = "隔膜泵组", ProductNumber = "P-7" } }));
+            foreach (var name in new[] { "换膜", "紧固" })
+                await CallAsync("ProductTree", "CreateSop", new { input = new { List = new { Name = name, ProductTreeId = node }, Items = new[] { new { Name = name, Sort = 1 } } } });
+            foreach (var sop in (await CallAsync("ProductTree", "GetSops", new { input = new { ProductTreeId = node } })).GetProperty("items").EnumerateArray())
+                await CallAsync("ProductTree", "RemoveSop", new { treeId = node, listDataId = Id(sop.GetProperty("list")) });
+            var unbound = await CallAsync("ProductTree", "GetUnoccupiedSops", new { input = new { Filter = "换膜" } });
+            Assert.Equal(1, unbound.GetProperty("totalCount").GetInt64());
+        }
+
+        [Fact]
         public async Task Levels_categories_and_templates_are_created_listed_renamed_and_deleted()
         {
             var level = await CallAsync("ProductLevel", "Create", new { input = new { Name = "一级" } });

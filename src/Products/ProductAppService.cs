@@ -186,6 +186,8 @@ namespace Jalrinix.DeviceManagement.Products
         }
         private async Task UpdateListDataAsync(Guid productTreeTemplateId, Guid productTreeId)
         {
+            // Same copy as for a new product; lists the product nodes already hold are kept as they are.
+            await LazyServiceProvider.LazyGetRequiredService<ProductTreeAppService>().CopySopAsync(productTreeTemplateId, productTreeId);
         }
 
         private async Task UpdateFailureModeAsync() { }

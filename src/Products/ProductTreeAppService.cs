@@ -238,10 +238,9 @@ namespace Jalrinix.DeviceManagement.Products
         public async virtual Task<PagedResultDto<LookupDto<Guid>>> GetProductCategoryLookupAsync(LookupRequestDto input)
         {
             var query = (await _productCategories.GetQueryableAsync())
-                .WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter))
-                .OrderBy(x => x.CreationTime).PageBy(input.SkipCount, input.MaxResultCount);
+                .WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter));
 
-            var items = await AsyncExecuter.ToListAsync(query);
+            var items = await AsyncExecuter.ToListAsync(query.OrderBy(x => x.CreationTime).PageBy(input.SkipCount, input.MaxResultCount));
 
             return new PagedResultDto<LookupDto<Guid>>
             {
@@ -598,10 +597,19 @@ namespace Jalrinix.DeviceManagement.Products
 
                 return;
             }
+            await CopySopAsync(productTemplate.ProductTreeTemplateId, product.TreeId!.Value);
+        }
+
+        /// <summary>
+        /// Gives each product node the SOP lists of the template node it came from, except those
+        /// whose name it already holds. Not exposed: the product sync calls it in-process.
+        /// </summary>
+        internal async Task CopySopAsync(Guid productTreeTemplateId, Guid productTreeId)
+        {
             //获取产品树结构列表
-            var productTrees = await _productTreeRepository.GetWithChildrenAsync(product.TreeId!.Value);
+            var productTrees = await _productTreeRepository.GetWithChildrenAsync(productTreeId);
             //获取模板树
-            var productTreeTemplates = await _productTreeTemplateRepository.GetWithChildrenAsync(productTemplate.ProductTreeTemplateId);
+            var productTreeTemplates = await _productTreeTemplateRepository.GetWithChildrenAsync(productTreeTemplateId);
             //逐一遍历树节点
             foreach (var item in productTreeTemplates)
             {
@@ -612,6 +620,8 @@ namespace Jalrinix.DeviceManagement.Products
                 {
                     foreach (var listData in lists)
                     {
+                        if (await _listDataManager.FindByNameAsync(ProductTree.ExtendPropertyBusinessType, productTree.GetEntityId(), listData.List.Name) != null)
+                            continue;
                         List<CreateProductTreeSopItemDto> createItems = new();
                         foreach (var listDataItem in listData.Items)
                         {
@@ -723,10 +733,11 @@ namespace Jalrinix.DeviceManagement.Products
         public async Task<PagedResultDto<ListDataWithDetailsDto>> GetUnoccupiedSopsAsync(FilterPagedRequestDto input)
         {
             var query = (await _listDataRepository.GetQueryableAsync())
-                .Where(x => x.EntityTypeName == ProductTree.ExtendPropertyBusinessType && string.IsNullOrEmpty(x.EntityId));
+                .Where(x => x.EntityTypeName == ProductTree.ExtendPropertyBusinessType && string.IsNullOrEmpty(x.EntityId))
+                .WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Name.Contains(input.Filter));
+            // Counted after the filter and before paging, so the total is that of the matching lists.
             var count = await query.CountAsync();
             var lists = await query
-                .WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Name.Contains(input.Filter))
                 .PageBy(input.SkipCount, input.MaxResultCount).ToDynamicListAsync<ListData>();
             List<ListDataWithDetailsDto> result = new();
             foreach (var listData in lists)
