@@ -127,6 +127,9 @@ namespace Jalrinix.DeviceManagement
 
             await Plans(s => s.DeleteAsync(plan.Id));
             Assert.Equal(0, (await Plans(s => s.GetListAsync(new GetListInput { Filter = "年度", MaxResultCount = 10 }))).TotalCount);
+            var lineFilter = new GetPlanDeviceWithDetailListInput { PlanDeviceFilter = "T1", MaxResultCount = 10 };
+            Assert.Equal(0, (await Plans(s => s.GetDeviceMainteabcePlanDeviceWithDetailAsync(lineFilter))).TotalCount);
+            Assert.Empty((await Plans(s => s.GetFrontendFriendlyDeviceMainteabcePlanDeviceAsync(lineFilter))).Items);
 
             // Under an enabled workflow a submitted plan waits in the auditing list until audited.
             await InsertAsync(new WorkflowSetting(N(), PlanFlowableHelper.PlanProcessKey, true, null));
@@ -315,6 +318,12 @@ namespace Jalrinix.DeviceManagement
             var record = await RecordAsync("导出", d1, d2);
             var package = await PackageAsync(record, (PkgState.Working, Today), (PkgState.未下发, Today));
             var order = await OrderAsync(package, d1, WorkOrderState.InProgress, executor);
+            await _host.InProcessAsync(async sp =>
+            {
+                var executed = await sp.GetRequiredService<IDeviceMainteabceWorkOrderRepository>().GetAsync(order.Id);
+                executed.SetRealBeginTime(Today.AddDays(3));
+                executed.SetRealEndTime(Today.AddDays(4));
+            });
             var list = new ListData(N(), "保养", null, true, "SOP", DeviceMainteabceWorkOrder.FullTypeName, order.Id.ToString(), tenantId: Tenant);
             var item = new ListDataItem(N(), list.Id, "紧固", "A", null, DeviceMainteabceWorkOrder.FullTypeName, order.Id.ToString(), 1, Tenant);
             var result = new DeviceMainteabceWorkOrderResult(N(), order.Id, item.Id, DateTime.Now, WorkOrderResultState.Normal, "已紧固", Tenant);
@@ -333,6 +342,7 @@ namespace Jalrinix.DeviceManagement
             Assert.StartsWith("泵0-张三/", sheet.Cells[8, 2].Text);
             // Rows 12-: 泵0's block (status, times, one step, parts), then 泵1's status row.
             Assert.Equal(("泵0", "执行中", "张三"), (sheet.Cells[12, 1].Text, sheet.Cells[12, 3].Text, sheet.Cells[12, 6].Text));
+            Assert.Equal($"{Today.AddDays(3):yyyy/MM/dd}-{Today.AddDays(4):yyyy/MM/dd}", sheet.Cells[13, 6].Text);
             Assert.Equal(("紧固", "Normal", "已紧固", "(系统内查看)"), (sheet.Cells[15, 3].Text, sheet.Cells[15, 4].Text, sheet.Cells[15, 5].Text, sheet.Cells[15, 7].Text));
             Assert.Equal(("螺栓", "M8", 4m, "个"), (sheet.Cells[17, 3].Text, sheet.Cells[17, 4].Text, decimal.Parse(sheet.Cells[17, 6].Text), sheet.Cells[17, 7].Text));
             Assert.Equal(("泵1", "未下发"), (sheet.Cells[18, 1].Text, sheet.Cells[18, 3].Text));

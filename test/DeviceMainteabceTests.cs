@@ -144,6 +144,20 @@ namespace Jalrinix.DeviceManagement
         }
 
         [Fact]
+        public async Task A_caller_of_no_organization_unit_creates_and_renames_a_record_without_one()
+        {
+            var sop = await SeedSopAsync();
+            var user = Guid.NewGuid();
+            object Input(string name) => new { Name = name, TimeStrategyId = Guid.NewGuid(), Devices = new[] { Device(Guid.NewGuid(), "N1") },
+                Sops = sop.Items.Select(i => new { SopListId = sop.List, SopListItemId = i }) };
+            var id = (await _host.CallAsync<JsonElement>(Service, "Create", new { input = Input("无车间巡检") }, user)).GetProperty("id").GetGuid();
+            await _host.CallAsync<JsonElement>(Service, "Update", new { id, input = Input("无车间巡检2") }, user);
+
+            var record = await GetAsync(id);
+            Assert.Equal(("无车间巡检2", JsonValueKind.Null), (record.GetProperty("name").GetString(), record.GetProperty("organizationUnitId").ValueKind));
+        }
+
+        [Fact]
         public async Task Waiting_plans_are_listed_only_when_the_workflow_has_them_pending_for_the_user()
         {
             var pending = Record(DeviceMainteabceType.Plan);

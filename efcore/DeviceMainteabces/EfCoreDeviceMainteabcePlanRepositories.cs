@@ -81,7 +81,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         private async Task<IQueryable<DeviceMainteabcePlanDevice>> FilterAsync(string planFilter, DateTime? beginTime,
             DateTime? endTime, string planDeviceFilter, Guid? manageOrganizationUnitId, string placeOfStorage,
             string workCenter, DeviceMainteabcePlanDeviceState? state)
-            => (await GetQueryableAsync())
+            => (await GetQueryableAsync()).Where(x => !x.DeviceMainteabcePlan.IsDeleted)
                 .WhereIf(!planFilter.IsNullOrWhiteSpace(), x => x.DeviceMainteabcePlan.Name.Contains(planFilter))
                 .WhereIf(beginTime.HasValue, x => x.DeviceMainteabcePlan.BeginTime >= beginTime)
                 .WhereIf(endTime.HasValue, x => x.DeviceMainteabcePlan.EndTime <= endTime)

@@ -86,7 +86,7 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
     /// Names only have to be unique among NonPlan tasks in the same organization unit. Plan tasks
     /// and tasks with no organization unit never cause a conflict.
     /// </summary>
-    private async Task CheckNameExists(string name, Guid organizationUnitId)
+    private async Task CheckNameExists(string name, Guid? organizationUnitId)
     {
         var mainteabce = await _deviceMainteabceRepository.FindAsync(t =>
             t.Name == name && t.Type == DeviceMainteabceType.NonPlan &&
@@ -106,7 +106,7 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
         // current user. That unit is used both for the name check and for the new entity.
         var organizationUnits = await _userAppService.GetOrganizationUnitsAsync(CurrentUser.GetId());
         var organizationUnit = organizationUnits.FirstOrDefault();
-        await CheckNameExists(input.Name, input.OrganizationUnitId ?? organizationUnit.Id);
+        await CheckNameExists(input.Name, input.OrganizationUnitId ?? organizationUnit?.Id);
 
         // A device's time window must have Begin strictly before End. Equal values are rejected
         // too.
@@ -183,7 +183,7 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
         // never collides with itself.
         if (model.Name != input.Name)
         {
-            await CheckNameExists(input.Name, input.OrganizationUnitId.Value);
+            await CheckNameExists(input.Name, input.OrganizationUnitId);
             model.SetName(input.Name);
         }
         //设备明细

@@ -177,10 +177,10 @@ public class DeviceMainteabceExportAppService : DeviceManagementAppService, IDev
                 }
 
                 pmOrder.BeginTime = $"{order.BeginTime:yyyy/MM/dd}-{order.EndTime:yyyy/MM/dd}";
-                // Note the real range starts from the planned BeginTime, as there is no real start
-                // used here; an open order shows "工单未完成".
+                // The real range starts from the real start (the planned BeginTime where the order was
+                // never executed); an open order shows "工单未完成".
                 pmOrder.RealBeginTime = order.RealEndTime.HasValue
-                    ? $"{order.BeginTime:yyyy/MM/dd}-{order.RealEndTime.Value:yyyy/MM/dd}"
+                    ? $"{order.RealBeginTime ?? order.BeginTime:yyyy/MM/dd}-{order.RealEndTime.Value:yyyy/MM/dd}"
                     : "工单未完成";
                 pmOrder.OrderSops = orderSops;
                 pmOrder.OrderSpareParts = orderSpareParts;
