@@ -8,6 +8,7 @@ using Jalrinix.DeviceManagement.DeviceMainteabces.Jobs;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Workers;
 using Jalrinix.DeviceManagement.Jobs;
+using Jalrinix.MessageCenter.Messages;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.TaskSchedule.TaskInstances;
 using Jalrinix.Workflow.WorkflowInstances;
@@ -36,10 +37,10 @@ namespace Jalrinix.DeviceManagement
         }
 
         protected async Task<(DeviceMainteabceWorkOrder Order, ListDataItem[] Items)> SeedOrderAsync(DeviceMainteabceType type = DeviceMainteabceType.Plan,
-            WorkOrderState state = WorkOrderState.WaitSend, Guid? packageId = null)
+            WorkOrderState state = WorkOrderState.WaitSend, Guid? packageId = null, string name = "泵房保养")
         {
             var plan = new DeviceMainteabce(Guid.NewGuid(), "C", "计划" + type, 0, Workshop, type, null, null, null, null, "电气", null, null, Tenant);
-            var order = new DeviceMainteabceWorkOrder(Guid.NewGuid(), plan.Id, "PM01-1", "泵房保养", DateTime.Today, DateTime.Today.AddDays(1), Workshop,
+            var order = new DeviceMainteabceWorkOrder(Guid.NewGuid(), plan.Id, "PM01-1", name, DateTime.Today, DateTime.Today.AddDays(1), Workshop,
                 null, "电气", null, null, packageId, null, Tenant);
             order.SetState(state);
             order.Devices.Add(new DeviceMainteabceWorkOrderDevice(order.Id, Guid.NewGuid(), "P1", "泵1"));
@@ -65,6 +66,21 @@ namespace Jalrinix.DeviceManagement
 
         protected Task SendAsync(Guid id, Guid? executor = null) => Host.CallAsync<JsonElement>(Service, "SendWorkOrders",
             new { id, sendWorkOrderDto = new { Executor = executor ?? DeviceManagementHostFactory.UserId, ExecutorName = "张三", DeviceMainteabceWorkOrderTeamworkers = new[] { new { Executor = Guid.NewGuid(), ExecutorName = "李四" } } } });
+
+        /// <summary>The executor finishes every item of the order's work list; the results are not pulled yet.</summary>
+        protected async Task FinishWorkItemsAsync(Guid id)
+        {
+            var workListId = Guid.Parse((await OrderAsync(id)).GetWorkListId());
+            await InAsync(async sp =>
+            {
+                foreach (var item in await sp.GetRequiredService<IRepository<WorkListItem, Guid>>().GetListAsync(x => x.WorkId == workListId))
+                {
+                    item.CompletedTime = new DateTime(2025, 5, 1).AddHours(item.Sort);
+                    item.ResultState = WorkListItemResultState.Normal;
+                }
+                return 0;
+            });
+        }
 
         protected Task<List<DeviceMainteabceWorkOrderResult>> ResultsAsync(Guid id)
             => InAsync(sp => sp.GetRequiredService<IDeviceMainteabceWorkOrderResultRepository>().GetListAsync(id));
@@ -128,8 +144,6 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(packaged.Id, byPackage.GetProperty("items")[0].GetProperty("id").GetGuid());
             var options = await Host.CallAsync<JsonElement>("DeviceMainteabceWorkOrderLookup", "GetDevicesMainteabceForSelect", new { input = new { Filter = "三号" } });
             Assert.Equal("季度", options.GetProperty("items")[0].GetProperty("description").GetString());
-            var preview = await Host.CallAsync<JsonElement>("DeviceMainteabceWorkOrderLookup", "GetPreview", new { input = new { DeviceMainteabceId = plan.Id } });
-            Assert.Equal(0, preview.GetProperty("items").GetArrayLength());
             var statistics = await Host.CallAsync<JsonElement>("DeviceMainteabceWorkOrderLookup", "GetStatistics", new { input = new { Filter = "一号泵", Begin = DateTime.Today, End = DateTime.Today } });
             Assert.Equal(1, statistics.GetProperty("total").GetInt32());
 
@@ -176,6 +190,54 @@ namespace Jalrinix.DeviceManagement
             Assert.Contains(store.Jobs.Values, j => j.Args is CheckWorkOrderDoneBackgroundJobArgs a && a.WorkOrderId == open.Id && a.TenantId == Tenant);
             await Host.RunJobsAsync();
             Assert.DoesNotContain(store.Jobs.Values, j => j.Args is CheckWorkOrderDoneBackgroundJobArgs);
+        }
+
+        [Fact]
+        public async Task The_preview_of_a_record_is_the_order_that_dispatching_it_would_make_unsaved()
+        {
+            var plan = new DeviceMainteabce(Guid.NewGuid(), "C", "二号泵房", 0, Workshop, DeviceMainteabceType.Plan, null, null, null, null, null, null, null, Tenant);
+            foreach (var (name, day) in new[] { ("泵A", 1), ("泵B", 3) })
+            {
+                plan.AddDetail(new DeviceMainteabceDetail(Guid.NewGuid(), Guid.NewGuid(), plan.Id, name, name, null, null, DateTime.Today.AddDays(day), DateTime.Today.AddDays(day + 1), null, 0, Tenant));
+            }
+            await InAsync(sp => sp.GetRequiredService<IDeviceMainteabceRepository>().InsertAsync(plan));
+            const string lookup = "DeviceMainteabceWorkOrderLookup";
+            var preview = await Host.CallAsync<JsonElement>(lookup, "GetPreview", new { input = new { DeviceMainteabceId = plan.Id } });
+            var order = preview.GetProperty("items").EnumerateArray().Single().GetProperty("workOrder");
+            Assert.Equal(("二号泵房", plan.Id, DateTime.Today.AddDays(1), DateTime.Today.AddDays(4), (int)WorkOrderState.Skipped),
+                (order.GetProperty("workOrderName").GetString(), order.GetProperty("deviceMainteabceId").GetGuid(), order.GetProperty("beginTime").GetDateTime(),
+                    order.GetProperty("endTime").GetDateTime(), order.GetProperty("state").GetInt32()));
+            Assert.Equal(new[] { "泵A", "泵B" }, order.GetProperty("devices").EnumerateArray().Select(x => x.GetProperty("deviceName").GetString()).Order());
+            Assert.Empty(await InAsync(sp => sp.GetRequiredService<IDeviceMainteabceWorkOrderRepository>().GetListAsync(x => x.DeviceMainteabceId == plan.Id)));
+            Assert.Equal(HttpStatusCode.NotFound, (await Host.PostAsync(lookup, "GetPreview", new { input = new { DeviceMainteabceId = Guid.NewGuid() } })).StatusCode);
+        }
+
+        [Fact]
+        public async Task The_manual_trigger_pulls_the_orders_results_from_its_work_list_then_completes_it()
+        {
+            var (seeded, _) = await SeedOrderAsync();
+            await SendAsync(seeded.Id);
+            await FinishWorkItemsAsync(seeded.Id);
+            for (var i = 0; i < 2; i++)
+            {
+                await Host.CallAsync<JsonElement>(Service, "ManualTriggerFlow", new { workOrderId = seeded.Id });
+                await Host.RunJobsAsync();
+            }
+            var order = await OrderAsync(seeded.Id);
+            Assert.Equal((2, WorkOrderState.Completed, new DateTime(2025, 5, 1, 1, 0, 0)), ((await ResultsAsync(seeded.Id)).Count, order.State, order.RealEndTime));
+            Assert.NotNull(order.ProcessInstanceId);
+        }
+
+        [Fact]
+        public async Task A_new_order_is_announced_to_its_executor_or_else_to_its_unit()
+        {
+            await SeedOrderAsync(name: "通知班组");
+            var (sent, _) = await SeedOrderAsync(name: "通知执行人");
+            await SendAsync(sent.Id);
+            await Host.RunJobsAsync();
+            var messages = (await InAsync(sp => sp.GetRequiredService<IRepository<Message, Guid>>().GetListAsync())).Select(x => (x.Recipient, x.Title, x.Text)).ToList();
+            Assert.Contains((Workshop, "工单创建", "工单编号：PM01-1，工单名称：通知班组"), messages);
+            Assert.Contains((DeviceManagementHostFactory.UserId, "工单创建", "工单编号：PM01-1，工单名称：通知执行人"), messages);
         }
 
         [Fact]
@@ -318,16 +380,7 @@ namespace Jalrinix.DeviceManagement
             {
                 var (seeded, _) = await SeedOrderAsync(type);
                 await SendAsync(seeded.Id);
-                var workListId = Guid.Parse((await OrderAsync(seeded.Id)).GetWorkListId());
-                await InAsync(async sp =>
-                {
-                    foreach (var item in await sp.GetRequiredService<IRepository<WorkListItem, Guid>>().GetListAsync(x => x.WorkId == workListId))
-                    {
-                        item.CompletedTime = new DateTime(2025, 5, 1).AddHours(item.Sort);
-                        item.ResultState = WorkListItemResultState.Normal;
-                    }
-                    return 0;
-                });
+                await FinishWorkItemsAsync(seeded.Id);
                 orders.Add(seeded.Id);
             }
 

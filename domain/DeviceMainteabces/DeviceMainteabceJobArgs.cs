@@ -1,6 +1,6 @@
 namespace Jalrinix.DeviceManagement.DeviceMainteabces
 {
-    /// <summary>Asks for a work order's results to be checked; no job of this code handles it (the job runner logs it).</summary>
+    /// <summary>Asks for a work order's results to be checked.</summary>
     public class CheckWorkOrderDoneBackgroundJobArgs
     {
         public Guid? TenantId { get; set; }

@@ -18,6 +18,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         Task<DeviceMainteabceWorkOrder> CreateWorkOrderByDeviceReviewAsync(DeviceMainteabce mainteabce, WorkOrderState state,
             DateTime? beginTime = null);
 
+        /// <summary>The order that <see cref="CreateWorkOrderByDeviceReviewAsync"/> makes of the plan (name, plan, devices, articles, times), not saved.</summary>
+        DeviceMainteabceWorkOrder NewWorkOrder(DeviceMainteabce mainteabce, string code = null, DateTime? beginTime = null);
+
         /// <summary>The order's SOP items (by Sort) under its first list.</summary>
         Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId);
 
@@ -53,19 +56,11 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         public async Task<DeviceMainteabceWorkOrder> CreateWorkOrderByDeviceReviewAsync(DeviceMainteabce mainteabce,
             WorkOrderState state, DateTime? beginTime = null)
         {
-            var planBegin = mainteabce.BeginTime ?? mainteabce.Details.Select(x => x.Begin).DefaultIfEmpty(_clock.Now).Min();
-            var planEnd = mainteabce.EndTime ?? mainteabce.Details.Select(x => x.End).DefaultIfEmpty(planBegin).Max();
-            var begin = beginTime ?? planBegin;
-            var end = begin + (planEnd - planBegin);
             var code = mainteabce.Type == DeviceMainteabceType.Daily
                 ? await _codeGenerator.CreateDailyWorkOrderCodeAsync()
                 : await _codeGenerator.CreatePlanWorkOrderCodeAsync();
-            var order = new DeviceMainteabceWorkOrder(_guidGenerator.Create(), mainteabce.Id, code, mainteabce.Name, begin, end,
-                mainteabce.OrganizationUnitId, mainteabce.SystemTypeId, mainteabce.SystemTypeName, mainteabce.DeviceInstanceModelId,
-                mainteabce.DeviceInstanceModelName, null, null, mainteabce.TenantId);
+            var order = NewWorkOrder(mainteabce, code, beginTime);
             order.SetState(state);
-            order.Devices.AddRange(mainteabce.Details.Select(x => new DeviceMainteabceWorkOrderDevice(order.Id, x.DeviceId, x.DeviceCode, x.DeviceName)));
-            order.Articles.AddRange(mainteabce.Articles.Select(x => new DeviceMainteabceWorkOrderArticle(order.Id, x.ArticleId, x.ArticleTitle)));
 
             var sops = await _deviceMainteabceManager.GetListDataAsync(mainteabce.Id);
             var list = new ListData(_guidGenerator.Create(), sops.List?.Name ?? mainteabce.Name, sops.List?.Description, true, "SOP",
@@ -85,6 +80,20 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             await _listDataRepository.InsertAsync(list);
             await _listDataItemRepository.InsertManyAsync(items);
             return await _workOrderRepository.InsertAsync(order);
+        }
+
+        public DeviceMainteabceWorkOrder NewWorkOrder(DeviceMainteabce mainteabce, string code = null, DateTime? beginTime = null)
+        {
+            var planBegin = mainteabce.BeginTime ?? mainteabce.Details.Select(x => x.Begin).DefaultIfEmpty(_clock.Now).Min();
+            var planEnd = mainteabce.EndTime ?? mainteabce.Details.Select(x => x.End).DefaultIfEmpty(planBegin).Max();
+            var begin = beginTime ?? planBegin;
+            var end = begin + (planEnd - planBegin);
+            var order = new DeviceMainteabceWorkOrder(_guidGenerator.Create(), mainteabce.Id, code, mainteabce.Name, begin, end,
+                mainteabce.OrganizationUnitId, mainteabce.SystemTypeId, mainteabce.SystemTypeName, mainteabce.DeviceInstanceModelId,
+                mainteabce.DeviceInstanceModelName, null, null, mainteabce.TenantId);
+            order.Devices.AddRange(mainteabce.Details.Select(x => new DeviceMainteabceWorkOrderDevice(order.Id, x.DeviceId, x.DeviceCode, x.DeviceName)));
+            order.Articles.AddRange(mainteabce.Articles.Select(x => new DeviceMainteabceWorkOrderArticle(order.Id, x.ArticleId, x.ArticleTitle)));
+            return order;
         }
 
         public async Task<ListDataWithDetails> GetListDataAsync(Guid workOrderId)

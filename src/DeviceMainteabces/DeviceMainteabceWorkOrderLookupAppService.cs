@@ -100,6 +100,12 @@ public class DeviceMainteabceWorkOrderLookupAppService(
                 AuditState.Released);
         }
 
+        // One unsaved order per record, as dispatching the record would make it.
+        result.AddRange(deviceMainteabces.Select(x => new DeviceMainteabceWorkOrderWithListDataDto
+        {
+            WorkOrder = ObjectMapper.Map<DeviceMainteabceWorkOrder, DeviceMainteabceWorkOrderDto>(_deviceMainteabceWorkOrderManager.NewWorkOrder(x))
+        }));
+
         result.ForEach(x =>
         {
             x.WorkOrder.State = WorkOrderState.Skipped;
