@@ -8,7 +8,7 @@ using Jalrinix.DeviceManagement.DeviceMainteabces.Jobs;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Workers;
 using Jalrinix.DeviceManagement.Jobs;
-using Jalrinix.MessageCenter.Messages;
+using Messaging;
 using Jalrinix.SparePartManagement.Products;
 using Jalrinix.TaskSchedule.TaskInstances;
 using Jalrinix.Workflow.WorkflowInstances;

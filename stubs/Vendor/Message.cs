@@ -3,7 +3,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 
-namespace Jalrinix.MessageCenter.Messages
+namespace Messaging
 {
     public class Message : Entity<Guid>
     {

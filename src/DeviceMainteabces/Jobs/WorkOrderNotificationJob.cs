@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Jalrinix.MessageCenter.Messages;
+using Messaging;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.MultiTenancy;
