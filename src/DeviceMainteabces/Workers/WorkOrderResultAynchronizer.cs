@@ -45,12 +45,17 @@ public class WorkOrderResultAynchronizer : AsyncPeriodicBackgroundWorkerBase
         timer.RunOnStart = true;
     }
     [UnitOfWork]
-    protected override async Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext)
+    protected override Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext) => SyncWorkOrdersAsync(workerContext.ServiceProvider);
+
+    /// <summary>
+    /// One tick's work: pulls the missing results of the open orders and completes the settled ones.
+    /// With an id (the manual trigger), only that order of the current tenant.
+    /// </summary>
+    public async Task SyncWorkOrdersAsync(IServiceProvider scopedServiceProvider, Guid? workOrderId = null)
     {
         try
         {
             Logger.LogInformation("检测工单执行结果数据");
-            var scopedServiceProvider = workerContext.ServiceProvider;
             var _deviceMainteabceWorkOrderRepository = scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderRepository>();
             var deviceMainteabceWorkOrderResultRepository =
                 scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderResultRepository>();
@@ -65,11 +70,13 @@ public class WorkOrderResultAynchronizer : AsyncPeriodicBackgroundWorkerBase
 
             List<DeviceMainteabceWorkOrder> list = new List<DeviceMainteabceWorkOrder>();
             // Outside this block the query would only see the ambient tenant's orders. Inside it,
-            // every tenant's orders are read in one pass.
-            using (MultiTenantDataFilter.Disable())
+            // every tenant's orders are read in one pass. An order asked for by id is read in the
+            // ambient tenant only.
+            using (workOrderId.HasValue ? null : MultiTenantDataFilter.Disable())
             {
                 // 排除已完成和审核通过的工单
                 list = await (await _deviceMainteabceWorkOrderRepository.GetQueryableAsync()).Where(x => x.State != WorkOrderState.AuditRejected)
+                    .Where(x => workOrderId == null || x.Id == workOrderId)
                     .Where(x => x.State != WorkOrderState.Completed)
                     .Where(x => x.State != WorkOrderState.AuditAccessed)
                     .Where(x => x.State != WorkOrderState.Waiting)
