@@ -76,7 +76,7 @@ public class WorkOrderResultAynchronizer : AsyncPeriodicBackgroundWorkerBase
             {
                 // 排除已完成和审核通过的工单
                 list = await (await _deviceMainteabceWorkOrderRepository.GetQueryableAsync()).Where(x => x.State != WorkOrderState.AuditRejected)
-                    .Where(x => workOrderId == null || x.Id == workOrderId)
+                    .WhereIf(workOrderId.HasValue, x => x.Id == workOrderId)
                     .Where(x => x.State != WorkOrderState.Completed)
                     .Where(x => x.State != WorkOrderState.AuditAccessed)
                     .Where(x => x.State != WorkOrderState.Waiting)
