@@ -319,6 +319,11 @@ namespace Jalrinix.DeviceManagement
             Assert.False(await Host.CallAsync<bool>(settings, "GetDeviceMainteabceWorkOrderAutoBorrow"));
             await Host.CallAsync<JsonElement>(settings, "SetDeviceMainteabceWorkOrderAutoBorrow", new { isAutoBorrow = true });
             await Host.CallAsync<JsonElement>(settings, "SetDeviceMainteabcePackageAutoAffirm", new { isAutoAffirm = true });
+            foreach (var method in new[] { "SetDeviceMainteabceWorkOrderAutoBorrow", "SetDeviceMainteabcePackageAutoAffirm", "Test" })
+            {
+                var refused = await Host.PostAsync(settings, method, new { isAutoBorrow = false, isAutoAffirm = false }, DeviceManagementHostFactory.UnprivilegedUserId);
+                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            }
             Assert.True(await Host.CallAsync<bool>(settings, "GetDeviceMainteabceWorkOrderAutoBorrow"));
             Assert.True(await Host.CallAsync<bool>(settings, "GetDeviceMainteabcePackageAutoAffirm"));
 

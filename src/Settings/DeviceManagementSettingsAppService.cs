@@ -10,6 +10,7 @@ using Volo.Abp.SettingManagement;
 
 namespace Jalrinix.DeviceManagement.Settings
 {
+    [Authorize]
     public class DeviceManagementSettingsAppService
         : DeviceManagementAppService, IDeviceManagementSettingsAppService
     {
@@ -25,6 +26,7 @@ namespace Jalrinix.DeviceManagement.Settings
         /// </summary>
         /// <param name="isAutoAffirm"></param>
         /// <returns></returns>
+        [Authorize("DeviceMainteabces.DeviceMainteabce.Edit")]
         public async Task SetDeviceMainteabcePackageAutoAffirmAsync(bool isAutoAffirm)
         {
             await _settingManager.SetForCurrentTenantAsync("DeviceMainteabcePackage.AutoAffirm",
@@ -46,6 +48,7 @@ namespace Jalrinix.DeviceManagement.Settings
         /// </summary>
         /// <param name="isAutoBorrow"></param>
         /// <returns></returns>
+        [Authorize("DeviceMainteabces.DeviceMainteabceWorkOrder.Edit")]
         public async Task SetDeviceMainteabceWorkOrderAutoBorrowAsync(bool isAutoBorrow)
         {
             await _settingManager.SetForCurrentTenantAsync("DeviceMainteabceWorkOrder.AutoBorrow",
@@ -62,6 +65,7 @@ namespace Jalrinix.DeviceManagement.Settings
             return bool.Parse(result ?? "false");
         }
 
+        [Authorize("DeviceMainteabces.DeviceMainteabceWorkOrder.Edit")]
         public async Task TestAsync()
         {
             ILocalEventBus _localEventBus = LazyServiceProvider.LazyGetRequiredService<ILocalEventBus>();
