@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Claims;
 using System.Text.Json;
 using DataPipeline;
 using Jalrinix.DeviceManagement.DeviceMainteabces;
@@ -8,7 +9,9 @@ using Jalrinix.DeviceManagement.DeviceReviews.Dtos;
 using Jalrinix.DeviceManagement.Products;
 using Jalrinix.Todo.Items;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Users;
 using Xunit;
 using EquipmentDevice = Jalrinix.EquipmentManagement.Devices.Device;
 
@@ -100,6 +103,9 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(TodoItemState.完成, state);
             var review = (await _host.CallAsync<JsonElement>("DeviceReview", "Get", new { id })).GetProperty("deviceReview");
             Assert.True(review.GetProperty("isDraft").GetBoolean());
+
+            await _host.CallAsync<JsonElement>("DeviceReview", "Submit", new { input = new { Id = id, SaveAsDraft = true, Results = new[] { new { Group = "泵体", Grading = "中风险", ListItems = (object)null, TodoItems = (object)null } }, BeginTime = "2026-01-01", EndTime = "2026-01-31" } });
+            Assert.Equal(0, (await _host.CallAsync<JsonElement>("DeviceReview", "GetListItems", new { resultId = results[0].GetProperty("id").GetGuid() })).GetProperty("items").GetArrayLength());
         }
 
         [Fact]
@@ -145,6 +151,14 @@ namespace Jalrinix.DeviceManagement
                 await sp.GetRequiredService<IDeviceMainteabcePlanDeviceRepository>().InsertAsync(
                     new DeviceMainteabcePlanDevice(planDeviceId, planId, deviceId, "泵", "P1", null, "一车间", null, true, null, null, DeviceManagementHostFactory.TenantId));
             });
+            var reviewer = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(HeaderSignInMiddleware.PermissionClaimType, "DeviceMainteabces.DeviceReview") }, "Test"));
+            await Assert.ThrowsAsync<AbpAuthorizationException>(() => _host.InProcessAsync(async sp =>
+            {
+                using (CurrentUser.Change(reviewer))
+                {
+                    await sp.GetRequiredService<IDeviceReviewAppService>().CreateDeviceReviewByPlanDeviceAsync(planDeviceId);
+                }
+            }));
             var id = (await _host.CallAsync<JsonElement>("DeviceReview", "CreateDeviceReviewByPlanDevice", new { planDeviceId })).GetProperty("id").GetGuid();
             await _host.CallAsync<JsonElement>("DeviceReview", "Submit", new { input = new { Id = id, SaveAsDraft = true, Results = new[] { new { Group = "泵体", Grading = "高风险", DeviceId = deviceId } }, BeginTime = "2026-01-01", EndTime = "2026-01-31" } });
 
@@ -159,6 +173,7 @@ namespace Jalrinix.DeviceManagement
             var histories = await _host.InProcessAsync(sp => sp.GetRequiredService<IDeviceReviewLookupAppService>().HistoriesAsync(
                 new GetDeviceReviewHistoryRequestDto { DeviceId = deviceId, Begin = DateTime.Now.AddDays(-1), End = DateTime.Now }));
             Assert.Equal(new[] { "0", "1" }, histories.Items[0].Data.Select(x => x.Value));
+            await _host.CallAsync<JsonElement>("DeviceReview", "Submit", new { input = new { Id = id, Results = new[] { new { Group = "泵体", Grading = "高风险", ListItems = (object)null } }, BeginTime = "2026-01-01", EndTime = "2026-01-31" } });
         }
     }
 }

@@ -77,6 +77,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
         /// Creates a review for a plan device, links it back, and moves the plan device to the
         /// Check state. The cast throws when the plan device has no device id.
         /// </summary>
+        [Authorize("DeviceMainteabces.DeviceReview.Create")]
         public async Task<DeviceReviewDto> CreateDeviceReviewByPlanDeviceAsync(Guid planDeviceId)
         {
             var planDevice = await _deviceMainteabcePlanDeviceRepository.GetAsync(planDeviceId);
@@ -323,7 +324,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                     .Where(x => x.EntityId == reviewResult.GetEntityId())
                     .ToList();
                 //找出移除了的项
-                deleteItems.AddRange(sopListDataItems.Where(x => !result.ListItems.Select(s => s.Name).Contains(x.Name)));
+                deleteItems.AddRange(sopListDataItems.Where(x => !(result.ListItems?.Select(s => s.Name).Contains(x.Name) ?? false)));
 
                 if (!result.ListItems.IsNullOrEmpty())
                 {
@@ -429,7 +430,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                    x.EntityTypeName == typeof(TodoItem).FullName)
                     .ToList();
                 //找出移除了的项
-                deleteItems.AddRange(todoListDataItems.Where(x => !result.TodoItems.Select(s => s.Title).Contains(x.Name)));
+                deleteItems.AddRange(todoListDataItems.Where(x => !(result.TodoItems?.Select(s => s.Title).Contains(x.Name) ?? false)));
 
                 if (!result.TodoItems.IsNullOrEmpty())
                 {
@@ -536,7 +537,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                     x.EntityTypeName == typeof(DeviceFaultReview).FullName)
                     .ToList();
                 //找出移除了的项
-                deleteItems.AddRange(faultReviewListDataItems.Where(x => !result.FaultReviewItems.Select(s => s.Title).Contains(x.Name)));
+                deleteItems.AddRange(faultReviewListDataItems.Where(x => !(result.FaultReviewItems?.Select(s => s.Title).Contains(x.Name) ?? false)));
 
                 if (!result.FaultReviewItems.IsNullOrEmpty())
                 {
@@ -617,7 +618,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                 // item; if any result has items, Publish(true) is called instead and the state is
                 // left unchanged. Example: two results with zero items each publishes and finishes
                 // the plan device; one item anywhere leaves it unfinished.
-                if (!input.Results.SelectMany(x => x.ListItems).Any())//发布
+                if (!input.Results.SelectMany(x => x.ListItems ?? new List<SubmitDeviceReviewSopItemDto>()).Any())//发布
                 {
                     deviceReview.Publish();
                     deviceReview.SetState(DeviceReviewState.Effective);
