@@ -136,6 +136,7 @@ namespace Jalrinix.DeviceManagement
             record = await _host.CallAsync<JsonElement>(Service, "FindByTriggerId", new { triggerId = "T-1" });
             Assert.Equal("手册", record.GetProperty("articles").EnumerateArray().Single().GetProperty("articleTitle").GetString());
             Assert.Equal(unit, record.GetProperty("organizationUnitId").GetGuid());
+            Assert.Equal(HttpStatusCode.NoContent, (await _host.PostAsync(Service, "FindByTriggerId", new { triggerId = "T-0" })).StatusCode);
 
             await _host.CallAsync<JsonElement>(Service, "Delete", new { id });
             Assert.Equal("任务不存在", await RefusalAsync(await _host.PostAsync(Service, "Get", new { id })));

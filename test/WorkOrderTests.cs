@@ -292,9 +292,20 @@ namespace Jalrinix.DeviceManagement
             package.Devices.Add(new DeviceMainteabcePackageDevice(package.Id, Guid.NewGuid(), DateTime.Today, DateTime.Today.AddDays(1), "二组"));
             package.UpdateDeviceState(package.Devices[0].DeviceId, DeviceMainteabcePackageState.进入设备);
             await InAsync(sp => sp.GetRequiredService<IRepository<DeviceMainteabcePackage, Guid>>().InsertAsync(package));
+            var (unassigned, _) = await SeedOrderAsync();
+            var noUnit = new DeviceMainteabce(Guid.NewGuid(), "C", "无车间", 0, null, DeviceMainteabceType.Plan, null, null, null, null, null, null, null, Tenant);
+            var unitless = new DeviceMainteabcePackage(Guid.NewGuid(), noUnit.Id, DateTime.Today, DateTime.Today.AddDays(2), Tenant);
+            await InAsync(async sp =>
+            {
+                await sp.GetRequiredService<IDeviceMainteabceRepository>().InsertAsync(noUnit);
+                await sp.GetRequiredService<IRepository<DeviceMainteabcePackage, Guid>>().InsertAsync(unitless);
+                return await sp.GetRequiredService<IRepository<TaskInstance, Guid>>().InsertAsync(new TaskInstance(unitless.Id) { Title = "旧" });
+            });
             await InAsync(async sp =>
             {
                 var jobs = sp.GetRequiredService<IBackgroundJobManager>();
+                await jobs.EnqueueAsync(new DeviceMainteabceTaskInstanceCreateJobArgs { WorkOrderId = unassigned.Id, TenantId = Tenant });
+                await jobs.EnqueueAsync(new DeviceMainteabceTaskInstanceCreateJobArgs { PackageId = unitless.Id, TenantId = Tenant });
                 await jobs.EnqueueAsync(new WorkOrderAutoConfirmJobArgs { WorkOrderId = waiting.Id, TenantId = Tenant });
                 await jobs.EnqueueAsync(new WorkOrderAutoConfirmJobArgs { WorkOrderId = running.Id, TenantId = Tenant });
                 await jobs.EnqueueAsync(new DeviceMainteabceTaskInstanceCreateJobArgs { WorkOrderId = running.Id, TenantId = Tenant });
@@ -308,6 +319,7 @@ namespace Jalrinix.DeviceManagement
             var orderEntry = entries.Single(x => x.Id == running.Id);
             Assert.Equal(("泵房保养", TaskInstanceStatusEnum.Pending, "张三"), (orderEntry.Title, orderEntry.Status, orderEntry.ExtraProperties["Executor"]));
             Assert.Equal(TaskInstanceStatusEnum.Processing, entries.Single(x => x.Id == package.Id).Status);
+            Assert.Equal((TaskInstanceStatusEnum.Pending, "旧"), (entries.Single(x => x.Id == unassigned.Id).Status, entries.Single(x => x.Id == unitless.Id).Title));
             Assert.Equal(new[] { TaskInstanceStatusEnum.Pending, TaskInstanceStatusEnum.Processing },
                 entries.Where(x => x.SourceParentTaskInstanceId == package.Id).Select(x => x.Status).OrderBy(x => x));
         }

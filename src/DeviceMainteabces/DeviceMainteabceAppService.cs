@@ -110,7 +110,7 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
 
         // A device's time window must have Begin strictly before End. Equal values are rejected
         // too.
-        foreach (var detail in input.Devices)
+        foreach (var detail in input.Devices ?? [])
         {
             if (detail.Begin >= detail.End)
             {
@@ -258,9 +258,9 @@ public class DeviceMainteabceAppService : DeviceManagementAppService, IDeviceMai
 
     public async Task<DeviceMainteabceDto> FindByTriggerId(string triggerId)
     {
-        // Returns the task whose TriggerId matches the given value.
+        // Returns the task whose TriggerId matches the given value, or null when none does.
         var mainteabce = await _deviceMainteabceRepository.FindAsync(t => t.TriggerId == triggerId);
-        return MapTo(mainteabce);
+        return mainteabce == null ? null : MapTo(mainteabce);
     }
 
     /// <summary>

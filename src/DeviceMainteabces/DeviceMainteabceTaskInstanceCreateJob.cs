@@ -91,9 +91,8 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         }
         private async Task CreatePackageTaskAsync(DeviceMainteabce dm, DeviceMainteabcePackage dmp)
         {
-            // Every failure, including a null OrganizationUnitId or a null Executor hitting the !
-            // operator, is logged and swallowed, so the job does not fail. Entries already written
-            // before the exception stay as written.
+            // Every failure, such as a null OrganizationUnitId hitting the ! operator, is logged and
+            // rethrown: the job fails, its unit of work saves nothing and the old entries stay.
             try
             {
                 Logger.LogWarning("更新日历PM任务包数据");
@@ -167,6 +166,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
             {
                 Logger.LogWarning("创建维保任务日历数据失败!");
                 Logger.LogException(ex);
+                throw;
             }
         }
 
@@ -245,7 +245,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                      {"PendingCount" ,"0"},
                     },
                     OrganizationUnitIds = new List<Guid>() { dm.OrganizationUnitId!.Value },
-                    UserIds = new List<Guid>() { order.Executor!.Value },
+                    UserIds = order.Executor.HasValue ? new List<Guid>() { order.Executor.Value } : new List<Guid>(),
 
                 });
             }

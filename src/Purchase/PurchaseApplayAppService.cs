@@ -165,9 +165,8 @@ namespace Jalrinix.DeviceManagement.Purchase
         /// <returns></returns>
         public async Task<List<WorkOrderItemDto>> GetWorkOrderItemsAsync(Guid id)
         {
-            // FindAsync returns null for an unknown id, and entity.Id is then read without a
-            // check.
-            var entity = await _deviceMainteabceWorkOrderRepository.FindAsync(id);
+            // An unknown id raises EntityNotFoundException.
+            var entity = await _deviceMainteabceWorkOrderRepository.GetAsync(id);
 
             var listdata = await _deviceMainteabceWorkOrderManager.GetListDataAsync(entity.Id);
 
