@@ -135,13 +135,14 @@ namespace Jalrinix.DeviceManagement
         {
             Guid device = Guid.NewGuid(), other = Guid.NewGuid();
             await Call<IRepository<Asset, Guid>>(async r => { await r.InsertAsync(new Asset(device)); await r.InsertAsync(new Asset(other)); });
-            await Devices(s => s.CreateSopAsync(new CreateDeviceSopDto
+            var created = await Devices(s => s.CreateSopAsync(new CreateDeviceSopDto
             {
                 List = new DeviceSopDto { Name = "日点检", DeviceId = device },
                 Items = new() { new() { Name = "油位", Sort = 1, Attachments = Files("t1") }, new() { Name = "噪音", Sort = 2 } }
             }));
             var sop = Assert.Single((await Devices(s => s.GetSopsAsync(new GetDeviceSopInput { DeviceId = device }))).Items);
             var listId = sop.List.Id!.Value;
+            Assert.Equal(listId, created.List.Id);
             Assert.Equal(new[] { "油位", "噪音" }, sop.Items.Select(x => x.Name));
             Assert.Equal("t1", Assert.Single(sop.Items[0].Attachments).FileToken);
             var items = await ItemsAsync(listId);
@@ -154,6 +155,8 @@ namespace Jalrinix.DeviceManagement
             var one = await Devices(s => s.GetSopAsync(device, listId));
             Assert.Equal("周点检", one.List.Name);
             Assert.Equal(new[] { "油位:t2", "温度:t3" }, one.Items.OrderBy(x => x.Sort).Select(x => x.Name + ":" + string.Join(",", x.Attachments.Select(a => a.FileToken))));
+            await Devices(s => s.UpdateSopItemAsync(device, listId, new CreateDeviceSopItemDto { ListDataItemId = oil, Name = "油位", Sort = 1, Attachments = new() }));
+            Assert.Empty((await Devices(s => s.GetSopAsync(device, listId))).Items.Single(x => x.Name == "油位").Attachments);
 
             await Devices(s => s.RemoveSopAsync(device, listId));
             Assert.Empty((await Devices(s => s.GetSopsAsync(new GetDeviceSopInput { DeviceId = device }))).Items);
@@ -193,7 +196,7 @@ namespace Jalrinix.DeviceManagement
             await Models(s => s.RemoveSopAsync(model, template));
             Assert.Equal(1, (await Models(s => s.GetUnoccupiedSopsAsync(new FilterPagedRequestDto { MaxResultCount = 10 }))).TotalCount);
 
-            await Models(s => s.CreateSopAsync(new CreateDeviceModelSopDto
+            var made = await Models(s => s.CreateSopAsync(new CreateDeviceModelSopDto
             {
                 SourceListId = template,
                 List = new DeviceModelSopDto { Name = "保养", DeviceModelId = model },
@@ -202,6 +205,7 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(0, (await Models(s => s.GetUnoccupiedSopsAsync(new FilterPagedRequestDto { MaxResultCount = 10 }))).TotalCount);
             var sop = Assert.Single((await Models(s => s.GetSopsAsync(new GetDeviceModelSopInput { DeviceModelId = model }))).Items);
             var listId = sop.List.Id!.Value;
+            Assert.Equal(listId, made.List.Id);
             Assert.Equal(model, sop.List.DeviceModelId);
             Assert.Equal("m1", Assert.Single(sop.Items[0].Attachments).FileToken);
             var items = await ItemsAsync(listId);
@@ -219,6 +223,8 @@ namespace Jalrinix.DeviceManagement
             var one = await Models(s => s.GetSopAsync(model, listId));
             Assert.Equal("年保养", one.List.Name);
             Assert.Equal(new[] { "紧固:m2", "加油:", "点检:" }, one.Items.OrderBy(x => x.Sort).Select(x => x.Name + ":" + string.Join(",", x.Attachments.Select(a => a.FileToken))));
+            await Models(s => s.UpdateSopItemAsync(model, listId, new CreateDeviceModelSopItemDto { ListDataItemId = items[0].Id, Name = "紧固", Sort = 1, Attachments = new() }));
+            Assert.Empty((await Models(s => s.GetSopAsync(model, listId))).Items.Single(x => x.Name == "紧固").Attachments);
 
             await Models(s => s.BindSopAsync(other, listId));
             Assert.Empty((await Models(s => s.GetSopsAsync(new GetDeviceModelSopInput { DeviceModelId = model }))).Items);

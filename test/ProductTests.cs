@@ -180,13 +180,16 @@ namespace Jalrinix.DeviceManagement
             await CallAsync("ProductTree", "CreateExtendProperty", new { input = new { FieldName = "Power", DisplayName = "功率" } });
             Assert.Equal("功率", (await CallAsync("ProductTree", "GetExtendProperties", new { }))[0].GetProperty("displayName").GetString());
 
-            var sop = await CallAsync("ProductTree", "CreateSop", new { input = new { List = new { Name = "保养", ProductTreeId = node }, Items = new[] { new { Name = "加油", Sort = 1 } } } });
+            var sop = await CallAsync("ProductTree", "CreateSop", new { input = new { List = new { Name = "保养", ProductTreeId = node }, Items = new[] { new { Name = "加油", Sort = 1, Attachments = new[] { new { FileToken = "oil" } } } } } });
             var listId = Id((await CallAsync("ProductTree", "GetSops", new { input = new { ProductTreeId = node } })).GetProperty("items")[0].GetProperty("list"));
+            Assert.Equal(listId, Id(sop.GetProperty("list")));
             var item = Id((await CallAsync("ProductTree", "GetSop", new { treeId = node, listDataId = listId })).GetProperty("items")[0]);
             await CallAsync("ProductTree", "UpdateSopItem", new { treeId = node, listDataId = listId, input = new { ListDataItemId = item, Name = "加润滑油", Sort = 2 } });
+            await CallAsync("ProductTree", "UpdateSopItem", new { treeId = node, listDataId = listId, input = new { ListDataItemId = item, Name = "加润滑油", Sort = 2, Attachments = new object[0] } });
             await CallAsync("ProductTree", "RemoveSop", new { treeId = node, listDataId = listId });
             var unbound = await CallAsync("ProductTree", "GetUnoccupiedSops", new { input = new { Filter = "保养" } });
             Assert.Equal("加润滑油", unbound.GetProperty("items")[0].GetProperty("items")[0].GetProperty("name").GetString());
+            Assert.Empty(unbound.GetProperty("items")[0].GetProperty("items")[0].GetProperty("attachments").EnumerateArray());
             await CallAsync("ProductTree", "BindSop", new { treeId = node, listDataId = listId });
             var lookup = await CallAsync("ProductTreeLookup", "GetSopsByTreeId", new { input = new { TreeIds = new[] { node } } });
             Assert.Equal("保养", lookup.GetProperty("items")[0].GetProperty("list").GetProperty("name").GetString());
@@ -209,8 +212,9 @@ namespace Jalrinix.DeviceManagement
             await Refused("ProductTreeTemplate", "Delete", new { id = root });
 
             var sop = new { List = new { Name = "巡检", ProductTreeTemplateId = other.Child }, Items = new[] { new { Name = "听声音" } } };
-            await CallAsync("ProductTreeTemplate", "CreateSop", new { input = sop });
+            var created = await CallAsync("ProductTreeTemplate", "CreateSop", new { input = sop });
             var listId = Id((await CallAsync("ProductTreeTemplate", "GetSops", new { input = new { ProductTreeTemplateId = other.Child } })).GetProperty("items")[0].GetProperty("list"));
+            Assert.Equal(listId, Id(created.GetProperty("list")));
             await Refused("ProductTreeTemplate", "GetSop", new { treeTemplateId = child, listDataId = listId }, HttpStatusCode.NotFound);
             await Refused("ProductTreeTemplate", "BindSop", new { treeTemplateId = child, listDataId = listId }, HttpStatusCode.NotFound);
 

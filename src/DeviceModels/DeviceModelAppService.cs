@@ -68,7 +68,7 @@ public class DeviceModelAppService : DeviceManagementAppService, IDeviceModelApp
 
     /// <summary>
     /// Creates a new checklist, or updates one when input.List.Id is set. Items must not be empty.
-    /// The returned DTO echoes the input rather than reloading saved data.
+    /// The returned DTO echoes the input, with the new checklist's Id, rather than reloading saved data.
     /// </summary>
     public async Task<DeviceModelSopWithDetailDto> CreateSopAsync(CreateDeviceModelSopDto input)
     {
@@ -128,10 +128,15 @@ public class DeviceModelAppService : DeviceManagementAppService, IDeviceModelApp
         }
         else
         {
+            if (await _listDataManager.FindByNameAsync(GetDeviceModelSopEntityTypeName(), deviceModel.EntityId(), input.List.Name) != null)
+            {
+                throw new UserFriendlyException("SOP清单名称必须唯一", logLevel: LogLevel.Warning);
+            }
             // New checklists are created enabled, typed "SOP" and bound to this model at once, so
             // they never show as unoccupied.
             listData = new ListData(GuidGenerator.Create(), input.List.Name, input.List.Description, true, "SOP", GetDeviceModelSopEntityTypeName(), deviceModel.EntityId(), null, null, CurrentTenant.Id);
             await _listDataRepository.InsertAsync(listData);
+            input.List.Id = listData.Id;
 
             foreach (var item in input.Items)
             {
@@ -216,9 +221,9 @@ public class DeviceModelAppService : DeviceManagementAppService, IDeviceModelApp
 
         var attachments = await _listDataManager.GetAttachmentsAsync(listdataItem);
 
-        // Removal runs only when attachments are supplied, so an empty list keeps every existing
-        // attachment instead of clearing them.
-        if (!item.Attachments.IsNullOrEmpty())
+        // Removal runs whenever an attachment list is supplied, so an empty list clears every
+        // existing attachment; a null list keeps them.
+        if (item.Attachments != null)
         {
             //先移除不再需要的附件
 

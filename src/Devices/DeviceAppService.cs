@@ -164,13 +164,16 @@ namespace Jalrinix.DeviceManagement.Devices
             }
             else
             {
+                if (await _listDataManager.FindByNameAsync(AssetSopEntityTypeName(), asset.EntityId(), input.List.Name) != null) throw new UserFriendlyException("SOP清单名称必须唯一", null, null, null, Microsoft.Extensions.Logging.LogLevel.Warning);
                 listData = new ListData(GuidGenerator.Create(), input.List.Name, input.List.Description, true, "SOP", AssetSopEntityTypeName(), asset.EntityId(), null, null, CurrentTenant.Id);
                 await _listDataRepository.InsertAsync(listData, true);
+                input.List.Id = listData.Id;
                 foreach (var item in input.Items)
                     await AddListDataItem(listData, asset.EntityId(), listData.Name, item);
             }
-            // The result echoes the request instead of reloading from storage. New item ids are
-            // not returned, and a null Attachments list comes back as an empty list.
+            // The result echoes the request, with the new checklist's Id, instead of reloading from
+            // storage. New item ids are not returned, and a null Attachments list comes back as an
+            // empty list.
             return new DeviceSopWithDetailDto() { List = input.List, Items = input.Items.Select(x => new DeviceSopItemDto() { Name = x.Name, Description = x.Description, Sort = x.Sort, Attachments = x.Attachments.IsNullOrEmpty() ? new List<AttachmentDto>() : x.Attachments.Select(a => new AttachmentDto() { FileName = a.FileName, FileSize = a.FileSize, FileToken = a.FileToken, FileType = a.FileType }).ToList() }).ToList() };
         }
 
@@ -275,11 +278,10 @@ namespace Jalrinix.DeviceManagement.Devices
                 {
                     foreach (var listDataItem in listDataWithDetailDto.Items)
                     {
-                        // Stored items are matched to mapped DTOs by Name, so each item name must
-                        // be unique within a checklist. If a name has no match, the null is passed
-                        // on to GetAttachmentsAsync.
-                        var itemData = item.Items.FirstOrDefault(x => x.Name == listDataItem.Name);
-                        var itemAttachments = await _listDataManager.GetAttachmentsAsync(itemData!);
+                        // Stored items are matched to mapped DTOs by position, so same-named items
+                        // each keep their own files.
+                        var itemData = item.Items[listDataWithDetailDto.Items.IndexOf(listDataItem)];
+                        var itemAttachments = await _listDataManager.GetAttachmentsAsync(itemData);
                         listDataItem.Attachments = ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(itemAttachments);
                     }
                 }
@@ -309,10 +311,9 @@ namespace Jalrinix.DeviceManagement.Devices
                 {
                     foreach (var listDataItem in listDataWithDetailDto.Items)
                     {
-                        // This uses the same Name-based match as GetSopsAsync, so it relies on the
-                        // same item-name uniqueness kept by UpdateListDataItem.
-                        var itemData = items.FirstOrDefault(x => x.Name == listDataItem.Name);
-                        var itemAttachments = await _listDataManager.GetAttachmentsAsync(itemData!);
+                        // The same position-based match as GetSopsAsync.
+                        var itemData = items[listDataWithDetailDto.Items.IndexOf(listDataItem)];
+                        var itemAttachments = await _listDataManager.GetAttachmentsAsync(itemData);
                         listDataItem.Attachments = ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(itemAttachments);
                     }
                 }
@@ -352,10 +353,9 @@ namespace Jalrinix.DeviceManagement.Devices
             await _listDataItemRepository.UpdateAsync(listDataItem, true);
 
             var attachments = await _listDataManager.GetAttachmentsAsync(listDataItem);
-            // Removal only runs when the caller sends at least one attachment. An empty or null
-            // list leaves every existing file linked, and only tokens missing from a non-empty
-            // list are unlinked.
-            if (!item.Attachments.IsNullOrEmpty())
+            // Removal runs when the caller sends an attachment list: tokens missing from it are
+            // unlinked, so an empty list unlinks every file. A null list leaves them linked.
+            if (item.Attachments != null)
             {
                 var removeAtts = attachments.Select(a => a.FileToken).Where(x => !item.Attachments.Select(a => a.FileToken).Contains(x)).ToArray();
                 await _listDataManager.RemoveAttachmentAsync(listDataItem, removeAtts);

@@ -218,7 +218,7 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
         //如果是修改节点名称 则需要判断是否已存在 存在则显示已存在
         if (model.NodeName != input.NodeName)
         {
-            await CheckNodeNameExistsAsync(input.NodeName, input.ParentId);
+            await CheckNodeNameExistsAsync(input.NodeName, model.ParentId);
 
             // A root node's name is mirrored into its product template; a root with no product
             // template makes the rename fail.
@@ -339,10 +339,15 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
         else
         {
             //Id为空新增Sop以及子项
+            if (await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), input.List.Name) != null)
+            {
+                throw new UserFriendlyException("SOP清单名称必须唯一");
+            }
             var listData = new ListData(GuidGenerator.Create(), input.List.Name, input.List.Description,
                 true, "SOP", ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), null, null, CurrentTenant.Id);
 
             await _listDataRepository.InsertAsync(listData, autoSave: true);
+            input.List.Id = listData.Id;
             foreach (var listDataItem in input.Items)
             {
                 //新增
@@ -399,11 +404,10 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
         var attachments = await _listDataManager.GetAttachmentsAsync(listDataItem);
 
 
-        if (!item.Attachments.IsNullOrEmpty())
+        if (item.Attachments != null)
         {
-            // Tokens already stored but absent from the request are removed. This diff only runs
-            // when the request carries attachments, so an empty or null list leaves existing
-            // attachments untouched.
+            // Tokens already stored but absent from the request are removed, so an empty list
+            // removes them all; a null list leaves existing attachments untouched.
             var attTokens = attachments.Select(a => a.FileToken).Where(x => !item.Attachments.Select(a => a.FileToken).Contains(x)).ToArray();
 
             await _listDataManager.RemoveAttachmentAsync(listDataItem, attTokens);

@@ -81,9 +81,9 @@ namespace Jalrinix.DeviceManagement.Products
         {
             // GetAsync throws when no product has this id.
             var product = await _productRepository.GetAsync(input.ProductId);
-            // A product with no template has nothing to sync against, so the call is rejected with
-            // a user-facing message.
-            if (!product.ProductTemplateId.HasValue)
+            // A product with no template or no tree has nothing to sync against, so the call is
+            // rejected with a user-facing message.
+            if (!product.ProductTemplateId.HasValue || !product.TreeId.HasValue)
                 throw new UserFriendlyException("没有新的内容可更新");
             var productTemplate = await _productTemplateRepository.GetAsync(product.ProductTemplateId.Value);
             // Action picks the part to sync. Any value other than 处置措施 or FMECA falls through to

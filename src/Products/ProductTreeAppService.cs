@@ -434,10 +434,13 @@ namespace Jalrinix.DeviceManagement.Products
             else
             {
                 //新增SOP
+                if (await _listDataManager.FindByNameAsync(ProductTree.ExtendPropertyBusinessType, productTree.GetEntityId(), input.List.Name) != null)
+                    throw new UserFriendlyException("SOP清单名称必须唯一", logLevel: LogLevel.Warning);
                 var listData = new ListData(GuidGenerator.Create(), input.List.Name, input.List.Description, true,
                     "SOP", ProductTree.ExtendPropertyBusinessType, productTree.GetEntityId(), tenantId: CurrentTenant.Id);
 
                 await _listDataRepository.InsertAsync(listData, autoSave: true);
+                input.List.Id = listData.Id;
 
                 foreach (var item in input.Items)
                 {
@@ -492,7 +495,7 @@ namespace Jalrinix.DeviceManagement.Products
 
             //处理附件
             var attachments = await _listDataManager.GetAttachmentsAsync(listDataItem);
-            if (!item.Attachments.IsNullOrEmpty())
+            if (item.Attachments != null)
             {
                 var removeTokens = attachments.Select(a => a.FileToken)
                     .Where(x => !item.Attachments.Select(a => a.FileToken).Contains(x))
