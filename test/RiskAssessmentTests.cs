@@ -174,6 +174,11 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal("分值不在任何风险等级区间内", await RefusalAsync("RiskAssessmentResult", "Create",
                 new { input = new { BusinessDataId = "broken-2", RiskAssessmentId = rpn, Items = new[] { new { RiskLatidudeId = (await LatitudesAsync(rpn))["P"], Scope = -1 } } } }));
             Assert.Empty((await Call("RiskAssessmentResult", "GetListByBusinessDataId", new { businessDataId = "broken-1" })).EnumerateArray());
+
+            var wide = await CreateAssessmentAsync("WIDE", "[W]*200", "W");
+            await SubmitAsync(wide, await LatitudesAsync(wide), "wide-1", new { W = 10 });
+            var total = await Call("RiskAssessmentResult", "GetListByCreatorId", new { businessDataId = "wide-1" });
+            Assert.Equal((2000m, JsonValueKind.Null), (total.GetProperty("scope").GetDecimal(), total.GetProperty("riskRank").ValueKind));
         }
     }
 

@@ -76,7 +76,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 {
                     throw new UserFriendlyException(L["RiskLatitudeNotFound"]);
                 }
-                calcScript = calcScript.Replace(riskLatitude.Name, item.Scope.ToString());
+                calcScript = calcScript.Replace("[" + riskLatitude.Name + "]", item.Scope.ToString());
                 var riskRank = await _riskRankRepository.FindByScopeAsync(item.Scope);
                 if (riskRank is null)
                 {
@@ -112,7 +112,10 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
 
             //计算该条信息的风险等级，插入到计算表
             decimal scope = 0;
-            decimal.TryParse(strresult, out scope);
+            if (!decimal.TryParse(strresult, out scope))
+            {
+                throw new UserFriendlyException(L["CalcResultError"]);
+            }
             var rank = await _riskRankRepository.FindByScopeAsync(scope);
 
             var calcResult = new RiskAssessmentCalcResult(GuidGenerator.Create(),

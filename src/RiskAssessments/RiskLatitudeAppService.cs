@@ -105,7 +105,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
             //判断名称有无改变
             if (model.Name != input.Name)
             {
-                await CheckNameExists(input.Name, input.RiskAssessmentId);
+                await CheckNameExists(input.Name, model.RiskAssessmentId);
                 //名称改变需要更改评估结果表和计算区间名称
                 var assessmentResults = await _riskAssessmentResultRepository.GetListAsync(riskLatitudeId: id);
                 foreach (var assessmentResult in assessmentResults)

@@ -51,7 +51,7 @@ namespace Jalrinix.DeviceManagement.RiskRanks
         [Authorize("RiskManagement.RiskRanks.Edit")]
         public async Task<RiskRankDto> UpdateAsync(Guid id, UpdateRiskRankDto input)
         {
-            var result = await _riskRanks.FindAsync(id);
+            var result = await _riskRanks.GetAsync(id);
             //风险评估分数设置
             result.SetScopeSetting(input.RankScopeDto.MinValue, input.RankScopeDto.MinSymbol, input.RankScopeDto.MaxValue, input.RankScopeDto.MaxSymbol);
             result.Name = input.Name;
