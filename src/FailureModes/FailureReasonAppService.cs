@@ -50,9 +50,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
                 {
                     var failureReasonMeasure = new FailureReasonMeasure(GuidGenerator.Create(), input.FailureModeId, entity.Id, dto.Description);                                                                          
 
-                    // A measure with null FileInfos throws here; an empty list gives a measure
-                    // with no attachments.
-                    var attachments = dto.FileInfos.Select(x => new Attachment(GuidGenerator.Create(), x.FileToken, x.FileName, x.FileType, x.FileSize, x.SortNum, CurrentTenant.Id)).ToList();
+                    // A measure with null or empty FileInfos gets no attachments.
+                    var attachments = (dto.FileInfos ?? new()).Select(x => new Attachment(GuidGenerator.Create(), x.FileToken, x.FileName, x.FileType, x.FileSize, x.SortNum, CurrentTenant.Id)).ToList();
                     await _failureReasonManager.AddMeasureAsync(failureReasonMeasure, attachments);
                 }
             }
@@ -72,7 +71,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
 
         public async Task<FailureReasonDto> GetAsync(Guid id)
         {
-            var failureReasons = await _failureReasons.FindAsync(id);
+            var failureReasons = await _failureReasons.GetAsync(id);
             return MapTo(failureReasons);
         }
 
@@ -104,7 +103,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
                     if (item.Id.IsNullOrEmpty())
                     {
                         var entityModel = new FailureReasonMeasure(GuidGenerator.Create(), entity.FailureModeId, entity.Id, item.Description);
-                        foreach (var createAttachmentDto in item.FileInfos)
+                        foreach (var createAttachmentDto in item.FileInfos ?? new())
                         {
                             var uri = await _attachmentAppService.CreateAsync(createAttachmentDto);
                             entityModel.SetFile(uri.Id);
@@ -115,9 +114,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
                     else
                     {
                         var measureId = Guid.Parse(item.Id);
-                        // FindAsync returns null for an unknown id, which then fails on the next
-                        // use.
-                        var entityModel = await _failureReasonMeasures.FindAsync(measureId);
+                        // An unknown id is a not-found error.
+                        var entityModel = await _failureReasonMeasures.GetAsync(measureId);
 
                         if (item.IsDeleted)
                         {
@@ -134,7 +132,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
 
                             // Every sent file is uploaded again as a new attachment, even one that
                             // was already linked.
-                            foreach (var attachmentDto in item.FileInfos)
+                            foreach (var attachmentDto in item.FileInfos ?? new())
                             {
                                 var uri = await _attachmentAppService.CreateAsync(attachmentDto);
                                 entityModel.SetFile(uri.Id);
