@@ -143,6 +143,14 @@ namespace Jalrinix.DeviceManagement
             plan = await Plans(s => s.GetAsync(plan.Id));
             Assert.Equal((PlanState.AuditPass, true), (plan.State, plan.IsPublish));
 
+            // A device listed twice in one parent's tree is bound under that parent once.
+            var twice = await DeviceAsync("T5");
+            await TreeAsync(twice, 2, "R1.N5");
+            await TreeAsync(twice, 3, "R1.N2.N5");
+            await Plans(s => s.CreateDeviceMainteabcePlanAsync(PlanInput("复查")));
+            rows = await Plans(s => s.GetFrontendFriendlyDeviceMainteabcePlanDeviceAsync(new GetPlanDeviceWithDetailListInput { PlanFilter = "复查", PlanDeviceFilter = "T5", MaxResultCount = 10 }));
+            Assert.Equal(top.Id, rows.Items.Single().TopDeviceId);
+
             // A device bound under two other devices is refused; a caller without the permission too.
             var other = await DeviceAsync("T4");
             await TreeAsync(other, 1, "R4");
@@ -175,7 +183,7 @@ namespace Jalrinix.DeviceManagement
             => Groups(s => s.CreateAsync(new DeviceMainteabceGroupCreateDto { Code = "G", Name = name, DeviceMainteabceIds = ids.ToList() }));
 
         [Fact]
-        public async Task Groups_take_free_items_pass_approval_and_a_partial_dispatch_sends_the_group_back_to_approval()
+        public async Task Groups_take_free_items_pass_approval_and_dispatch_work_orders_item_by_item()
         {
             var (r1, r2, r3) = (await RecordAsync("G1", N()), await RecordAsync("G2", N()), await RecordAsync("G3", N()));
             var group = await CreateGroupAsync("一组", r1.Id, r2.Id);
@@ -188,9 +196,10 @@ namespace Jalrinix.DeviceManagement
             EditTimesAndDispatchDto Dispatch(DeviceMainteabce r) => new() { DeviceMainteabceGroupId = group.Id, DeviceMainteabceIdWithTimes = new() { new() { DeviceMainteabceId = r.Id, BeginTime = new DateTime(2025, 3, 1), EndTime = new DateTime(2025, 3, 2), IsDispatch = true } } };
             await Groups(s => s.DispatchAsync(Dispatch(r1)));
             group = await Groups(s => s.GetAsync(group.Id));
-            Assert.Equal(DeviceMainteabceGroupState.Auditing, group.State);
+            Assert.Equal(DeviceMainteabceGroupState.Audited, group.State);
             Assert.Equal(WorkOrderState.Unreleased.ToString(), group.DeviceMainteabces.Single(x => x.Id == r1.Id).ExtraProperties["WorkOrderState"].ToString());
-            Assert.Equal("请审核分组后再下发！", await Refused(() => Groups(s => s.DispatchAsync(Dispatch(r2)))));
+            await Groups(s => s.DispatchAsync(Dispatch(r2)));
+            Assert.Equal(DeviceMainteabceGroupState.Released, (await Groups(s => s.GetAsync(group.Id))).State);
 
             // Under an enabled workflow the group waits for its approver and cannot be dispatched.
             await InsertAsync(new WorkflowSetting(N(), PlanFlowableHelper.GroupProcessKey, true, null));

@@ -190,9 +190,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
             var topIds = new List<Guid>();
             GetTopDeviceId(trees, devices, deviceId, topIds);
             // The starting device is removed, so an empty result means the device is not bound
-            // under any other device.
+            // under any other device; a top device reached more than once counts once.
             topIds.RemoveAll(x => x == deviceId);
-            return topIds;
+            return topIds.Distinct().ToList();
         }
         private void GetTopDeviceId(List<ProductTree> trees, List<Device> devices, Guid deviceId, List<Guid> topIds)
         {
@@ -218,7 +218,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                         // Recursion continues from the root's device, so nested bindings climb
                         // until a device with no non-root node is reached. The same top id can be
                         // added more than once when a device sits in several branches under one
-                        // root.
+                        // root; the caller's wrapper keeps it once.
                         GetTopDeviceId(trees, devices, node1.DeviceId.Value, topIds);
                     }
                     else

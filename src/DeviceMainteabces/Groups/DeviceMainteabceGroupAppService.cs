@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Authorization;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Data;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Users;
 
@@ -220,9 +221,9 @@ public class DeviceMainteabceGroupAppService : DeviceManagementAppService, IDevi
         var deviceMainteabces = await _deviceMainteabceRepository.GetListAsync(x => x.DeviceMainteabceGroupId.HasValue && x.DeviceMainteabceGroupId.Value == group.Id, includeDetails: true);
         foreach (var deviceMainteabceIdWithTimes in input.DeviceMainteabceIdWithTimes)
         {
-            // An id that is not in this group yields null here, and the next line then throws.
-            // Callers must send only ids of items that belong to the group.
-            var deviceMainteabce = deviceMainteabces.FirstOrDefault(x => x.Id == deviceMainteabceIdWithTimes.DeviceMainteabceId);
+            // An id that is not in this group is refused as not found.
+            var deviceMainteabce = deviceMainteabces.FirstOrDefault(x => x.Id == deviceMainteabceIdWithTimes.DeviceMainteabceId)
+                ?? throw new EntityNotFoundException(typeof(DeviceMainteabce), deviceMainteabceIdWithTimes.DeviceMainteabceId);
             deviceMainteabce.SetTimes(deviceMainteabceIdWithTimes.BeginTime, deviceMainteabceIdWithTimes.EndTime);
 
             // An item that already has a work order only gets its task duration updated. The
@@ -258,13 +259,14 @@ public class DeviceMainteabceGroupAppService : DeviceManagementAppService, IDevi
         }
 
         // Runs after the loop, so work orders issued above may already have moved the group to
-        // Released. If any item in the group lacks the IsDispatch property, the group drops back
-        // to Auditing. A group is left at Released only when every item has been dispatched.
+        // Released. If any item in the group lacks the IsDispatch property, the group stays
+        // Audited, so the rest can still be dispatched. A group is left at Released only when
+        // every item has been dispatched.
         if (group.State >= DeviceMainteabceGroupState.Audited)
         {
             if (deviceMainteabces.Any(x => !x.HasProperty("IsDispatch")))
             {
-                group.SetAuditState(DeviceMainteabceGroupState.Auditing);
+                group.SetAuditState(DeviceMainteabceGroupState.Audited);
             }
         }
 
