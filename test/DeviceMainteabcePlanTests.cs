@@ -12,6 +12,7 @@ using Jalrinix.DeviceManagement.DeviceMainteabces;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DailyDeviceMainteabces.Packagess;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans.Dtos;
+using Jalrinix.DeviceManagement.DeviceMainteabces.EpPlusExcelExport;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Groups;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Groups.Dtos;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
@@ -355,6 +356,10 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(("紧固", "Normal", "已紧固", "(系统内查看)"), (sheet.Cells[15, 3].Text, sheet.Cells[15, 4].Text, sheet.Cells[15, 5].Text, sheet.Cells[15, 7].Text));
             Assert.Equal(("螺栓", "M8", 4m, "个"), (sheet.Cells[17, 3].Text, sheet.Cells[17, 4].Text, decimal.Parse(sheet.Cells[17, 6].Text), sheet.Cells[17, 7].Text));
             Assert.Equal(("泵1", "未下发"), (sheet.Cells[18, 1].Text, sheet.Cells[18, 3].Text));
+
+            // An order block that fails half-way fails the export instead of returning a half-written file.
+            var broken = new PmExportModel { PmSops = new(), PmOrders = new() { new PmOrder { Name = "泵9", Status = "执行中", OrderSops = new() } } };
+            Assert.Throws<NullReferenceException>(() => _host.Services.GetRequiredService<IEpPlusPmPkgExcelExporter>().ExportToFile(broken));
         }
     }
 }

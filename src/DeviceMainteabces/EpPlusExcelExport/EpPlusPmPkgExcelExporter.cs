@@ -179,9 +179,8 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                 var pmOrderCount = pmOrderList.Count;
                 for (var order = 0; order < pmOrderCount; order++)
                 {
-                    // A failure inside one order is logged and the loop moves on, so the rows
-                    // already written for that order stay, possibly half filled, and rowNum is not
-                    // advanced for it.
+                    // A failure inside one order is logged and rethrown, so no half-written file
+                    // is returned.
                     try
                     {
                         var pmOrder = pmOrderList[order];
@@ -220,7 +219,7 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                         }
                         else
                         {
-                            // A missing parts list throws here and drops the order through the
+                            // A missing parts list throws here and fails the export through the
                             // catch.
                             var sparePartCount = pmOrder.OrderSpareParts.Count;
                             // Merges the whole order block: status row, time row, step header, the
@@ -425,6 +424,7 @@ public class EpPlusPmPkgExcelExporter : EpPlusExcelExporterBase, IEpPlusPmPkgExc
                     catch (Exception e)
                     {
                         Logger.LogException(e);
+                        throw;
                     }
                 }
 
