@@ -386,7 +386,8 @@ namespace Jalrinix.DeviceManagement
 
             await worker.TriggerAsync();
             Assert.All(orders, id => Assert.Equal(2, ResultsAsync(id).Result.Count));
-            Assert.Equal(WorkOrderState.WaitStart, (await OrderAsync(orders[0])).State);
+            // Both results are handled in one tick; the second one counts the first, so the order is ready for completion.
+            Assert.Equal(WorkOrderState.ToBeCompleted, (await OrderAsync(orders[0])).State);
 
             await worker.TriggerAsync();
             var plan = await OrderAsync(orders[0]);

@@ -185,7 +185,9 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                     }
 
                     //添加到数据库
-                    _deviceMainteabceWorkOrderResults.InsertAsync(thisResult).GetAwaiter().GetResult();
+                    // Saved while the lock is held, so a result for another item of the order
+                    // handled next counts this one.
+                    _deviceMainteabceWorkOrderResults.InsertAsync(thisResult, autoSave: true).GetAwaiter().GetResult();
                     //查询工单下所有的结果记录
                     var listData = _deviceMainteabceWorkOrderManager.GetListDataAsync(workOrderGuidId).Result;
                     // This counts results for the other items of the order. It reads through a

@@ -46,7 +46,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
                 //创建工作流程
                 var workOrder = await _deviceMainteabceWorkOrders.FindAsync(eventData.WorkOrderId);
                 Logger.LogInformation("准备远程获取工作流配置：");
-                var workflowSetting = _workflowSettingAppService.GetSettingByBusinessCodeAsync("DeviceMainteabceWorkOrder.Audit").Result;
+                var workflowSetting = await _workflowSettingAppService.GetSettingByBusinessCodeAsync("DeviceMainteabceWorkOrder.Audit");
                 if (workflowSetting?.IsEnabled == true)
                 {
                     Logger.LogInformation($"为日常维保创建工作流实例[DeviceMainteabceWorkOrderId:{workOrder.Id}]：");
@@ -60,7 +60,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
                     // one, so one order keeps a single workflow instance.
                     if (workOrder.WorkflowInstanceId.HasValue)
                     {
-                        var workflowInstance = _workflowInstanceAppService.RestartAsync(new RestartWorkflowInstanceDto
+                        var workflowInstance = await _workflowInstanceAppService.RestartAsync(new RestartWorkflowInstanceDto
                         {
                             WorkflowInstanceId = workOrder.WorkflowInstanceId.Value,
                             BusinessCode = "DeviceMainteabceWorkOrder.Audit",
@@ -69,12 +69,12 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
                             SponsorId = workOrder.CreatorId,
                             OrganizationUnitId = workOrder.OrganizationUnitId,
 
-                        }).Result;
+                        });
                         Logger.LogInformation($"工作流程实例重启成功[WorkflowInstanceId:{workflowInstance.Id}]：");
                     }
                     else
                     {
-                        var workflowInstance = _workflowInstanceAppService.CreateAsync(new CreateWorkflowInstanceDto
+                        var workflowInstance = await _workflowInstanceAppService.CreateAsync(new CreateWorkflowInstanceDto
                         {
                             BusinessCode = "DeviceMainteabceWorkOrder.Audit",
                             BusinessDataId = workOrder.Id,
@@ -86,7 +86,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.EventHandlers
                             {
                                 { "标题", workOrder.WorkOrderName}
                             }
-                        }).Result;
+                        });
                         // No explicit update follows. The new Id is saved only through change
                         // tracking in the surrounding unit of work.
                         workOrder.WorkflowInstanceId = workflowInstance.Id;
