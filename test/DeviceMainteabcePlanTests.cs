@@ -12,6 +12,7 @@ using Jalrinix.DeviceManagement.DeviceMainteabces;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DailyDeviceMainteabces.Packagess;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans;
 using Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans.Dtos;
+using Jalrinix.DeviceManagement.DeviceMainteabces.EpPlusExcelExport;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Groups;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Groups.Dtos;
 using Jalrinix.DeviceManagement.DeviceMainteabces.Packages;
@@ -143,6 +144,14 @@ namespace Jalrinix.DeviceManagement
             plan = await Plans(s => s.GetAsync(plan.Id));
             Assert.Equal((PlanState.AuditPass, true), (plan.State, plan.IsPublish));
 
+            // A device listed twice in one parent's tree is bound under that parent once.
+            var twice = await DeviceAsync("T5");
+            await TreeAsync(twice, 2, "R1.N5");
+            await TreeAsync(twice, 3, "R1.N2.N5");
+            await Plans(s => s.CreateDeviceMainteabcePlanAsync(PlanInput("复查")));
+            rows = await Plans(s => s.GetFrontendFriendlyDeviceMainteabcePlanDeviceAsync(new GetPlanDeviceWithDetailListInput { PlanFilter = "复查", PlanDeviceFilter = "T5", MaxResultCount = 10 }));
+            Assert.Equal(top.Id, rows.Items.Single().TopDeviceId);
+
             // A device bound under two other devices is refused; a caller without the permission too.
             var other = await DeviceAsync("T4");
             await TreeAsync(other, 1, "R4");
@@ -175,7 +184,7 @@ namespace Jalrinix.DeviceManagement
             => Groups(s => s.CreateAsync(new DeviceMainteabceGroupCreateDto { Code = "G", Name = name, DeviceMainteabceIds = ids.ToList() }));
 
         [Fact]
-        public async Task Groups_take_free_items_pass_approval_and_a_partial_dispatch_sends_the_group_back_to_approval()
+        public async Task Groups_take_free_items_pass_approval_and_dispatch_work_orders_item_by_item()
         {
             var (r1, r2, r3) = (await RecordAsync("G1", N()), await RecordAsync("G2", N()), await RecordAsync("G3", N()));
             var group = await CreateGroupAsync("一组", r1.Id, r2.Id);
@@ -188,9 +197,10 @@ namespace Jalrinix.DeviceManagement
             EditTimesAndDispatchDto Dispatch(DeviceMainteabce r) => new() { DeviceMainteabceGroupId = group.Id, DeviceMainteabceIdWithTimes = new() { new() { DeviceMainteabceId = r.Id, BeginTime = new DateTime(2025, 3, 1), EndTime = new DateTime(2025, 3, 2), IsDispatch = true } } };
             await Groups(s => s.DispatchAsync(Dispatch(r1)));
             group = await Groups(s => s.GetAsync(group.Id));
-            Assert.Equal(DeviceMainteabceGroupState.Auditing, group.State);
+            Assert.Equal(DeviceMainteabceGroupState.Audited, group.State);
             Assert.Equal(WorkOrderState.Unreleased.ToString(), group.DeviceMainteabces.Single(x => x.Id == r1.Id).ExtraProperties["WorkOrderState"].ToString());
-            Assert.Equal("请审核分组后再下发！", await Refused(() => Groups(s => s.DispatchAsync(Dispatch(r2)))));
+            await Groups(s => s.DispatchAsync(Dispatch(r2)));
+            Assert.Equal(DeviceMainteabceGroupState.Released, (await Groups(s => s.GetAsync(group.Id))).State);
 
             // Under an enabled workflow the group waits for its approver and cannot be dispatched.
             await InsertAsync(new WorkflowSetting(N(), PlanFlowableHelper.GroupProcessKey, true, null));
@@ -346,6 +356,10 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(("紧固", "Normal", "已紧固", "(系统内查看)"), (sheet.Cells[15, 3].Text, sheet.Cells[15, 4].Text, sheet.Cells[15, 5].Text, sheet.Cells[15, 7].Text));
             Assert.Equal(("螺栓", "M8", 4m, "个"), (sheet.Cells[17, 3].Text, sheet.Cells[17, 4].Text, decimal.Parse(sheet.Cells[17, 6].Text), sheet.Cells[17, 7].Text));
             Assert.Equal(("泵1", "未下发"), (sheet.Cells[18, 1].Text, sheet.Cells[18, 3].Text));
+
+            // An order block that fails half-way fails the export instead of returning a half-written file.
+            var broken = new PmExportModel { PmSops = new(), PmOrders = new() { new PmOrder { Name = "泵9", Status = "执行中", OrderSops = new() } } };
+            Assert.Throws<NullReferenceException>(() => _host.Services.GetRequiredService<IEpPlusPmPkgExcelExporter>().ExportToFile(broken));
         }
     }
 }
