@@ -58,8 +58,8 @@ namespace Jalrinix.DeviceManagement
 
         public override void OnPostApplicationInitialization(ApplicationInitializationContext context)
         {
-            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<WorkOrderResultAynchronizer>());
-            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<PackageStateAynchronizer>());
+            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<WorkOrderResultSynchronizer>());
+            AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<PackageStateSynchronizer>());
             AsyncHelper.RunSync(() => context.AddBackgroundWorkerAsync<PackageAutoAffirmBackgroundWorker>());
         }
     }

@@ -298,7 +298,7 @@ namespace Jalrinix.DeviceManagement
             Assert.Equal(PackageState.WaitPackage, (await ReloadAsync(waiting.Id)).State);
             await _host.InProcessAsync(async sp => await (await sp.GetRequiredService<IDeviceMainteabceWorkOrderRepository>().GetQueryableAsync())
                 .Where(x => x.Id == other.Id).ExecuteUpdateAsync(x => x.SetProperty(o => o.State, WorkOrderState.Confirmed)));
-            await _host.Services.GetRequiredService<PackageStateAynchronizer>().TriggerAsync();
+            await _host.Services.GetRequiredService<PackageStateSynchronizer>().TriggerAsync();
             await _host.RunJobsAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(PackageState.WaitPackage, (await ReloadAsync(waiting.Id)).State);
             await _host.RunJobsAsync(TimeSpan.FromSeconds(12));

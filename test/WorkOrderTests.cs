@@ -381,9 +381,9 @@ namespace Jalrinix.DeviceManagement
     }
 
     /// <summary>The result synchronizer on a database of its own (a tick sees every order of every tenant).</summary>
-    public class WorkOrderResultAynchronizerTests : WorkOrderTestBase, IClassFixture<DeviceManagementHostFactory>
+    public class WorkOrderResultSynchronizerTests : WorkOrderTestBase, IClassFixture<DeviceManagementHostFactory>
     {
-        public WorkOrderResultAynchronizerTests(DeviceManagementHostFactory host) : base(host)
+        public WorkOrderResultSynchronizerTests(DeviceManagementHostFactory host) : base(host)
         {
         }
 
@@ -391,7 +391,7 @@ namespace Jalrinix.DeviceManagement
         public async Task Ticks_pull_unsettled_results_across_tenants_and_complete_orders_into_their_approval()
         {
             await EnableWorkflowAsync();
-            var worker = Host.Services.GetRequiredService<WorkOrderResultAynchronizer>();
+            var worker = Host.Services.GetRequiredService<WorkOrderResultSynchronizer>();
             var orders = new List<Guid>();
             foreach (var type in new[] { DeviceMainteabceType.Plan, DeviceMainteabceType.Daily })
             {

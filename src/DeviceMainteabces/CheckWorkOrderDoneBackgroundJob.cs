@@ -14,13 +14,13 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
     /// </summary>
     public class CheckWorkOrderDoneBackgroundJob : AsyncBackgroundJob<CheckWorkOrderDoneBackgroundJobArgs>, ITransientDependency
     {
-        private readonly WorkOrderResultAynchronizer _workOrderResultAynchronizer;
+        private readonly WorkOrderResultSynchronizer _workOrderResultSynchronizer;
         private readonly IServiceProvider _serviceProvider;
 
         public ICurrentTenant CurrentTenant { get; set; }
-        public CheckWorkOrderDoneBackgroundJob(WorkOrderResultAynchronizer workOrderResultAynchronizer, IServiceProvider serviceProvider)
+        public CheckWorkOrderDoneBackgroundJob(WorkOrderResultSynchronizer workOrderResultSynchronizer, IServiceProvider serviceProvider)
         {
-            _workOrderResultAynchronizer = workOrderResultAynchronizer;
+            _workOrderResultSynchronizer = workOrderResultSynchronizer;
             _serviceProvider = serviceProvider;
         }
         [UnitOfWork]
@@ -28,7 +28,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         {
             using (CurrentTenant.Change(args.TenantId))
             {
-                await _workOrderResultAynchronizer.SyncWorkOrdersAsync(_serviceProvider, args.WorkOrderId);
+                await _workOrderResultSynchronizer.SyncWorkOrdersAsync(_serviceProvider, args.WorkOrderId);
             }
         }
     }

@@ -22,11 +22,11 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.Packagess
     /// Periodic worker that, across all tenants, finds packages in WaitPackage state and queues one
     /// package state job per work order, staggered in time.
     /// </summary>
-    public class PackageStateAynchronizer :AsyncPeriodicBackgroundWorkerBase
+    public class PackageStateSynchronizer :AsyncPeriodicBackgroundWorkerBase
     {
         protected IDataFilter<IMultiTenant> MultiTenantDataFilter { get; set; }
         public ICurrentTenant CurrentTenant { get; set; }
-        public PackageStateAynchronizer(
+        public PackageStateSynchronizer(
             IDataFilter<IMultiTenant> dataFilter,
           
             AbpAsyncTimer timer,

@@ -6,7 +6,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.Workers
     /// Job payload for syncing work order results; the whole work order is carried in the
     /// arguments.
     /// </summary>
-    public class WorkOrderResultAynchronizerArgs
+    public class WorkOrderResultSynchronizerArgs
     {
         public DeviceMainteabceWorkOrder WorkOrder { get; set; }
     }

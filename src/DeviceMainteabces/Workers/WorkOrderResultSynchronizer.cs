@@ -26,7 +26,7 @@ using System.Threading.Tasks;
 /// <summary>
 /// 工单执行任务同步
 /// </summary>
-public class WorkOrderResultAynchronizer : AsyncPeriodicBackgroundWorkerBase
+public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
 {
 
     /// <summary>
@@ -36,7 +36,7 @@ public class WorkOrderResultAynchronizer : AsyncPeriodicBackgroundWorkerBase
     
     protected ICurrentTenant CurrentTenant { get; }
     /// <inheritdoc />
-    public WorkOrderResultAynchronizer(IDataFilter<IMultiTenant> dataFilter, ICurrentTenant currentTenant,  AbpAsyncTimer timer, IServiceScopeFactory serviceScopeFactory) : base(timer, serviceScopeFactory)
+    public WorkOrderResultSynchronizer(IDataFilter<IMultiTenant> dataFilter, ICurrentTenant currentTenant,  AbpAsyncTimer timer, IServiceScopeFactory serviceScopeFactory) : base(timer, serviceScopeFactory)
     {
         MultiTenantDataFilter = dataFilter;
         CurrentTenant = currentTenant;
