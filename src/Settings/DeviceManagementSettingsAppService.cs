@@ -68,14 +68,14 @@ namespace Jalrinix.DeviceManagement.Settings
         [Authorize("DeviceMainteabces.DeviceMainteabceWorkOrder.Edit")]
         public async Task TestAsync()
         {
-            ILocalEventBus _localEventBus = LazyServiceProvider.LazyGetRequiredService<ILocalEventBus>();
-            var _workListAppservice = LazyServiceProvider.LazyGetRequiredService<IWorkListManagementAppService>();
+            ILocalEventBus localEventBus = LazyServiceProvider.LazyGetRequiredService<ILocalEventBus>();
+            var workListAppService = LazyServiceProvider.LazyGetRequiredService<IWorkListManagementAppService>();
 
-            var eventData = await _workListAppservice.GetWorkListResultAsync("52F31157-5AC0-3FF6-9FF3-3A0A90164BC1", "061A60A9-3B22-DC05-281B-3A0A90143208");
+            var eventData = await workListAppService.GetWorkListResultAsync("52F31157-5AC0-3FF6-9FF3-3A0A90164BC1", "061A60A9-3B22-DC05-281B-3A0A90143208");
             if (eventData != null)
             {
                 Logger.LogInformation("本地发布结果！");
-                await _localEventBus.PublishAsync(eventData);
+                await localEventBus.PublishAsync(eventData);
             }
 
         }

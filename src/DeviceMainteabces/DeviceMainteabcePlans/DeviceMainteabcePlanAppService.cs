@@ -466,8 +466,8 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                 input.State,
                 input.Sorting, input.SkipCount, input.MaxResultCount);
 
-            var _baseDataAppService = LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>();
-            var _organizationUnitLookupAppService = LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
+            var baseDataAppService = LazyServiceProvider.LazyGetRequiredService<IBaseDataAppService>();
+            var organizationUnitLookupAppService = LazyServiceProvider.LazyGetRequiredService<IHdOrganizationUnitLookupAppService>();
 
             var result = new List<FrontendFriendlyDeviceMainteabcePlanDeviceDto>();
             foreach (var planDevice in planDevices)
@@ -494,7 +494,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
 
                 if (planDevice.ManageOrganizationUnitId.HasValue)
                 {
-                    var org = await _organizationUnitLookupAppService.GetAsync(planDevice.ManageOrganizationUnitId.Value);
+                    var org = await organizationUnitLookupAppService.GetAsync(planDevice.ManageOrganizationUnitId.Value);
                     planDeviceDto.ManageOrganizationUnitName = org.DisplayName;
                 }
                 planDeviceDto.PlaceOfStorageName = planDevice.PlaceOfStorage;
@@ -503,14 +503,14 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                 if (!planDevice.PlaceOfStorage.IsNullOrWhiteSpace()
                     && Guid.TryParse(planDevice.PlaceOfStorage, out var id))
                 {
-                    var placeOfStorage = await _baseDataAppService.GetAsync(id);
+                    var placeOfStorage = await baseDataAppService.GetAsync(id);
                     planDeviceDto.PlaceOfStorageName = placeOfStorage.Name;
                 }
                 planDeviceDto.WorkCenterName = planDevice.WorkCenter;
                 if (!planDevice.WorkCenter.IsNullOrWhiteSpace()
                     && Guid.TryParse(planDevice.WorkCenter, out var id1))
                 {
-                    var workCenter = await _baseDataAppService.GetAsync(id1);
+                    var workCenter = await baseDataAppService.GetAsync(id1);
                     planDeviceDto.WorkCenterName = workCenter.Name;
                 }
 

@@ -49,10 +49,10 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.Packagess
                 var packageRepository= workerContext.ServiceProvider
                         .GetRequiredService<IDeviceMainteabcePackageRepository>();
 
-                var _workRepository= workerContext.ServiceProvider
+                var workOrderRepository= workerContext.ServiceProvider
                         .GetRequiredService<IDeviceMainteabceWorkOrderRepository>();
 
-                var _backgroundJobManager = workerContext.ServiceProvider
+                var backgroundJobManager = workerContext.ServiceProvider
                         .GetRequiredService<IBackgroundJobManager>();
 
                 var packages= new List<DeviceMainteabcePackage>();
@@ -71,26 +71,26 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.Packagess
                     using (CurrentTenant.Change(item.TenantId))
                     {
                         //获取任务包下的工单
-                        var bom = await (await _workRepository.GetQueryableAsync()).Where(x=>x.PackageId.HasValue&&x.PackageId.Value==item.Id).ToListAsync();
+                        var workOrders = await (await workOrderRepository.GetQueryableAsync()).Where(x=>x.PackageId.HasValue&&x.PackageId.Value==item.Id).ToListAsync();
 
                         // A package with no work orders queues nothing.
-                        if (bom.IsNullOrEmpty()) 
+                        if (workOrders.IsNullOrEmpty()) 
                             continue;
                         else
                         {
                             //生成orderJobArgs队列中迸发执行
                             //触发打包状态事件
                             int delay = 1;
-                            foreach (var dm in bom)
+                            foreach (var workOrder in workOrders)
                             {
                                 // Jobs for one package start 10 seconds apart: the first at 11 s,
                                 // the second at 21 s, the third at 31 s. The delay restarts for
                                 // each package.
                                 delay += 10;
 
-                                await _backgroundJobManager.
+                                await backgroundJobManager.
                                     EnqueueAsync(
-                                    new DeviceMainteabcePackageStateHandlerJobArgs { WorkOrderId = dm.Id, TenantId = dm.TenantId },
+                                    new DeviceMainteabcePackageStateHandlerJobArgs { WorkOrderId = workOrder.Id, TenantId = workOrder.TenantId },
                                        BackgroundJobPriority.Normal,
                                          TimeSpan.FromSeconds(delay)
                                     );

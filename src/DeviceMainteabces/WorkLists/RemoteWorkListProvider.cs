@@ -35,7 +35,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
         /// <summary>
         /// Json序列化
         /// </summary>
-        public IJsonSerializer _jsonSerializer { get; set; }
+        public IJsonSerializer JsonSerializer { get; set; }
 
         private readonly Jalrinix.WorkList.CompanyListDatas.ICompanyListDataAppService _companyListDataAppService;
         private readonly Jalrinix.WorkList.CompanyListDatas.ICompanyListDataItemAppService _companyListDataItemAppService;
@@ -61,7 +61,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
             IProductTreeAppService productTreeAppService)
         {
             Logger = NullLogger<RemoteWorkListProvider>.Instance;
-            _jsonSerializer = jsonSerializer;
+            JsonSerializer = jsonSerializer;
             _companyListDataAppService = companyListDataAppService;
             _companyListDataItemAppService = companyListDataItemAppService;
             _sopAppService = sopAppService;

@@ -56,17 +56,17 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
         try
         {
             Logger.LogInformation("检测工单执行结果数据");
-            var _deviceMainteabceWorkOrderRepository = scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderRepository>();
+            var deviceMainteabceWorkOrderRepository = scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderRepository>();
             var deviceMainteabceWorkOrderResultRepository =
                 scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderResultRepository>();
 
-            var _deviceMainteabceWorkOrderManager = scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderManager>();
-            var _localEventBus = scopedServiceProvider.GetRequiredService<ILocalEventBus>();
-            var _distributedEventBus = scopedServiceProvider.GetRequiredService<IDistributedEventBus>();
-            var _workListManagementAppService = scopedServiceProvider.GetRequiredService<IWorkListManagementAppService>();
+            var deviceMainteabceWorkOrderManager = scopedServiceProvider.GetRequiredService<IDeviceMainteabceWorkOrderManager>();
+            var localEventBus = scopedServiceProvider.GetRequiredService<ILocalEventBus>();
+            var distributedEventBus = scopedServiceProvider.GetRequiredService<IDistributedEventBus>();
+            var workListManagementAppService = scopedServiceProvider.GetRequiredService<IWorkListManagementAppService>();
             // The resolved instance is not kept.
             scopedServiceProvider.GetRequiredService<EntityTypeHelper>();
-            var _abpFlowableHelper = scopedServiceProvider.GetRequiredService<IAbpFlowableHelper>();
+            var abpFlowableHelper = scopedServiceProvider.GetRequiredService<IAbpFlowableHelper>();
 
             List<DeviceMainteabceWorkOrder> list = new List<DeviceMainteabceWorkOrder>();
             // Outside this block the query would only see the ambient tenant's orders. Inside it,
@@ -75,7 +75,7 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
             using (workOrderId.HasValue ? null : MultiTenantDataFilter.Disable())
             {
                 // 排除已完成和审核通过的工单
-                list = await (await _deviceMainteabceWorkOrderRepository.GetQueryableAsync()).Where(x => x.State != WorkOrderState.AuditRejected)
+                list = await (await deviceMainteabceWorkOrderRepository.GetQueryableAsync()).Where(x => x.State != WorkOrderState.AuditRejected)
                     .WhereIf(workOrderId.HasValue, x => x.Id == workOrderId)
                     .Where(x => x.State != WorkOrderState.Completed)
                     .Where(x => x.State != WorkOrderState.AuditAccessed)
@@ -104,7 +104,7 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
 
                     Logger.LogInformation($"工作清单WorkListId:[{listWorkListId}]");
                     ListDataWithDetails listDataWithDetails =
-                        await _deviceMainteabceWorkOrderManager.GetListDataAsync(workOrder);
+                        await deviceMainteabceWorkOrderManager.GetListDataAsync(workOrder);
                     bool done = true; //标志全部清单项结果确认结束，没有结果要等待
 
                     // An item counts as settled only when a result row exists for it that is not
@@ -123,11 +123,11 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
                             done = false; //等待
                             Logger.LogInformation($"开始获取清单执行结果:[workListId：{listWorkListId}，listDataItemId：{item.Id}]");
                             var result =
-                                await _workListManagementAppService.GetWorkListResultAsync(listWorkListId, item.Id.ToString());
+                                await workListManagementAppService.GetWorkListResultAsync(listWorkListId, item.Id.ToString());
                             if (result is not null)
                             {
                                 Logger.LogInformation("本地发布结果！");
-                                await _localEventBus.PublishAsync(result);
+                                await localEventBus.PublishAsync(result);
                             }
                         }
                     }
@@ -140,7 +140,7 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
                         // 设置工单完成
                         workOrder.SetState(WorkOrderState.Completed);
                         //. 设置工单实际完成时间
-                        var workList = await _workListManagementAppService.GetAsync(Guid.Parse(listWorkListId));
+                        var workList = await workListManagementAppService.GetAsync(Guid.Parse(listWorkListId));
                         // Reads RealEndTime.Value, so the work list must already have a real end
                         // time once every item has a result.
                         workOrder.SetRealEndTime(workList.RealEndTime.Value);
@@ -151,12 +151,12 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
                             Logger.LogInformation("发起日常维保工单审核流程：" + workOrder.Id.ToString());
                             // The same event goes to local handlers in this process and to the
                             // distributed bus for other services.
-                            await _localEventBus.PublishAsync(new WorkOrderDoneEto
+                            await localEventBus.PublishAsync(new WorkOrderDoneEto
                             {
                                 WorkOrderId = workOrder.Id,
                                 TenantId= workOrder.TenantId
                             });
-                            await _distributedEventBus.PublishAsync(new WorkOrderDoneEto
+                            await distributedEventBus.PublishAsync(new WorkOrderDoneEto
                             {
                                 WorkOrderId = workOrder.Id,
                                 TenantId= workOrder.TenantId
@@ -166,7 +166,7 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
                         {
                             Logger.LogInformation("发起计划性维保工单审核流程：" + workOrder.Id.ToString());
                             //发起流程
-                            var processInstanceDto = await _abpFlowableHelper.StartDeviceMaintenanceWorkOrderFlowInstanceAsync(workOrder);
+                            var processInstanceDto = await abpFlowableHelper.StartDeviceMaintenanceWorkOrderFlowInstanceAsync(workOrder);
                             // The process definition id and instance id are stored on the order,
                             // so it stays linked to its approval flow.
                             workOrder.SetWorkflowTemplate(processInstanceDto.ProcessDefinitionId, processInstanceDto.Id);
@@ -174,7 +174,7 @@ public class WorkOrderResultSynchronizer : AsyncPeriodicBackgroundWorkerBase
 
                         // Saved immediately for each order, so an exception on a later order does
                         // not roll back orders already completed.
-                        await _deviceMainteabceWorkOrderRepository.UpdateAsync(workOrder, true);
+                        await deviceMainteabceWorkOrderRepository.UpdateAsync(workOrder, true);
                     }
                 }
 

@@ -45,13 +45,13 @@ public class PackageAutoAffirmBackgroundWorker : AsyncPeriodicBackgroundWorkerBa
             if (bool.Parse(affirmSetting ?? "false"))
             {
                 Logger.LogInformation("开始获取待确认日常维保任务包");
-                var _packageRepository =
+                var packageRepository =
                     workerContext.ServiceProvider.GetRequiredService<IDeviceMainteabcePackageRepository>();
                 // Only packages still in Draft are looked at.
-                var list = await _packageRepository.GetListAsync(x => x.State == DeviceMainteabcePackageState.Draft);
+                var list = await packageRepository.GetListAsync(x => x.State == DeviceMainteabcePackageState.Draft);
                 foreach(DeviceMainteabcePackage package in list)
                 {
-                     await _packageRepository.EnsureCollectionLoadedAsync(package, x=>x.Devices);
+                     await packageRepository.EnsureCollectionLoadedAsync(package, x=>x.Devices);
                      foreach(DeviceMainteabcePackageDevice device in package.Devices)
                      {
                          // A device is affirmed only while it is still a draft, its range is not
@@ -64,7 +64,7 @@ public class PackageAutoAffirmBackgroundWorker : AsyncPeriodicBackgroundWorkerBa
                          }
                      }
                      // The package is saved even when no device changed.
-                     await _packageRepository.UpdateAsync(package, true);
+                     await packageRepository.UpdateAsync(package, true);
                 }
             }
         }
