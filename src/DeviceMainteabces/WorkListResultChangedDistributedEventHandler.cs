@@ -143,7 +143,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                        workOrderGuidId,
                        listDataItemId,
                        eventData.Result.CompletedTime,
-                       (WorkOrderResultState)Enum.Parse(typeof(WorkOrderResultState), ((int)eventData.Result.ResultState).ToString()),
+                       (WorkOrderResultState)eventData.Result.ResultState,
                        eventData.Result.Remark,
                        eventData.WorkList.TenantId
                        );

@@ -450,9 +450,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                 planDeviceWithDetails.Add(planDeviceWithDetail);
             }
 
-            var pagedResult = new PagedResultDto<DeviceMainteabcePlanDeviceWithDetailDto>(count, planDeviceWithDetails);
-
-            return pagedResult;
+            return new PagedResultDto<DeviceMainteabcePlanDeviceWithDetailDto>(count, planDeviceWithDetails);
         }
 
         public async Task<PagedResultDto<FrontendFriendlyDeviceMainteabcePlanDeviceDto>>
@@ -517,9 +515,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                 result.Add(planDeviceDto);
             }
 
-            var pagedResult = new PagedResultDto<FrontendFriendlyDeviceMainteabcePlanDeviceDto>(count, result);
-
-            return pagedResult;
+            return new PagedResultDto<FrontendFriendlyDeviceMainteabcePlanDeviceDto>(count, result);
         }
     }
 }

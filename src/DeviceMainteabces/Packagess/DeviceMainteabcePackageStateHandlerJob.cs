@@ -56,7 +56,7 @@ public class DeviceMainteabcePackageStateHandlerJob : AsyncBackgroundJob<DeviceM
           device =  workOrder.Devices.FirstOrDefault();
         }
 
-        var pkg = await _deviceMainteabcePackageRepository.GetAsync((Guid)workOrder.PackageId);
+        var pkg = await _deviceMainteabcePackageRepository.GetAsync(workOrder.PackageId.Value);
         await _deviceMainteabcePackageRepository.EnsureCollectionLoadedAsync(pkg, x => x.Devices);
 
         var d = pkg.Devices.FirstOrDefault(x => x.DeviceId == device.DeviceId);
