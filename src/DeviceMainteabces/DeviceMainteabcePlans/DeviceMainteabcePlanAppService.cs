@@ -162,11 +162,11 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                     }
                     else if (topDeviceIds.Count > 1)
                     {
-                        var res = deviceAllList.Where(x => topDeviceIds.Contains(x.Id));
+                        var topDevices = deviceAllList.Where(x => topDeviceIds.Contains(x.Id));
                         List<string> strings = new List<string>();
-                        foreach (var deviceR in res)
+                        foreach (var topDevice in topDevices)
                         {
-                            strings.Add($"[{deviceR.Name}({deviceR.Code})]");
+                            strings.Add($"[{topDevice.Name}({topDevice.Code})]");
                         }
                         throw new UserFriendlyException($"该设备[{device.Name}({device.Code})]被设备{strings.JoinAsString("-")}重复绑定", logLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
                     }
@@ -212,14 +212,14 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                     // The first segment of a node's dotted Code is the root node's code. For
                     // example, a node coded "A.B.C" resolves to the node coded "A", whose device
                     // is then walked upward again.
-                    var node1 = trees.FirstOrDefault(x => x.Code == node.Code.Split('.').First());
-                    if (node1 != null)
+                    var rootNode = trees.FirstOrDefault(x => x.Code == node.Code.Split('.').First());
+                    if (rootNode != null)
                     {
                         // Recursion continues from the root's device, so nested bindings climb
                         // until a device with no non-root node is reached. The same top id can be
                         // added more than once when a device sits in several branches under one
                         // root; the caller's wrapper keeps it once.
-                        GetTopDeviceId(trees, devices, node1.DeviceId.Value, topIds);
+                        GetTopDeviceId(trees, devices, rootNode.DeviceId.Value, topIds);
                     }
                     else
                     {
@@ -386,28 +386,28 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
             // page item at a time.
             var finalDevices = devices.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
             var planDeviceWithWorkOrders = new List<DeviceMainteabcePlanDeviceWithWorkOrderDetailDto>();
-            foreach (var dm in finalDevices)
+            foreach (var planDevice in finalDevices)
             {
-                DeviceMainteabcePlanDeviceWithWorkOrderDetailDto p = new()
+                DeviceMainteabcePlanDeviceWithWorkOrderDetailDto planDeviceWithWorkOrder = new()
                 {
-                    DeviceMainteabcePlanDevice = ObjectMapper.Map<DeviceMainteabcePlanDevice, DeviceMainteabcePlanDeviceDto>(dm)
+                    DeviceMainteabcePlanDevice = ObjectMapper.Map<DeviceMainteabcePlanDevice, DeviceMainteabcePlanDeviceDto>(planDevice)
                 };
-                if (dm.DeviceReviewId.HasValue)
+                if (planDevice.DeviceReviewId.HasValue)
                 {
-                    var deviceReview = await _deviceReviewRepository.GetAsync(dm.DeviceReviewId.Value);
+                    var deviceReview = await _deviceReviewRepository.GetAsync(planDevice.DeviceReviewId.Value);
                     if (deviceReview.DeviceMainteabceId.HasValue)
                     {
-                        var mentence = await LazyServiceProvider.LazyGetRequiredService<IDeviceMainteabceAppService>()
+                        var deviceMainteabce = await LazyServiceProvider.LazyGetRequiredService<IDeviceMainteabceAppService>()
                             .GetAsync(deviceReview.DeviceMainteabceId.Value);
-                        p.DeviceMainteabce = mentence;
+                        planDeviceWithWorkOrder.DeviceMainteabce = deviceMainteabce;
                         // Only the first work order found for the maintenance record is returned;
                         // when none exists, null is mapped.
                         var workOrder = await LazyServiceProvider.LazyGetRequiredService<IDeviceMainteabceWorkOrderRepository>()
                             .FirstOrDefaultAsync(x => x.DeviceMainteabceId == deviceReview.DeviceMainteabceId.Value);
-                        p.DeviceMainteabceWorkOrder = ObjectMapper.Map<DeviceMainteabceWorkOrder, DeviceMainteabceWorkOrderDto>(workOrder);
+                        planDeviceWithWorkOrder.DeviceMainteabceWorkOrder = ObjectMapper.Map<DeviceMainteabceWorkOrder, DeviceMainteabceWorkOrderDto>(workOrder);
                     }
                 }
-                planDeviceWithWorkOrders.Add(p);
+                planDeviceWithWorkOrders.Add(planDeviceWithWorkOrder);
             }
             return new PagedResultDto<DeviceMainteabcePlanDeviceWithWorkOrderDetailDto>(
                     devices.Count(),
@@ -499,16 +499,16 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.DeviceMainteabcePlans
                 // Storage place and work center may hold a base-data id or plain text. Only values
                 // that parse as a Guid are looked up by name; other values are shown as stored.
                 if (!planDevice.PlaceOfStorage.IsNullOrWhiteSpace()
-                    && Guid.TryParse(planDevice.PlaceOfStorage, out var id))
+                    && Guid.TryParse(planDevice.PlaceOfStorage, out var placeOfStorageId))
                 {
-                    var placeOfStorage = await baseDataAppService.GetAsync(id);
+                    var placeOfStorage = await baseDataAppService.GetAsync(placeOfStorageId);
                     planDeviceDto.PlaceOfStorageName = placeOfStorage.Name;
                 }
                 planDeviceDto.WorkCenterName = planDevice.WorkCenter;
                 if (!planDevice.WorkCenter.IsNullOrWhiteSpace()
-                    && Guid.TryParse(planDevice.WorkCenter, out var id1))
+                    && Guid.TryParse(planDevice.WorkCenter, out var workCenterId))
                 {
-                    var workCenter = await baseDataAppService.GetAsync(id1);
+                    var workCenter = await baseDataAppService.GetAsync(workCenterId);
                     planDeviceDto.WorkCenterName = workCenter.Name;
                 }
 
