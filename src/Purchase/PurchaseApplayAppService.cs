@@ -50,23 +50,23 @@ namespace Jalrinix.DeviceManagement.Purchase
         public async Task<CreateUpdatePurchaseApplayDto> GetPurchaseApplayAsync(Guid[] ids)
         {
             // Unknown ids are skipped silently; only when none of them exist is an error raised.
-            List<DeviceMainteabceWorkOrder> entitys = new();
+            List<DeviceMainteabceWorkOrder> entities = new();
             foreach (var id in ids)
             {
                 var entity = await _deviceMainteabceWorkOrderRepository.FindAsync(id);
                 if (entity != null)
                 {
-                    entitys.Add(entity);
+                    entities.Add(entity);
                 }
             }
-            if (entitys.Count == 0)
+            if (entities.Count == 0)
             {
                 throw new UserFriendlyException("当前查询无数据!");
             }
 
             List<CreateUpdatePurchaseApplayBusinessDto> orders = new();
             List<CreateUpdatePurchaseApplayItemDto> items = new();
-            foreach (var entity in entitys)
+            foreach (var entity in entities)
             {
                 orders.Add(new()
                 {
@@ -149,7 +149,7 @@ namespace Jalrinix.DeviceManagement.Purchase
                 ApplayName = "计划维保-物料采购申请",
                 BusinessType = 2,
                 PlanUseTime = DateTime.Now,
-                DepartmentId = entitys[0].OrganizationUnitId,
+                DepartmentId = entities[0].OrganizationUnitId,
                 UrgencyLevel = "普通",
                 Status = 0,
                 Orders = orders,
