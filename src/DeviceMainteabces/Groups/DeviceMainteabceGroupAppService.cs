@@ -103,8 +103,8 @@ public class DeviceMainteabceGroupAppService : DeviceManagementAppService, IDevi
 
         // A match on the group's own id is allowed, so saving without renaming does not fail the
         // uniqueness check.
-        var group1 = await _deviceMainteabceGroupRepository.FindAsync(x => x.Name == input.Name);
-        if (group1 != null && group1.Id != group.Id)
+        var sameNameGroup = await _deviceMainteabceGroupRepository.FindAsync(x => x.Name == input.Name);
+        if (sameNameGroup != null && sameNameGroup.Id != group.Id)
         {
             throw new UserFriendlyException($"名称为{input.Name}的分组已存在！");
         }
