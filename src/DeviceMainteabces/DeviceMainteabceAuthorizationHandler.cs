@@ -33,15 +33,15 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                 if (resource.OrganizationUnitId.HasValue)
                 {
                     //获取当前用户并核对部门权限
-                    var userid = context.User.FindUserId();
-                    if (!userid.HasValue)
+                    var userId = context.User.FindUserId();
+                    if (!userId.HasValue)
                     {
                         // Fail marks the requirement as failed for the whole evaluation, so no
                         // other handler can allow this operation afterwards.
                         context.Fail();
                         return;
                     }
-                    var userDepts = await _userAppService.GetOrganizationUnitsAsync(userid.Value, false);
+                    var userDepts = await _userAppService.GetOrganizationUnitsAsync(userId.Value, false);
                     // A user with no departments cannot match any department, so this fails early
                     // without building the Id list.
                     if (!userDepts.Any())

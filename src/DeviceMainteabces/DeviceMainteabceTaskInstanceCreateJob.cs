@@ -128,12 +128,12 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                 });
                 // One child entry per device group, all parented to the package id. Devices with a
                 // null Group still form their own group.
-                var pagesByGroup = dmp.Devices.GroupBy(x => x.Group).ToList();
-                foreach (var pages in pagesByGroup)
+                var deviceGroups = dmp.Devices.GroupBy(x => x.Group).ToList();
+                foreach (var deviceGroup in deviceGroups)
                 {
                     // A group from GroupBy always has at least one element, so first is never null
                     // here; the group's times come from its first device only.
-                    var first = pages.FirstOrDefault();
+                    var first = deviceGroup.FirstOrDefault();
                     await _taskInstanceAppService.CreateOrUpdateAsync(new CreateTaskInstanceDto()
                     {
                         SourceTaskId = dm.Id,
@@ -145,17 +145,17 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                         StartTime = first.Begin,
                         EndTime = first.End,
                         Remarks = dm.Name ?? "",
-                        Status = GetPackageGroupState(pages.ToList()),
+                        Status = GetPackageGroupState(deviceGroup.ToList()),
                         ExtraProperties = new Dictionary<string, string>()
                     {
                      { "Type" , "TaskPackage"  },
-                     {"State",GetPackageGroupState(pages.ToList()).GetDescription() },
+                     {"State",GetPackageGroupState(deviceGroup.ToList()).GetDescription() },
                      {"WorkListId",null},
                      {"Executor","" },
-                     {"TotalCount" , pages.Count().ToString()},
-                     {"ProcessedCount" , pages.Count(x=>x.State==Packages.DeviceMainteabcePackageState.离开设备||x.State==Packages.DeviceMainteabcePackageState.完成).ToString()},
-                     {"ProcessingCount" , pages.Count(x=>x.State==Packages.DeviceMainteabcePackageState.进入设备).ToString()},
-                     {"PendingCount" , pages.Count(x=>x.State==Packages.DeviceMainteabcePackageState.生成任务).ToString()},
+                     {"TotalCount" , deviceGroup.Count().ToString()},
+                     {"ProcessedCount" , deviceGroup.Count(x=>x.State==Packages.DeviceMainteabcePackageState.离开设备||x.State==Packages.DeviceMainteabcePackageState.完成).ToString()},
+                     {"ProcessingCount" , deviceGroup.Count(x=>x.State==Packages.DeviceMainteabcePackageState.进入设备).ToString()},
+                     {"PendingCount" , deviceGroup.Count(x=>x.State==Packages.DeviceMainteabcePackageState.生成任务).ToString()},
                     },
                         OrganizationUnitIds = new List<Guid>() { dm.OrganizationUnitId!.Value },
 

@@ -47,7 +47,7 @@ public class DeviceMainteabceWorkOrderLookupAppService(
     {
         // Every filter and the sort order go straight to the repository. Nothing is paged, so
         // every matching plan is returned.
-        var devices = await _deviceMainteabceRepository.GetListAllAsync(
+        var deviceMainteabces = await _deviceMainteabceRepository.GetListAllAsync(
             input.Filter,
             input.OrganizationUnitId,
             input.SystemTypeId,
@@ -61,7 +61,7 @@ public class DeviceMainteabceWorkOrderLookupAppService(
             input.Sorting);
 
         // Select options carry only Id, Name and Description, which keeps the payload small.
-        var result = devices.Select(x => new DeviceMainteabceSelectOptionDto
+        var result = deviceMainteabces.Select(x => new DeviceMainteabceSelectOptionDto
         {
             Id = x.Id,
             Name = x.Name,
@@ -137,7 +137,7 @@ public class DeviceMainteabceWorkOrderLookupAppService(
 
         // The unit list is sent only when OnlyMyself is true. Otherwise an empty list is passed,
         // so the unit choice above has no effect.
-        var workOrder = await _deviceMainteabceWorkOrderRepository.StatisticsAsync(
+        var statistics = await _deviceMainteabceWorkOrderRepository.StatisticsAsync(
             CurrentUser.GetId(), //用户Id
             input.Filter,
             input.WorkOrderType,
@@ -150,6 +150,6 @@ public class DeviceMainteabceWorkOrderLookupAppService(
             input.End.End()
         );
 
-        return ObjectMapper.Map<WorkOrderStatisticsData, WorkOrderStatisticsDataDto>(workOrder);
+        return ObjectMapper.Map<WorkOrderStatisticsData, WorkOrderStatisticsDataDto>(statistics);
     }
 }

@@ -41,9 +41,9 @@ public class DeviceMainteabceWorkOrderResultAppService(
     public async Task<ListResultDto<DeviceMainteabceWorkOrderResultDto>> GetListByWorkOrderAsync(Guid workOrderId)
     {
         // Loads the recorded results belonging to this one work order.
-        var noticeOrderResultWithNavigationLists = await _deviceMainteabceWorkOrderResultRepository.GetListAsync(workOrderId);
+        var workOrderResults = await _deviceMainteabceWorkOrderResultRepository.GetListAsync(workOrderId);
 
-        var workOrderResultDtos = ObjectMapper.Map<List<DeviceMainteabceWorkOrderResult>, List<DeviceMainteabceWorkOrderResultDto>>(noticeOrderResultWithNavigationLists);
+        var workOrderResultDtos = ObjectMapper.Map<List<DeviceMainteabceWorkOrderResult>, List<DeviceMainteabceWorkOrderResultDto>>(workOrderResults);
 
         // The work order's checklist items are loaded and mapped separately. Each result is then
         // joined to its item by id.

@@ -84,7 +84,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
         public virtual async Task HandleEventAsync(SubmitWorkListItemResultEventData eventData)
         {
 
-            var surlResults = await _deviceMainteabceWorkOrderResults.GetQueryableAsync();
+            var resultQueryable = await _deviceMainteabceWorkOrderResults.GetQueryableAsync();
             // The lock key is a constant string, so handling is serialized within this process
             // only. Because the handler awaits nothing inside, all async calls below are blocked
             // on with Result or GetResult.
@@ -193,7 +193,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces
                     // This counts results for the other items of the order. It reads through a
                     // queryable taken before the insert, so the current item is excluded
                     // explicitly and added back as +1 below.
-                    var thisWorkOrderResults = surlResults.Where(x => x.WorkOrderId == workOrderGuidId && x.ListDataItemId != listDataItemId).ToDynamicListAsync().Result;
+                    var thisWorkOrderResults = resultQueryable.Where(x => x.WorkOrderId == workOrderGuidId && x.ListDataItemId != listDataItemId).ToDynamicListAsync().Result;
                     if (!eventData.Result.CoExecutors.IsNullOrEmpty())
                     {
                         List<DeviceMainteabceWorkOrderTeamworker> teamworkers = new List<DeviceMainteabceWorkOrderTeamworker>();

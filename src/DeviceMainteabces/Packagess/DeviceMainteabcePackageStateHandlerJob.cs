@@ -59,26 +59,26 @@ public class DeviceMainteabcePackageStateHandlerJob : AsyncBackgroundJob<DeviceM
         var pkg = await _deviceMainteabcePackageRepository.GetAsync(workOrder.PackageId.Value);
         await _deviceMainteabcePackageRepository.EnsureCollectionLoadedAsync(pkg, x => x.Devices);
 
-        var d = pkg.Devices.FirstOrDefault(x => x.DeviceId == device.DeviceId);
-        if (d != null)
+        var packageDevice = pkg.Devices.FirstOrDefault(x => x.DeviceId == device.DeviceId);
+        if (packageDevice != null)
         {
           // Only InProgress, Completed and Confirmed change the package device's state. Any other
           // order state leaves it as it is.
           if (workOrder.State == WorkOrderState.InProgress)
           {
-            d.SetState(DeviceMainteabcePackageState.Working);
+            packageDevice.SetState(DeviceMainteabcePackageState.Working);
           }
           if (workOrder.State == WorkOrderState.Completed)
           {
-            d.SetState(DeviceMainteabcePackageState.Completed);
+            packageDevice.SetState(DeviceMainteabcePackageState.Completed);
           }
           if (workOrder.State == WorkOrderState.Confirmed)
           {
-            d.SetState(DeviceMainteabcePackageState.Finish);
+            packageDevice.SetState(DeviceMainteabcePackageState.Finish);
           }
           // The package's overall state is recomputed from its devices after one device changes.
           pkg.SyncState();
-          Logger.LogWarning($"当前状态:{d.State}");
+          Logger.LogWarning($"当前状态:{packageDevice.State}");
         }
         // The package is saved even when no matching device was found.
         await _deviceMainteabcePackageRepository.UpdateAsync(pkg);
