@@ -93,14 +93,14 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
             var list = detail.List;
             var items = detail.Items;
 
-            var d = new CompanyListDataWithDetails();
+            var result = new CompanyListDataWithDetails();
             // The list keeps the requested id, not the SOP's own id, and is created for the
             // current tenant, which may be null on the host side.
-            d.List = new CompanyListData(id, list.Name, list.BusinessName, true, list.Description, list.SourceListDataId, list.SourceListType, list.CategoryId, CurrentTenant.Id);
+            result.List = new CompanyListData(id, list.Name, list.BusinessName, true, list.Description, list.SourceListDataId, list.SourceListType, list.CategoryId, CurrentTenant.Id);
 
             // Items are projected lazily; each enumeration re-runs the projection and creates new
             // item objects, so materialize before comparing or storing them.
-            d.Items = items.Select(x =>
+            result.Items = items.Select(x =>
 
             {
                 // The last two item fields start as empty strings; local results are filled in
@@ -108,7 +108,7 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
                 return new CompanyListDataItem(x.Id, x.CompanyListDataId, x.Group, x.Name, x.Description, x.Sort, CurrentTenant.Id, "", "");
             });
 
-            return d;
+            return result;
         }
 
         /// <summary>
@@ -135,16 +135,16 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
             // taken as one snapshot.
             var items = await _companyListDataAppService.GetItemsAsync(id);
 
-            var d = new CompanyListDataWithDetails();
-            d.List = new CompanyListData(id, listData.Name, listData.BusinessName, true, listData.Description, listData.SourceListDataId, listData.SourceListType, listData.CategoryId, CurrentTenant.Id);
+            var result = new CompanyListDataWithDetails();
+            result.List = new CompanyListData(id, listData.Name, listData.BusinessName, true, listData.Description, listData.SourceListDataId, listData.SourceListType, listData.CategoryId, CurrentTenant.Id);
 
-            d.Items = items.Items.Select(x =>
+            result.Items = items.Items.Select(x =>
 
             {
                 return new CompanyListDataItem(x.Id, x.CompanyListDataId, x.Group, x.Name, x.Description, x.Sort, CurrentTenant.Id, "", "");
             });
 
-            return d;
+            return result;
         }
 
         /// <summary>
@@ -169,18 +169,18 @@ namespace Jalrinix.DeviceManagement.DeviceMainteabces.WorkLists
             var list = detail.List;
             var items = detail.Items;
 
-            var d = new CompanyListDataWithDetails();
+            var result = new CompanyListDataWithDetails();
             // The list id is the source list id passed in, so the clone maps back to the company
             // list it came from.
-            d.List = new CompanyListData(sourceListDataId, list.Name, list.BusinessName, true, list.Description, list.SourceListDataId, list.SourceListType, list.CategoryId, CurrentTenant.Id);
+            result.List = new CompanyListData(sourceListDataId, list.Name, list.BusinessName, true, list.Description, list.SourceListDataId, list.SourceListType, list.CategoryId, CurrentTenant.Id);
 
-            d.Items = items.Select(x =>
+            result.Items = items.Select(x =>
 
             {
                 return new CompanyListDataItem(x.Id, x.CompanyListDataId, x.Group, x.Name, x.Description, x.Sort, CurrentTenant.Id, "", "");
             });
 
-            return d;
+            return result;
         }
 
         /// <summary>
