@@ -9,7 +9,7 @@ namespace Jalrinix.DeviceManagement.ProductTemplates;
 public interface IProductTemplateAppService : IApplicationService
 {
     Task<ProductTemplateDto> CreateAsync(CreateProductTemplateDto input);
-    Task<ProductTemplateDto> UpdateAsync(Guid id, UpdateProductTempalteDto input);
+    Task<ProductTemplateDto> UpdateAsync(Guid id, UpdateProductTemplateDto input);
     Task DeleteAsync(Guid id);
     Task<ProductTemplateDto> GetAsync(Guid id);
     Task<ListResultDto<ProductTemplateDto>> GetByIdsAsync(List<Guid> ids);

@@ -55,8 +55,8 @@ namespace Jalrinix.DeviceManagement.ProductTemplates
         /// <returns></returns>
         private async Task CheckProductNameExistsAsync(string productName)
         {
-            var producTtemplate = await _productTemplateRepository.FindAsync(t => t.ProductName == productName);
-            if (producTtemplate != null)
+            var productTemplate = await _productTemplateRepository.FindAsync(t => t.ProductName == productName);
+            if (productTemplate != null)
             {
                 throw new UserFriendlyException(L["ProductTemplateAlreadyExists"]);
             }
@@ -72,8 +72,8 @@ namespace Jalrinix.DeviceManagement.ProductTemplates
             await CheckProductNameExistsAsync(input.ProductName);
             if(input.ProductCategoryId != null)
             {
-                var obj = await _productCategories.FindAsync(input.ProductCategoryId.Value);
-                if(obj == null)
+                var productCategory = await _productCategories.FindAsync(input.ProductCategoryId.Value);
+                if(productCategory == null)
                 {
                     throw new UserFriendlyException(L["ProductCategoryNotFound",input.ProductCategoryId.Value.ToString()]);
                 }
@@ -113,9 +113,9 @@ CurrentTenant.Id);
             {
                 throw new UserFriendlyException(L["DeleteProuctTemplateInstanceError"]);
             }            
-            var treeTemplatenodes = await _productTreeTemplateRepository.GetWithChildrenAsync(productTemplate.ProductTreeTemplateId);
+            var treeTemplateNodes = await _productTreeTemplateRepository.GetWithChildrenAsync(productTemplate.ProductTreeTemplateId);
             // 基于此体下树节点除根节点必须全部为空           
-            if (treeTemplatenodes.Count > 1)
+            if (treeTemplateNodes.Count > 1)
             {
                 throw new UserFriendlyException(L["DeleteProuctTemplateError"]);
             }                   
@@ -147,41 +147,41 @@ CurrentTenant.Id);
         public async Task<PagedResultDto<ProductTemplateDto>> GetListAsync(GetProductTemplateInput input)
         {
             int totalCount = await _productTemplateRepository.GetCountAsync(input.Filter);
-            var productTemplate = await _productTemplateRepository.GetListAsync(input.Filter,input.SkipCount,input.MaxResultCount);
-            return new PagedResultDto<ProductTemplateDto>(totalCount,productTemplate.Select(t=> MapTo(t)).ToList());
+            var productTemplates = await _productTemplateRepository.GetListAsync(input.Filter,input.SkipCount,input.MaxResultCount);
+            return new PagedResultDto<ProductTemplateDto>(totalCount,productTemplates.Select(t=> MapTo(t)).ToList());
         }
 
         [Authorize("ProductTreeManagement.ProductTemplate.Edit")]
-        public async Task<ProductTemplateDto> UpdateAsync(Guid id, UpdateProductTempalteDto input)
+        public async Task<ProductTemplateDto> UpdateAsync(Guid id, UpdateProductTemplateDto input)
         {
-            var producTtemplate = await _productTemplateRepository.GetAsync(id);
-            if(producTtemplate.ProductName!=input.ProductName)
+            var productTemplate = await _productTemplateRepository.GetAsync(id);
+            if(productTemplate.ProductName!=input.ProductName)
             {
                 await CheckProductNameExistsAsync(input.ProductName);
-                var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(producTtemplate.ProductTreeTemplateId);
+                var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(productTemplate.ProductTreeTemplateId);
                 productTreeTemplate.SetNodeName(input.ProductName);
                 await _productTreeTemplateRepository.UpdateAsync(productTreeTemplate);
             }
-            producTtemplate.Update(input.ProductName,input.ProductNumber,input.ProductVersion,input.PositionNumber,input.ProductType,input.ProductCategoryId);
-            producTtemplate = await _productTemplateRepository.UpdateAsync(producTtemplate);
-            return MapTo(producTtemplate);
+            productTemplate.Update(input.ProductName,input.ProductNumber,input.ProductVersion,input.PositionNumber,input.ProductType,input.ProductCategoryId);
+            productTemplate = await _productTemplateRepository.UpdateAsync(productTemplate);
+            return MapTo(productTemplate);
         }
       [UnitOfWork]
         public async Task CreateInstanceAsync(Guid id,CreateProductInstanceDto input)
         {
             // 根据id查询出产品体
-            var producTtemplate = await _productTemplateRepository.GetAsync(id);
-            var tree = await _productTreeTemplateRepository.FindAsync(producTtemplate.ProductTreeTemplateId);
+            var productTemplate = await _productTemplateRepository.GetAsync(id);
+            var tree = await _productTreeTemplateRepository.FindAsync(productTemplate.ProductTreeTemplateId);
             if (tree == null)
             {
                 throw new UserFriendlyException(L["NotFoundProductTree"]);
             }           
-            int totalCount  =await _productRepository.GetCountByTemplateIdAsync(producTtemplate.Id);
+            int totalCount  =await _productRepository.GetCountByTemplateIdAsync(productTemplate.Id);
             // 基于产品名称按数量产生产品体,序号接在已有数量之后
             for (int i = 0; i < input.Number; i++)
             {
-                var  name = $"{producTtemplate.ProductName}◇{i+ totalCount + 1}";
-                await _productTemplateManager.CopyToProductAsync(producTtemplate,name);
+                var  name = $"{productTemplate.ProductName}◇{i+ totalCount + 1}";
+                await _productTemplateManager.CopyToProductAsync(productTemplate,name);
             }
         }
 

@@ -89,15 +89,15 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
             CurrentTenant.Id
         );
 
-        List<OptionalDeviceVersionTemplate> accessoriesVersionDtos = new List<OptionalDeviceVersionTemplate>();
+        List<OptionalDeviceVersionTemplate> optionalDeviceVersions = new List<OptionalDeviceVersionTemplate>();
         if (input.OptionalDeviceVersionDtos != null)
         {
             foreach (var optionalDeviceVersionDto in input.OptionalDeviceVersionDtos)
             {
-                accessoriesVersionDtos.Add(new OptionalDeviceVersionTemplate(GuidGenerator.Create(), optionalDeviceVersionDto.DeviceName, optionalDeviceVersionDto.DeviceBrand, optionalDeviceVersionDto.DeviceVersion, model.Id));
+                optionalDeviceVersions.Add(new OptionalDeviceVersionTemplate(GuidGenerator.Create(), optionalDeviceVersionDto.DeviceName, optionalDeviceVersionDto.DeviceBrand, optionalDeviceVersionDto.DeviceVersion, model.Id));
             }
         }
-        model.SetAccessoriesVersion(accessoriesVersionDtos);
+        model.SetAccessoriesVersion(optionalDeviceVersions);
 
         // A node without a parent is rejected, so this method never creates a root; the check sits
         // after the accessories are built but before any insert or code change.
@@ -140,14 +140,14 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
         // For a root node, the node's own code is refreshed; otherwise the parent's is, because
         // the node is about to disappear.
-        var profactorId = id;
+        var changedNodeId = id;
         if (productTreeTemplate.ParentId != null)
         {
             //修改父节点的编码
-            profactorId =(Guid)productTreeTemplate.ParentId!;
+            changedNodeId = productTreeTemplate.ParentId.Value;
         }
 
-        await _productManager.ProductUpdateCodeAsync(profactorId, ProductUpdateState.ChangeProduct);
+        await _productManager.ProductUpdateCodeAsync(changedNodeId, ProductUpdateState.ChangeProduct);
         await _productTreeTemplateRepository.DeleteAsync(id);
 
 
@@ -191,13 +191,13 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
             return;
         }
 
-        var temp=ObjectMapper.Map<List<ProductTreeTemplate>, List<ProductTreeTemplateChildrenDto>>(children);
+        var childrenDtos=ObjectMapper.Map<List<ProductTreeTemplate>, List<ProductTreeTemplateChildrenDto>>(children);
 
         //添加至结果集
-        childrenAllList.AddRange(temp);
+        childrenAllList.AddRange(childrenDtos);
 
         //查询下一级子节点
-        foreach (var productTreeTemplateDto in temp)
+        foreach (var productTreeTemplateDto in childrenDtos)
         {
             await GetChildrenListByParentIdAsync(productTreeTemplateDto.Id, productTreeTemplateDto.Children);
         }
@@ -252,16 +252,16 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
         // The accessory versions are rebuilt with fresh Ids each time, so the input replaces the
         // whole set; a null input gives an empty set.
-        List<OptionalDeviceVersionTemplate> accessoriesVersionDtos = new List<OptionalDeviceVersionTemplate>();
+        List<OptionalDeviceVersionTemplate> optionalDeviceVersions = new List<OptionalDeviceVersionTemplate>();
         if (input.OptionalDeviceVersionDtos != null)
         {
             foreach (var optionalDeviceVersionDto in input.OptionalDeviceVersionDtos)
             {
-                accessoriesVersionDtos.Add(new OptionalDeviceVersionTemplate(GuidGenerator.Create(), optionalDeviceVersionDto.DeviceName, optionalDeviceVersionDto.DeviceBrand, optionalDeviceVersionDto.DeviceVersion, model.Id));
+                optionalDeviceVersions.Add(new OptionalDeviceVersionTemplate(GuidGenerator.Create(), optionalDeviceVersionDto.DeviceName, optionalDeviceVersionDto.DeviceBrand, optionalDeviceVersionDto.DeviceVersion, model.Id));
 
             }
         }
-        model.SetAccessoriesVersion(accessoriesVersionDtos);
+        model.SetAccessoriesVersion(optionalDeviceVersions);
         // The code refresh for this node runs before the node update is saved.
         await _productManager.ProductUpdateCodeAsync(id, ProductUpdateState.ChangeProduct);
         model = await _productTreeTemplateRepository.UpdateAsync(model);
@@ -298,22 +298,22 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
     {
         Check.NotNull(input.List, nameof(input.List));
         Check.NotNullOrEmpty(input.Items, nameof(input.Items));
-        var productTreeTemplateDto = await _productTreeTemplateRepository.GetAsync(input.List.ProductTreeTemplateId);
+        var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(input.List.ProductTreeTemplateId);
 
         // A given list Id means an update: the list and items with an Id are edited, items without
         // one are added, and items left out of the request are kept.
         if (input.List.Id!=null)
         {
             //验证
-            var item=await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), input.List.Name);
+            var sameNameList=await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplate.GetEntityId(), input.List.Name);
             // List names are unique per node; the match is allowed only when it is the list being
             // edited.
-            if (item!=null&& item.Id!=input.List.Id.Value)
+            if (sameNameList!=null&& sameNameList.Id!=input.List.Id.Value)
             {
                 throw new UserFriendlyException("SOP清单名称必须唯一");
             }
             var listData = await _listDataRepository.FindAsync(input.List.Id.Value);
-            if (listData == null || !BelongsToTemplate(listData, productTreeTemplateDto))
+            if (listData == null || !BelongsToTemplate(listData, productTreeTemplate))
             {
                 throw new UserFriendlyException($"SOP清单【{input.List.Id.Value}】不存在");
             }
@@ -332,26 +332,26 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
                 }
                 else//新增
                 {
-                    await AddListDataItem(listData, productTreeTemplateDto.GetEntityId(), productTreeTemplateDto.NodeName, listDataItem);
+                    await AddListDataItem(listData, productTreeTemplate.GetEntityId(), productTreeTemplate.NodeName, listDataItem);
                 }
             }
         }
         else
         {
             //Id为空新增Sop以及子项
-            if (await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), input.List.Name) != null)
+            if (await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplate.GetEntityId(), input.List.Name) != null)
             {
                 throw new UserFriendlyException("SOP清单名称必须唯一");
             }
             var listData = new ListData(GuidGenerator.Create(), input.List.Name, input.List.Description,
-                true, "SOP", ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), null, null, CurrentTenant.Id);
+                true, "SOP", ProductTreeTemplate.FullTypeName, productTreeTemplate.GetEntityId(), null, null, CurrentTenant.Id);
 
             await _listDataRepository.InsertAsync(listData, autoSave: true);
             input.List.Id = listData.Id;
             foreach (var listDataItem in input.Items)
             {
                 //新增
-                await AddListDataItem(listData, productTreeTemplateDto.GetEntityId(), productTreeTemplateDto.NodeName, listDataItem);
+                await AddListDataItem(listData, productTreeTemplate.GetEntityId(), productTreeTemplate.NodeName, listDataItem);
 
             }
         }
@@ -379,11 +379,11 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
     private async Task UpdateListDataItem(CreateProductTreeTemplateSopItemDto item, Guid listDataId)
     {
-        var listDataItemTemp = await _listDataManager.FindItemByNameAsync(listDataId, item.Name);
-        if (listDataItemTemp != null)
+        var sameNameItem = await _listDataManager.FindItemByNameAsync(listDataId, item.Name);
+        if (sameNameItem != null)
         {
             // Item names are unique within one list; a match with another Id is a conflict.
-            if (listDataItemTemp.Id != item.ListDataItemId!.Value)
+            if (sameNameItem.Id != item.ListDataItemId!.Value)
             {
                 throw new UserFriendlyException("SOP清单项名称必须唯一");
             }
@@ -418,8 +418,8 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
                 // list creates no duplicates.
                 if (!attachments.Any(x => x.FileToken == att.FileToken))
                 {
-                    var a = new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id);
-                    a = await _listDataManager.LinkAttachmentToItemAsync(listDataItem, a);
+                    var attachment = new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id);
+                    attachment = await _listDataManager.LinkAttachmentToItemAsync(listDataItem, attachment);
                 }
             }
         }
@@ -437,9 +437,9 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
         {
             foreach (var att in item.Attachments)
             {
-                var a = new Attachment(GuidGenerator.Create(), att.FileToken,
+                var attachment = new Attachment(GuidGenerator.Create(), att.FileToken,
                     att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id);
-                a = await _listDataManager.LinkAttachmentToItemAsync(listDataItem, a);
+                attachment = await _listDataManager.LinkAttachmentToItemAsync(listDataItem, attachment);
             }
         }
 
@@ -450,9 +450,9 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
     public async Task<ListResultDto<ProductTreeTemplateSopWithDetailDto>> GetSopsAsync(GetProductTreeTemplateSopInput input)
     {
 
-        var productTreeTemplateDto = await _productTreeTemplateRepository.GetAsync(input.ProductTreeTemplateId);
+        var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(input.ProductTreeTemplateId);
 
-        var sops = await _listDataRepository.GetListWithDetailsByEntityTypeAsync(ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), "SOP", input.Filter);
+        var sops = await _listDataRepository.GetListWithDetailsByEntityTypeAsync(ProductTreeTemplate.FullTypeName, productTreeTemplate.GetEntityId(), "SOP", input.Filter);
 
         var result = new List<ProductTreeTemplateSopWithDetailDto>();
 
@@ -509,12 +509,12 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
     public async Task UpdateSopAsync(ProductTreeTemplateSopDto input)
     {
-        var productTreeTemplateDto = await _productTreeTemplateRepository.GetAsync(input.ProductTreeTemplateId);
+        var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(input.ProductTreeTemplateId);
 
         //验证
-        var item = await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplateDto.GetEntityId(), input.Name);
+        var sameNameList = await _listDataManager.FindByNameAsync(ProductTreeTemplate.FullTypeName, productTreeTemplate.GetEntityId(), input.Name);
         // input.Id is required here; a null Id throws before any change is made.
-        if (item != null && item.Id != input.Id!.Value)
+        if (sameNameList != null && sameNameList.Id != input.Id!.Value)
         {
             throw new UserFriendlyException("SOP清单名称必须唯一");
         }
@@ -522,7 +522,7 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
         //修改主体
 
         var listData = await _listDataRepository.FindAsync(input.Id!.Value);
-        if (listData == null || !BelongsToTemplate(listData, productTreeTemplateDto))
+        if (listData == null || !BelongsToTemplate(listData, productTreeTemplate))
         {
             throw new UserFriendlyException($"SOP清单【{input.Id!.Value}】不存在");
         }
@@ -574,10 +574,10 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
     public async Task AddSopItemAsync(Guid treeTemplateId, Guid listDataId, CreateProductTreeTemplateSopItemDto input)
     {
-        var productTreeTemplateDto = await _productTreeTemplateRepository.GetAsync(treeTemplateId);
+        var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(treeTemplateId);
 
-        var listData = await GetSopOfTemplateAsync(productTreeTemplateDto, listDataId);
-        await AddListDataItem(listData, productTreeTemplateDto.GetEntityId(), productTreeTemplateDto.NodeName, input);
+        var listData = await GetSopOfTemplateAsync(productTreeTemplate, listDataId);
+        await AddListDataItem(listData, productTreeTemplate.GetEntityId(), productTreeTemplate.NodeName, input);
 
     }
 
@@ -641,18 +641,18 @@ public class ProductTreeTemplateAppService : DeviceManagementAppService, IProduc
 
     public async Task BindSopAsync(Guid treeTemplateId, Guid listDataId)
     {
-        var productTreeTemplateDto = await _productTreeTemplateRepository.GetAsync(treeTemplateId);
+        var productTreeTemplate = await _productTreeTemplateRepository.GetAsync(treeTemplateId);
 
         var listData = await _listDataRepository.GetAsync(listDataId);
         // A list may be bound only if it has the template entity type and is either unassigned or
         // already bound to this same node, so rebinding is a no-op rather than an error.
         if (listData.EntityTypeName != ProductTreeTemplate.FullTypeName
-            || (!string.IsNullOrEmpty(listData.EntityId) && listData.EntityId != productTreeTemplateDto.GetEntityId()))
+            || (!string.IsNullOrEmpty(listData.EntityId) && listData.EntityId != productTreeTemplate.GetEntityId()))
         {
             throw new EntityNotFoundException(typeof(ListData), listDataId);
         }
 
-        listData.EntityId = productTreeTemplateDto.GetEntityId();
+        listData.EntityId = productTreeTemplate.GetEntityId();
         await _listDataRepository.UpdateAsync(listData, autoSave: true);
     }
 }

@@ -16,7 +16,7 @@ public class ProductTemplateDto : EntityDto<Guid>
     public Guid? ProductCategoryId { get; set; }
 }
 
-public class UpdateProductTempalteDto
+public class UpdateProductTemplateDto
 {
     public string ProductName { get; set; }
     public string ProductNumber { get; set; }
@@ -26,7 +26,7 @@ public class UpdateProductTempalteDto
     public Guid? ProductCategoryId { get; set; }
 }
 
-public class CreateProductTemplateDto : UpdateProductTempalteDto
+public class CreateProductTemplateDto : UpdateProductTemplateDto
 {
     public Guid? ManufacturerId { get; set; }
 }
