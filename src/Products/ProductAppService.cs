@@ -33,7 +33,7 @@ namespace Jalrinix.DeviceManagement.Products
         private readonly FailureModes.IFailureModeManager _failureModeManager;
         private readonly IBackgroundJobManager _backgroundJobManager;
         public ProductAppService(IProductRepository products
-            , IProductTreeRepository productTreeRepostiory
+            , IProductTreeRepository productTreeRepository
             , IProductTreeTemplateRepository productTreeTemplateRepository
             , IProductTemplateRepository productTemplateRepository
             , IListDataRepository listDataRepository
@@ -43,7 +43,7 @@ namespace Jalrinix.DeviceManagement.Products
             IBackgroundJobManager backgroundJobManager)
         {
             _productRepository = products;
-            _productTreeRepository = productTreeRepostiory;
+            _productTreeRepository = productTreeRepository;
             _productTreeTemplateRepository = productTreeTemplateRepository;
             _productTemplateRepository = productTemplateRepository;
             _listDataRepository = listDataRepository;
@@ -206,8 +206,7 @@ namespace Jalrinix.DeviceManagement.Products
         }
         public async Task DeleteAsync(Guid id)
         {
-            var model = await _productRepository.GetAsync(id);
-            var product = model;
+            var product = await _productRepository.GetAsync(id);
             if (product.TreeId != null)
             {
                 var list = await _productTreeRepository.GetWithChildrenAsync(product.TreeId.Value, false);

@@ -26,7 +26,7 @@ namespace Jalrinix.DeviceManagement.Products
         private readonly IProductCategoryRepository _productCategories;
         private readonly IExtendPropertyRepository _extendPropertyRepository;
         private readonly IProductRepository _productRepository;
-        private readonly IProductTreeAssetRepository _productTreesAssetRepository;
+        private readonly IProductTreeAssetRepository _productTreeAssetRepository;
         private readonly IProductTreeTemplateRepository _productTreeTemplateRepository;
         private readonly IProductTemplateRepository _productTemplateRepository;
         private readonly IListDataRepository _listDataRepository;
@@ -40,7 +40,7 @@ namespace Jalrinix.DeviceManagement.Products
             IExtendPropertyRepository extendProperties,
             IProductRepository products,
             IProductTreeManager productTreeManager,
-            IProductTreeAssetRepository productTreesAssetRepository,
+            IProductTreeAssetRepository productTreeAssetRepository,
             IListDataRepository listDataRepository,
             IListDataItemRepository listDataItemRepository,
             IListDataManager listDataManager,
@@ -51,7 +51,7 @@ namespace Jalrinix.DeviceManagement.Products
             _productCategories = productCategories;
             _extendPropertyRepository = extendProperties;
             ProductTreeManager = productTreeManager;
-            _productTreesAssetRepository = productTreesAssetRepository;
+            _productTreeAssetRepository = productTreeAssetRepository;
             _productRepository = products;
             _listDataRepository = listDataRepository;
             _listDataItemRepository = listDataItemRepository;
@@ -64,10 +64,10 @@ namespace Jalrinix.DeviceManagement.Products
 
         public virtual async Task CheckNodeNameExistsAsync(string nodeName, Guid? parentId)
         {
-            var product = await _productTreeRepository
+            var productTree = await _productTreeRepository
                 .FindAsync(t => t.NodeName == nodeName && t.ParentId == parentId);
 
-            if (product != null)
+            if (productTree != null)
             {
                 throw new UserFriendlyException(L["ProductTreeAlreadyExists"], logLevel: LogLevel.Warning);
             }
@@ -79,9 +79,9 @@ namespace Jalrinix.DeviceManagement.Products
             await CheckNodeNameExistsAsync(input.NodeName, input.ParentId);
             if (input.ProductCategoryId != null)
             {
-                var me = await _productCategories.FindAsync(input.ProductCategoryId.Value);
+                var productCategory = await _productCategories.FindAsync(input.ProductCategoryId.Value);
 
-                if (me == null)
+                if (productCategory == null)
                 {
                     throw new UserFriendlyException(L["ProductCategoryNotFound", input.ProductCategoryId.Value.ToString()], logLevel: LogLevel.Warning);
                 }
@@ -281,7 +281,7 @@ namespace Jalrinix.DeviceManagement.Products
         /// <returns></returns>
         public async Task<List<ProductTreeChildrenDto>> GetListByAssetCodeAsync(string assetCode, bool recursive = false)
         {
-            var assets = await _productTreesAssetRepository.GetListAsync(assetCode);
+            var assets = await _productTreeAssetRepository.GetListAsync(assetCode);
             var treeIds = assets.Select(t => t.ProductTreeId).ToList();
             var trees = await _productTreeRepository.GetListByIdsAsync(treeIds);
             var treeDtos = ObjectMapper.Map<List<ProductTree>, List<ProductTreeChildrenDto>>(trees);
@@ -352,8 +352,8 @@ namespace Jalrinix.DeviceManagement.Products
             if (model == null)
                 throw new UserFriendlyException("产品树节点不存在", logLevel: LogLevel.Warning);
 
-            var model2 = await _productTreeRepository.FindByDeviceAsync(input.AssetCode);
-            if (model2 != null && model2.Id != model.Id)
+            var boundTree = await _productTreeRepository.FindByDeviceAsync(input.AssetCode);
+            if (boundTree != null && boundTree.Id != model.Id)
                 throw new UserFriendlyException(L["DonotBindAssetRepeat"], logLevel: LogLevel.Warning);
             model.AddAsset(input.AssetCode);
             model = await _productTreeRepository.UpdateAsync(model);
@@ -376,7 +376,7 @@ namespace Jalrinix.DeviceManagement.Products
         public async Task<ProductTreeChildrenDto> GetOneByAssetCodeAsync(string assetCode, bool recursive = false)
         {
             //根据资产编码查找节点树
-            var assets = await _productTreesAssetRepository.GetListAsync(assetCode);
+            var assets = await _productTreeAssetRepository.GetListAsync(assetCode);
             var treeIds = assets.Select(t => t.ProductTreeId).ToList();
             var trees = await _productTreeRepository.GetListByIdsAsync(treeIds);
             var tree = trees.FirstOrDefault();

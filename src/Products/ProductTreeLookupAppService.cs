@@ -66,13 +66,13 @@ namespace Jalrinix.DeviceManagement.Products
         {
             // An unknown id becomes a user-facing error logged only as a warning, not a null
             // result.
-            var product = await _productTrees.FindAsync(treeId);
-            if (product == null)
+            var productTree = await _productTrees.FindAsync(treeId);
+            if (productTree == null)
             {
                 throw new UserFriendlyException(L["ProductTreeNotFound"], logLevel: LogLevel.Warning);
             }
             //不清除查询掉主元素，先新建
-            ProductTreeChildrenDto productParentTree =ObjectMapper.Map<ProductTree,ProductTreeChildrenDto>(product);
+            ProductTreeChildrenDto productParentTree =ObjectMapper.Map<ProductTree,ProductTreeChildrenDto>(productTree);
 
             
             // Recursive mode nests each level inside its parent's Children; non-recursive mode
@@ -96,14 +96,14 @@ namespace Jalrinix.DeviceManagement.Products
         /// </summary>
         public async Task<ListResultDto<ProductTreeDto>> GetListSameLevelAllAsync(Guid treeId,bool recursive=true)
         {
-            var product = await _productTrees.FindAsync(treeId);
-            if (product == null)
+            var productTree = await _productTrees.FindAsync(treeId);
+            if (productTree == null)
             {
                 throw new UserFriendlyException(L["ProductTreeNotFound"], logLevel: LogLevel.Warning);
             }
             //不清除查询掉主元素，先新建
             List<ProductTree> productTrees = new List<ProductTree>();
-            productTrees.Add(product);
+            productTrees.Add(productTree);
             //递归查询子集
             if (recursive)
             {
@@ -160,9 +160,9 @@ namespace Jalrinix.DeviceManagement.Products
             // Children are appended before they are descended into, so a parent always appears
             // ahead of its subtree in allList.
             allList.AddRange(childrenList);
-            foreach (var children in childrenList)
+            foreach (var child in childrenList)
             {
-                await GetChildrenListByParentIdAsync(children.Id, allList);
+                await GetChildrenListByParentIdAsync(child.Id, allList);
             }
         }
 
