@@ -34,7 +34,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
         private readonly IRiskRankRepository _riskRankRepository;
         private readonly IListDataRepository _listDataRepository;
         private readonly IListDataItemRepository _listDataItemRepository;
-        private readonly IDeviceAccessoryRepository _deviceAccessorieRepository;
+        private readonly IDeviceAccessoryRepository _deviceAccessoryRepository;
         private readonly IAttachmentManager _attachmentManager;
         private readonly IListDataManager _listDataManager;
         private readonly IDeviceAccessoryManager _deviceAccessoryManager;
@@ -48,7 +48,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
             IRiskRankRepository riskRanks,
             IListDataRepository listDataRepository,
             IListDataItemRepository listDataItemRepository,
-            IDeviceAccessoryRepository deviceAccessorieRepository,
+            IDeviceAccessoryRepository deviceAccessoryRepository,
             IRiskRankManager riskRankManager,
             IAttachmentManager attachmentManager,
             IListDataManager listDataManager,
@@ -62,7 +62,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
             _deviceReviewResultRepository = deviceReviewResultRepository;
             _listDataRepository = listDataRepository;
             _listDataItemRepository = listDataItemRepository;
-            _deviceAccessorieRepository = deviceAccessorieRepository;
+            _deviceAccessoryRepository = deviceAccessoryRepository;
             _riskRankRepository = riskRanks;
             _riskRankManager = riskRankManager;
             _attachmentManager = attachmentManager;
@@ -187,12 +187,12 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
 
                 deviceReviewWithDetails.DeviceMainteabce = ObjectMapper.Map<DeviceMainteabce, DeviceMainteabces.Dtos.DeviceMainteabceDto>(deviceMainteabce);
 
-                var dm = await LazyServiceProvider.LazyGetRequiredService<IDeviceMainteabceWorkOrderRepository>()
+                var workOrder = await LazyServiceProvider.LazyGetRequiredService<IDeviceMainteabceWorkOrderRepository>()
                     .FirstOrDefaultAsync(x => x.DeviceMainteabceId == deviceMainteabce.Id);
                 // Map receives whatever FirstOrDefaultAsync returned, which may be null when no
                 // work order exists.
                 deviceReviewWithDetails.DeviceMainteabceWorkOrder = ObjectMapper.Map<DeviceMainteabceWorkOrder, DeviceMainteabces.Dtos.DeviceMainteabceWorkOrderDto>
-                    (dm);
+                    (workOrder);
             }
 
 
@@ -201,10 +201,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
 
         private DeviceReviewDto MapTo(DeviceReview model)
         {
-            var data = ObjectMapper.Map<DeviceReview, DeviceReviewDto>(model);
-
-
-            return data;
+            return ObjectMapper.Map<DeviceReview, DeviceReviewDto>(model);
         }
 
         [Authorize("DeviceMainteabces.DeviceReview.Delete")]
@@ -405,7 +402,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                         );
                         // Tools are replaced wholesale on every submit: all existing ones for the
                         // item are deleted and the sent ones recreated with new ids.
-                        await _deviceAccessorieRepository.DeleteManyAsync(accessories);
+                        await _deviceAccessoryRepository.DeleteManyAsync(accessories);
                         foreach (var createDeviceAccessory in createListItemDto.DeviceAccessories)
                         {
                             var deviceAccessory = new DeviceAccessory(
@@ -434,12 +431,12 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
 
                 if (!result.TodoItems.IsNullOrEmpty())
                 {
-                    var _todoItemRepository = LazyServiceProvider.LazyGetRequiredService<ITodoItemRepository>();
+                    var todoItemRepository = LazyServiceProvider.LazyGetRequiredService<ITodoItemRepository>();
                     foreach (var todoItem in result.TodoItems)
                     {
                         // GetAsync throws if the referenced to-do does not exist, which aborts the
                         // whole submit inside the unit of work.
-                        var todoItemE = await _todoItemRepository.GetAsync(todoItem.TodoItemId);
+                        var todoItemE = await todoItemRepository.GetAsync(todoItem.TodoItemId);
 
                         var listDataItem = todoListDataItems.FirstOrDefault(x =>
                         x.Name == todoItem.Title
@@ -509,7 +506,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                             ListDataItem.FullTypeName,
                             listDataItem.GetEntityId()
                         );
-                        await _deviceAccessorieRepository.DeleteManyAsync(accessories);
+                        await _deviceAccessoryRepository.DeleteManyAsync(accessories);
                         foreach (var createDeviceAccessory in todoItem.DeviceAccessories)
                         {
                             var deviceAccessory = new DeviceAccessory(
@@ -528,7 +525,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
 
                         // Saving a to-do against a review marks the to-do itself as completed.
                         todoItemE.SetState(TodoItemState.完成);
-                        await _todoItemRepository.UpdateAsync(todoItemE);
+                        await todoItemRepository.UpdateAsync(todoItemE);
                     }
                 }
 
@@ -541,13 +538,13 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
 
                 if (!result.FaultReviewItems.IsNullOrEmpty())
                 {
-                    var _deviceFaultReviewRepository =
+                    var deviceFaultReviewRepository =
                         LazyServiceProvider.LazyGetRequiredService<IDeviceFaultReviewRepository>();
                     foreach (var faultReviewItem in result.FaultReviewItems)
                     {
                         // A missing fault re-check record makes GetAsync throw and aborts the
                         // submit.
-                        var deviceFaultReview = await _deviceFaultReviewRepository.GetAsync(
+                        var deviceFaultReview = await deviceFaultReviewRepository.GetAsync(
                             faultReviewItem.DeviceFaultReviewId);
 
                         var listDataItem = faultReviewListDataItems.FirstOrDefault(x =>
@@ -581,7 +578,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                             ListDataItem.FullTypeName,
                             listDataItem.GetEntityId()
                         );
-                        await _deviceAccessorieRepository.DeleteManyAsync(accessories);
+                        await _deviceAccessoryRepository.DeleteManyAsync(accessories);
                         foreach (var createDeviceAccessory in faultReviewItem.DeviceAccessories)
                         {
                             var deviceAccessory = new DeviceAccessory(
@@ -601,7 +598,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                         (deviceFaultReview.FaultEvaluation.FaultEvaluationExecutions.FirstOrDefault(x => x.EntityId == deviceFaultReview.DeviceId)
                             ?? throw new UserFriendlyException("该记录不属于该设备", null, null, null, LogLevel.Warning))
                             .Update(null, null, CorrespondOrderStatus.Completed, null);
-                        await _deviceFaultReviewRepository.UpdateAsync(deviceFaultReview);
+                        await deviceFaultReviewRepository.UpdateAsync(deviceFaultReview);
                     }
                 }
 
@@ -669,12 +666,12 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
         public async Task<ListResultDto<DeviceReviewResultDto>> GetResultAsync(Guid id)
         {
             var resultDtos = new List<DeviceReviewResultDto>();
-            var result = await _deviceReviewResultRepository.GetListAllAsync(id);
-            foreach (var t in result)
+            var results = await _deviceReviewResultRepository.GetListAllAsync(id);
+            foreach (var reviewResult in results)
             {
-                var resultDto = ObjectMapper.Map<DeviceReviewResult, DeviceReviewResultDto>(t);
+                var resultDto = ObjectMapper.Map<DeviceReviewResult, DeviceReviewResultDto>(reviewResult);
 
-                resultDto.ListItems = await GetDeviceReviewResultListItems(t);
+                resultDto.ListItems = await GetDeviceReviewResultListItems(reviewResult);
                 resultDtos.Add(resultDto);
             }
 

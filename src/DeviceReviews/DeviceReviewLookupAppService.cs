@@ -15,14 +15,14 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
         : DeviceManagementAppService,
         IDeviceReviewLookupAppService
     {
-        private readonly IDeviceReviewRepository _deviceReviewsRepository;
-        private readonly IDeviceReviewResultRepository _deviceReviewResultsRepository;
+        private readonly IDeviceReviewRepository _deviceReviewRepository;
+        private readonly IDeviceReviewResultRepository _deviceReviewResultRepository;
 
         public DeviceReviewLookupAppService(
-            IDeviceReviewRepository deviceReviewsRepository, IDeviceReviewResultRepository deviceReviewResultsRepository)
+            IDeviceReviewRepository deviceReviewRepository, IDeviceReviewResultRepository deviceReviewResultRepository)
         {
-            _deviceReviewsRepository = deviceReviewsRepository;
-            _deviceReviewResultsRepository = deviceReviewResultsRepository;
+            _deviceReviewRepository = deviceReviewRepository;
+            _deviceReviewResultRepository = deviceReviewResultRepository;
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
         {
             // Only confirmed reviews are read and at most 1000 are fetched, so a longer range can
             // undercount.
-            var allHistories = await _deviceReviewsRepository.GetListAsync(null, input.DeviceId, null, null, DeviceReviewState.已确认,
+            var allHistories = await _deviceReviewRepository.GetListAsync(null, input.DeviceId, null, null, DeviceReviewState.已确认,
                 input.Begin.Begin(), input.End.End(), true, null, 0, 1000);
             var result = new List<LineDto>()
             {
@@ -50,12 +50,12 @@ namespace Jalrinix.DeviceManagement.DeviceReviews
                 var end = begin.End();
                 // Each review lands in the day of its CreationTime, compared with both bounds
                 // inclusive.
-                var temps = allHistories.Where(x => x.CreationTime >= begin && x.CreationTime <= end).ToList();
+                var dayReviews = allHistories.Where(x => x.CreationTime >= begin && x.CreationTime <= end).ToList();
                 
                 var deviceReviewResults = new List<DeviceReviewResult>();
-                foreach (var temp in temps)
+                foreach (var review in dayReviews)
                 {
-                    deviceReviewResults.AddRange(temp.DeviceReviewResults);
+                    deviceReviewResults.AddRange(review.DeviceReviewResults);
                 }
 
                 // A review can hold results for several devices, so only results for the requested
