@@ -63,10 +63,10 @@ public interface IDeviceFailureLoggingRepository : IRepository<DeviceFailureLogg
 {
     /// <summary>isNewFailure: the log has no failure-mode code yet; isReviewed: the fault review of its order and device is done.</summary>
     Task<List<DeviceFailureLogging>> GetListAsync(string filter = null, Guid? deviceId = null, Guid? orderId = null, FailureReasonType? reasonType = null,
-        string failureCode = null, bool? isNewFailure = null, DateTime? begintime = null, DateTime? endtime = null, List<string> deviceCodes = null,
+        string failureCode = null, bool? isNewFailure = null, DateTime? beginTime = null, DateTime? endTime = null, List<string> deviceCodes = null,
         bool? isReviewed = null, string sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0);
 
     Task<long> GetCountAsync(string filter = null, Guid? deviceId = null, Guid? orderId = null, FailureReasonType? reasonType = null,
-        string failureCode = null, bool? isNewFailure = null, DateTime? begintime = null, DateTime? endtime = null, List<string> deviceCodes = null,
+        string failureCode = null, bool? isNewFailure = null, DateTime? beginTime = null, DateTime? endTime = null, List<string> deviceCodes = null,
         bool? isReviewed = null);
 }

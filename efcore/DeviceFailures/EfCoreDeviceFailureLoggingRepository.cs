@@ -15,18 +15,18 @@ public class EfCoreDeviceFailureLoggingRepository : EfCoreRepository<DeviceFailu
     }
 
     public Task<List<DeviceFailureLogging>> GetListAsync(string filter = null, Guid? deviceId = null, Guid? orderId = null, FailureReasonType? reasonType = null,
-        string failureCode = null, bool? isNewFailure = null, DateTime? begintime = null, DateTime? endtime = null, List<string> deviceCodes = null,
+        string failureCode = null, bool? isNewFailure = null, DateTime? beginTime = null, DateTime? endTime = null, List<string> deviceCodes = null,
         bool? isReviewed = null, string sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
-        => Filter(filter, deviceId, orderId, reasonType, failureCode, isNewFailure, begintime, endtime, deviceCodes, isReviewed)
+        => Filter(filter, deviceId, orderId, reasonType, failureCode, isNewFailure, beginTime, endTime, deviceCodes, isReviewed)
             .OrderBy(string.IsNullOrWhiteSpace(sorting) ? "CreationTime desc" : sorting).PageBy(skipCount, maxResultCount).ToListAsync();
 
     public Task<long> GetCountAsync(string filter = null, Guid? deviceId = null, Guid? orderId = null, FailureReasonType? reasonType = null,
-        string failureCode = null, bool? isNewFailure = null, DateTime? begintime = null, DateTime? endtime = null, List<string> deviceCodes = null,
+        string failureCode = null, bool? isNewFailure = null, DateTime? beginTime = null, DateTime? endTime = null, List<string> deviceCodes = null,
         bool? isReviewed = null)
-        => Filter(filter, deviceId, orderId, reasonType, failureCode, isNewFailure, begintime, endtime, deviceCodes, isReviewed).LongCountAsync();
+        => Filter(filter, deviceId, orderId, reasonType, failureCode, isNewFailure, beginTime, endTime, deviceCodes, isReviewed).LongCountAsync();
 
     private IQueryable<DeviceFailureLogging> Filter(string filter, Guid? deviceId, Guid? orderId, FailureReasonType? reasonType, string failureCode,
-        bool? isNewFailure, DateTime? begintime, DateTime? endtime, List<string> deviceCodes, bool? isReviewed)
+        bool? isNewFailure, DateTime? beginTime, DateTime? endTime, List<string> deviceCodes, bool? isReviewed)
         => DbSet.WhereIf(!string.IsNullOrWhiteSpace(filter), x => x.DeviceName.Contains(filter) || x.DeviceCode.Contains(filter) || x.OrderCode.Contains(filter)
                 || x.OrderTitle.Contains(filter) || x.FailureModeName.Contains(filter) || x.FailureReason.Contains(filter))
             .WhereIf(deviceId != null, x => x.DeviceId == deviceId)
@@ -34,8 +34,8 @@ public class EfCoreDeviceFailureLoggingRepository : EfCoreRepository<DeviceFailu
             .WhereIf(reasonType != null, x => x.ReasonType == reasonType)
             .WhereIf(!string.IsNullOrEmpty(failureCode), x => x.FailureModeCode == failureCode)
             .WhereIf(isNewFailure != null, x => (x.FailureModeCode == null || x.FailureModeCode == "") == isNewFailure)
-            .WhereIf(begintime != null, x => x.CreationTime >= begintime)
-            .WhereIf(endtime != null, x => x.CreationTime <= endtime)
+            .WhereIf(beginTime != null, x => x.CreationTime >= beginTime)
+            .WhereIf(endTime != null, x => x.CreationTime <= endTime)
             .WhereIf(deviceCodes != null && deviceCodes.Count > 0, x => deviceCodes.Contains(x.DeviceCode))
             .WhereIf(isReviewed != null, x => DbContext.Set<DeviceFaultReview>().Any(r => r.OrderId == x.OrderId && r.DeviceId == x.DeviceId && r.IsReviewed) == isReviewed);
 }

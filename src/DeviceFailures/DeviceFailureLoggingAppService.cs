@@ -166,8 +166,7 @@ namespace Jalrinix.DeviceManagement.DeviceFailures
         {
             // The emptiness check keeps a null or empty code from matching records that have no
             // code.
-            var result = await _deviceFailureLoggingRepository.CountAsync(x => x.DeviceId == deviceId && !string.IsNullOrEmpty(x.FailureModeCode) && x.FailureModeCode == failureModeCode);
-            return result;
+            return await _deviceFailureLoggingRepository.CountAsync(x => x.DeviceId == deviceId && !string.IsNullOrEmpty(x.FailureModeCode) && x.FailureModeCode == failureModeCode);
         }
         /// <summary>
         /// 获取设备失效日志列表
@@ -178,7 +177,7 @@ namespace Jalrinix.DeviceManagement.DeviceFailures
         {
             // The page query and the count query take the same filters so the total agrees with
             // the page. Only the page query gets sorting and paging.
-            var levelList = await _deviceFailureLoggingRepository.GetListAsync(input.Filter, input.DeviceId, input.OrderId, 
+            var deviceFailureLoggings = await _deviceFailureLoggingRepository.GetListAsync(input.Filter, input.DeviceId, input.OrderId, 
                 input.ReasonType,
                 input.FailureCode,
                 input.IsNewFailure,
@@ -196,7 +195,7 @@ namespace Jalrinix.DeviceManagement.DeviceFailures
                 input.DeviceCodes,
                 input.IsReviewed);
 
-            return new PagedResultDto<DeviceFailureLoggingDto>(count, levelList.Select(x =>
+            return new PagedResultDto<DeviceFailureLoggingDto>(count, deviceFailureLoggings.Select(x =>
             {
                 return ObjectMapper.Map<DeviceFailureLogging, DeviceFailureLoggingDto>(x);
             }).ToList());

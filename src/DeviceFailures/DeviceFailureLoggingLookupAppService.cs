@@ -19,18 +19,18 @@ namespace Jalrinix.DeviceManagement.DeviceFailures
     [RemoteService(IsEnabled = false)]
     public class DeviceFailureLoggingLookupAppService : DeviceManagementAppService, IDeviceFailureLoggingLookupAppService
     {
-        private readonly IDeviceFailureLoggingRepository _deviceFailureLoggingsRepository;
+        private readonly IDeviceFailureLoggingRepository _deviceFailureLoggingRepository;
 
-        public DeviceFailureLoggingLookupAppService(IDeviceFailureLoggingRepository deviceFailureLoggingsRepository)
+        public DeviceFailureLoggingLookupAppService(IDeviceFailureLoggingRepository deviceFailureLoggingRepository)
         {
-            this._deviceFailureLoggingsRepository = deviceFailureLoggingsRepository;
+            this._deviceFailureLoggingRepository = deviceFailureLoggingRepository;
         }
         // 获取设备故障处理统计数据
         public async Task<ListResultDto<LineDto>> GetFailureOrderStatusAsync(GetDeviceFailureLoggingRequestDto input)
         {
             // Loads every matching log once and buckets in memory, rather than querying per day.
-            List<DeviceFailureLogging> deviceFailureLoggings = await _deviceFailureLoggingsRepository.GetListAsync(
-                   deviceId: input.DeviceId, begintime: input.Begin.Begin(), endtime: input.End.End());
+            List<DeviceFailureLogging> deviceFailureLoggings = await _deviceFailureLoggingRepository.GetListAsync(
+                   deviceId: input.DeviceId, beginTime: input.Begin.Begin(), endTime: input.End.End());
 
 
             List<LineDto> series = new List<LineDto>() 
