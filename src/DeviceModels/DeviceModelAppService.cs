@@ -316,8 +316,8 @@ public class DeviceModelAppService : DeviceManagementAppService, IDeviceModelApp
                 foreach (var listDataItem in listDataWithDetailDto.Items)
                 {
                     //获取附件信息
-                    var items = list.Items.FirstOrDefault(x => x.Name == listDataItem.Name);
-                    var attachments = await _listDataManager.GetAttachmentsAsync(items);
+                    var item = list.Items.FirstOrDefault(x => x.Name == listDataItem.Name);
+                    var attachments = await _listDataManager.GetAttachmentsAsync(item);
                     listDataItem.Attachments =
                         ObjectMapper.Map<List<Attachment>, List<AttachmentDto>>(attachments);
                 }
