@@ -19,7 +19,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
         ITransientDependency
     {
         private readonly IProductRepository _productRepository;
-        private readonly IProductTreeRepository _productTreeRepositorty;
+        private readonly IProductTreeRepository _productTreeRepository;
         private readonly IProductTemplateRepository _productTemplateRepository;
         private readonly IProductTreeTemplateRepository _productTreeTemplateRepository;
         private readonly IFailureModeManager _failureModeManager;
@@ -34,7 +34,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
             IProductTemplateRepository productTemplates)
         {
             _productRepository = products;
-            _productTreeRepositorty = productTrees;
+            _productTreeRepository = productTrees;
             _failureModeManager = failureModeManager;
             _failureModeEntityTypeHelper = failureModeEntityTypeHelper;
             _productTreeTemplateRepository = productTreeTemplates;
@@ -66,7 +66,7 @@ namespace Jalrinix.DeviceManagement.FailureModes
                 var productTemplateTrees = await _productTreeTemplateRepository.GetWithChildrenAsync(productTemplate.ProductTreeTemplateId);
             
                 //应用到产品树
-                var productTrees = await _productTreeRepositorty.GetWithChildrenAsync(product.TreeId.Value);
+                var productTrees = await _productTreeRepository.GetWithChildrenAsync(product.TreeId.Value);
                 //应用到树上
                 foreach (var tree in productTrees)
                 {

@@ -71,8 +71,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
 
         public async Task<FailureReasonDto> GetAsync(Guid id)
         {
-            var failureReasons = await _failureReasons.GetAsync(id);
-            return MapTo(failureReasons);
+            var failureReason = await _failureReasons.GetAsync(id);
+            return MapTo(failureReason);
         }
 
         public async Task<List<FailureReasonDto>> GetListAsync(GetFailureReasonListInput input)
@@ -105,8 +105,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
                         var entityModel = new FailureReasonMeasure(GuidGenerator.Create(), entity.FailureModeId, entity.Id, item.Description);
                         foreach (var createAttachmentDto in item.FileInfos ?? new())
                         {
-                            var uri = await _attachmentAppService.CreateAsync(createAttachmentDto);
-                            entityModel.SetFile(uri.Id);
+                            var attachment = await _attachmentAppService.CreateAsync(createAttachmentDto);
+                            entityModel.SetFile(attachment.Id);
                         }
 
                         await _failureReasonMeasures.InsertAsync(entityModel);
@@ -134,8 +134,8 @@ namespace Jalrinix.DeviceManagement.FailureModes
                             // was already linked.
                             foreach (var attachmentDto in item.FileInfos ?? new())
                             {
-                                var uri = await _attachmentAppService.CreateAsync(attachmentDto);
-                                entityModel.SetFile(uri.Id);
+                                var attachment = await _attachmentAppService.CreateAsync(attachmentDto);
+                                entityModel.SetFile(attachment.Id);
                             }
 
                             entityModel.SetDescription(item.Description);
