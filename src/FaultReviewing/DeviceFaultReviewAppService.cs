@@ -57,8 +57,8 @@ public class DeviceFaultReviewAppService : DeviceManagementAppService, IDeviceFa
 
     public async Task<DeviceFaultReviewDto> GetByOrderIdAsync(Guid orderId)
     {
-        var deviceEvaluation = await _deviceFaultReviewRepository.FindAsync(x => x.OrderId == orderId);
-        return ObjectMapper.Map<DeviceFaultReview, DeviceFaultReviewDto>(deviceEvaluation);
+        var deviceFaultReview = await _deviceFaultReviewRepository.FindAsync(x => x.OrderId == orderId);
+        return ObjectMapper.Map<DeviceFaultReview, DeviceFaultReviewDto>(deviceFaultReview);
     }
 
     public async Task<DeviceFaultReviewDto> CreateAsync(DeviceFaultReviewCreateDto input)
@@ -108,29 +108,28 @@ public class DeviceFaultReviewAppService : DeviceManagementAppService, IDeviceFa
 
     public async Task SubmitRpnAsync(SubmitRpnDto input)
     {
-        var entity = await _deviceFaultReviewRepository.FindAsync(x => x.OrderId == input.OrderId);
-        var deviceFaultReview = entity ?? throw new UserFriendlyException($"Order[{input.OrderId}]的设备故障记录不存在！");
+        var deviceFaultReview = await _deviceFaultReviewRepository.FindAsync(x => x.OrderId == input.OrderId) ?? throw new UserFriendlyException($"Order[{input.OrderId}]的设备故障记录不存在！");
 
         // Only the first business type name is used to load the results. An empty
         // BusinessTypeNames list passes null here.
         var results = await _riskAssessmentResultRepository.GetListAsync(input.OrderId.ToString(), input.BusinessTypeNames.FirstOrDefault());
 
-        var probabilityscopes = results.Where(x => x.RiskLatidudeName == "P").Select(x => x.Scope).ToArray();
-        var probabilityvouchers = results.Where(x => x.RiskLatidudeName == "P").Select(x => x.Description).ToList();
-        var severityscopes = results.Where(x => x.RiskLatidudeName == "S").Select(x => x.Scope).ToArray();
-        var severityvouchers = results.Where(x => x.RiskLatidudeName == "S").Select(x => x.Description).ToList();
-        var detectionscopes = results.Where(x => x.RiskLatidudeName == "D").Select(x => x.Scope).ToArray();
-        var detectionvouchers = results.Where(x => x.RiskLatidudeName == "D").Select(x => x.Description).ToList();
+        var probabilityScopes = results.Where(x => x.RiskLatidudeName == "P").Select(x => x.Scope).ToArray();
+        var probabilityVouchers = results.Where(x => x.RiskLatidudeName == "P").Select(x => x.Description).ToList();
+        var severityScopes = results.Where(x => x.RiskLatidudeName == "S").Select(x => x.Scope).ToArray();
+        var severityVouchers = results.Where(x => x.RiskLatidudeName == "S").Select(x => x.Description).ToList();
+        var detectionScopes = results.Where(x => x.RiskLatidudeName == "D").Select(x => x.Scope).ToArray();
+        var detectionVouchers = results.Where(x => x.RiskLatidudeName == "D").Select(x => x.Description).ToList();
 
         // RPN is the product of the three average ratings, e.g. averages 4, 5 and 2 give 40. If no
         // result exists for one of "P", "S" or "D", Average() on the empty array throws
         // InvalidOperationException, so every dimension needs at least one result.
-        var RpnScore = probabilityscopes.Average() * severityscopes.Average() * detectionscopes.Average();
-        var riskrank = await _riskRankRepository.FindByScopeAsync(RpnScore);
+        var rpnScore = probabilityScopes.Average() * severityScopes.Average() * detectionScopes.Average();
+        var riskRank = await _riskRankRepository.FindByScopeAsync(rpnScore);
         // The averages and the comma-joined descriptions for each dimension are stored with the
-        // rank that was found for the score. The rank is read through riskrank.Id, so a score that
+        // rank that was found for the score. The rank is read through riskRank.Id, so a score that
         // falls in no rank's scope fails here.
-        deviceFaultReview.UpdateRpn(deviceFaultReview.Id, probabilityscopes.Average(), probabilityvouchers.JoinAsString(","), severityscopes.Average(), severityvouchers.JoinAsString(","), detectionscopes.Average(), detectionvouchers.JoinAsString(","), riskrank.Id);
+        deviceFaultReview.UpdateRpn(deviceFaultReview.Id, probabilityScopes.Average(), probabilityVouchers.JoinAsString(","), severityScopes.Average(), severityVouchers.JoinAsString(","), detectionScopes.Average(), detectionVouchers.JoinAsString(","), riskRank.Id);
 
         await _deviceFaultReviewRepository.UpdateAsync(deviceFaultReview);
     }
@@ -310,12 +309,12 @@ public class DeviceFaultReviewAppService : DeviceManagementAppService, IDeviceFa
         {
             // Faults are grouped in memory per node after one query, which avoids a query per
             // node.
-            var device = faults.Where(x => x.EntityId == item.Id.ToString()).ToList();
+            var nodeFaults = faults.Where(x => x.EntityId == item.Id.ToString()).ToList();
             trees.Add(new TreeWithDeviceFaultReviewsDto
             {
                 TreeId = item.Id,
                 TreeName = item.NodeName,
-                DeviceFaultReviews = ObjectMapper.Map<List<DeviceFaultReview>, List<DeviceFaultReviewDto>>(device)
+                DeviceFaultReviews = ObjectMapper.Map<List<DeviceFaultReview>, List<DeviceFaultReviewDto>>(nodeFaults)
             });
         }
 
