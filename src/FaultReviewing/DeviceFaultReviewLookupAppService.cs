@@ -77,7 +77,7 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
             }
 
             // Both bounds are inclusive.
-            var query = await _deviceFaultReviewRepository
+            var reviews = await _deviceFaultReviewRepository
                 .GetListAsync(x =>
                         deviceIds.Contains(x.DeviceId) &&
                         x.CreationTime >= input.BeginTime.Begin() &&
@@ -86,7 +86,7 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
             // Reviews with a blank EntityId are dropped here, so the tree-node groupings below
             // never get an empty key. GetDeviceFaultStatisticsByFailureModeAsync queries the
             // repository directly and does not apply this filter.
-            return query.Where(x => !string.IsNullOrWhiteSpace(x.EntityId)).ToList();
+            return reviews.Where(x => !string.IsNullOrWhiteSpace(x.EntityId)).ToList();
         }
 
         /// <summary>
@@ -141,22 +141,22 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
             #region 统计
             // The summary across all failure modes is always the last item. With no reviews it is
             // the only item, and every value is "[]".
-            LineDto dtos2 = new LineDto()
+            LineDto summaryDto = new LineDto()
             {
                 Name = $"统计",
                 Data = new List<NameValue>()
             };
-            dtos2.Data.Add(new NameValue("人", JsonConvert.SerializeObject(ToObject(
+            summaryDto.Data.Add(new NameValue("人", JsonConvert.SerializeObject(ToObject(
                 reviews.Where(x => x.ReasonType == FailureModes.FailureReasonType.Human).ToList()))));
-            dtos2.Data.Add(new NameValue("机", JsonConvert.SerializeObject(ToObject(
+            summaryDto.Data.Add(new NameValue("机", JsonConvert.SerializeObject(ToObject(
                 reviews.Where(x => x.ReasonType == FailureModes.FailureReasonType.Machine).ToList()))));
-            dtos2.Data.Add(new NameValue("料", JsonConvert.SerializeObject(ToObject(
+            summaryDto.Data.Add(new NameValue("料", JsonConvert.SerializeObject(ToObject(
                 reviews.Where(x => x.ReasonType == FailureModes.FailureReasonType.Material).ToList()))));
-            dtos2.Data.Add(new NameValue("法", JsonConvert.SerializeObject(ToObject(
+            summaryDto.Data.Add(new NameValue("法", JsonConvert.SerializeObject(ToObject(
                 reviews.Where(x => x.ReasonType == FailureModes.FailureReasonType.Method).ToList()))));
-            dtos2.Data.Add(new NameValue("环", JsonConvert.SerializeObject(ToObject(
+            summaryDto.Data.Add(new NameValue("环", JsonConvert.SerializeObject(ToObject(
                 reviews.Where(x => x.ReasonType == FailureModes.FailureReasonType.Environment).ToList()))));
-            dtos.Add(dtos2);
+            dtos.Add(summaryDto);
 
             #endregion
             return new ListResultDto<LineDto>()
@@ -175,7 +175,7 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
         {
             var reviews = await GetDeviceFaultReviewsAsync(input);
             var dtos = new List<LineDto>();
-            var lineDto1 = new LineDto()
+            var trendDto = new LineDto()
             {
                 Name = $"故障趋势图",
                 Data = new List<NameValue>()
@@ -184,25 +184,25 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
             // point, including months with zero faults. For example, a start on the 15th and an
             // end on the 2nd two months later gives three points. The first and last months only
             // count reviews inside the range.
-            for (DateTime i = Convert.ToDateTime(input.BeginTime.ToString("yyyy-MM-01")); i <= Convert.ToDateTime(input.EndTime.ToString("yyyy-MM-01")); i = i.AddMonths(1))
+            for (DateTime month = Convert.ToDateTime(input.BeginTime.ToString("yyyy-MM-01")); month <= Convert.ToDateTime(input.EndTime.ToString("yyyy-MM-01")); month = month.AddMonths(1))
             {
-                var count = reviews.Where(x => x.CreationTime.Year == i.Year && x.CreationTime.Month == i.Month).Count();
-                lineDto1.Data.Add(new NameValue(i.ToString("yyyy-MM"), count.ToString()));
+                var count = reviews.Where(x => x.CreationTime.Year == month.Year && x.CreationTime.Month == month.Month).Count();
+                trendDto.Data.Add(new NameValue(month.ToString("yyyy-MM"), count.ToString()));
             }
-            dtos.Add(lineDto1);
+            dtos.Add(trendDto);
             // Reviews without a risk rank are left out of the share. Grouping reads RiskRank.Name,
             // so RiskRank must be loaded whenever RiskRankId is set.
-            var riskAssessmentResults = reviews.Where(x => x.RiskRankId.HasValue).GroupBy(x => x.RiskRank.Name);
-            var lineDto2 = new LineDto()
+            var reviewsByRiskRank = reviews.Where(x => x.RiskRankId.HasValue).GroupBy(x => x.RiskRank.Name);
+            var riskRankShareDto = new LineDto()
             {
                 Name = $"故障风险等级占比",
                 Data = new List<NameValue>()
             };
-            foreach (var riskAssessmentResult in riskAssessmentResults)
+            foreach (var riskRankGroup in reviewsByRiskRank)
             {
-                lineDto2.Data.Add(new NameValue(riskAssessmentResult.Key, riskAssessmentResult.Count().ToString()));
+                riskRankShareDto.Data.Add(new NameValue(riskRankGroup.Key, riskRankGroup.Count().ToString()));
             }
-            dtos.Add(lineDto2);
+            dtos.Add(riskRankShareDto);
 
 
             // One item per tree node. Its Data nests risk rank, then reason type, then reason, and
@@ -266,10 +266,10 @@ namespace Jalrinix.DeviceManagement.FaultReviewing
                 // Only the review with the highest RPN counts; on a tie the earliest one in the
                 // group wins. If that review has no risk rank, the node gets empty Data even when
                 // lower-RPN reviews are ranked.
-                var modeData = reviewGroup.OrderByDescending(x => x.RPN).FirstOrDefault();
-                if (modeData != null && modeData.RiskRankId.HasValue)
+                var topReview = reviewGroup.OrderByDescending(x => x.RPN).FirstOrDefault();
+                if (topReview != null && topReview.RiskRankId.HasValue)
                 {
-                    lineDto.Data.Add(new NameValue(modeData.RiskRank.Name, JsonConvert.SerializeObject(modeData)));
+                    lineDto.Data.Add(new NameValue(topReview.RiskRank.Name, JsonConvert.SerializeObject(topReview)));
                 }
 
                 dtos.Add(lineDto);
