@@ -46,7 +46,7 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
             {
                 // Matching is by linked EntityId, not by execution Id, so an existing execution
                 // keeps its Id and work-order fields and only its entity info is refreshed.
-                var ent = entity.FaultEvaluationExecutions.FirstOrDefault(x => x.EntityId == exec.EntityId);
+                var execution = entity.FaultEvaluationExecutions.FirstOrDefault(x => x.EntityId == exec.EntityId);
                 var entityInfoDict = new Dictionary<string, object>()
                 {
                     {"EntityId", exec.EntityId},
@@ -54,14 +54,14 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
                     {"EntityName", exec.EntityName},
                     {"EntityCode", exec.EntityCode}
                 };
-                if (ent == null)
+                if (execution == null)
                 {
-                    ent = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, exec.EntityId);
+                    execution = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, exec.EntityId);
                 }
-                ent.SetEntityInfo(entityInfoDict.GetString());
+                execution.SetEntityInfo(entityInfoDict.GetString());
                 // This also runs for executions that already belong to the evaluation; the result
                 // depends on AddFaultEvaluationExecution handling an execution it already holds.
-                entity.AddFaultEvaluationExecution(ent);
+                entity.AddFaultEvaluationExecution(execution);
             }
             entity = await _faultEvaluationRepository.UpdateAsync(entity);
         }
@@ -70,7 +70,7 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
             ObjectMapper.Map(input, entity);
             foreach (var exec in input.FaultEvaluationExecutions)
             {
-                var ent = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, exec.EntityId);
+                var execution = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, exec.EntityId);
                 var entityInfoDict = new Dictionary<string, object>()
                 {
                     {"EntityId", exec.EntityId},
@@ -78,8 +78,8 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
                     {"EntityName", exec.EntityName},
                     {"EntityCode", exec.EntityCode}
                 };
-                ent.SetEntityInfo(entityInfoDict.GetString());
-                entity.AddFaultEvaluationExecution(ent);
+                execution.SetEntityInfo(entityInfoDict.GetString());
+                entity.AddFaultEvaluationExecution(execution);
             }
             entity = await _faultEvaluationRepository.InsertAsync(entity);
         }
@@ -104,7 +104,7 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
         {
             throw new UserFriendlyException($"关联实体[{input.EntityId}]处理记录已存在");
         }
-        var ent = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, input.EntityId);
+        var execution = new FaultEvaluationExecution(GuidGenerator.Create(), entity.Id, input.EntityId);
         var entityInfoDict = new Dictionary<string, object>()
         {
             {"EntityId", input.EntityId},
@@ -112,8 +112,8 @@ public class FaultEvaluationAppService : DeviceManagementAppService, IFaultEvalu
             {"EntityName", input.EntityName},
             {"EntityCode", input.EntityCode}
         };
-        ent.SetEntityInfo(entityInfoDict.GetString());
-        entity.AddFaultEvaluationExecution(ent);
+        execution.SetEntityInfo(entityInfoDict.GetString());
+        entity.AddFaultEvaluationExecution(execution);
         entity = await _faultEvaluationRepository.UpdateAsync(entity);
         return ObjectMapper.Map<FaultEvaluation, FaultEvaluationDto>(entity);
     }
