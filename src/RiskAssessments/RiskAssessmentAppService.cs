@@ -50,11 +50,11 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
         public async Task<RiskAssessmentDto> CreateAsync(CreateRiskAssessmentDto input)
         {
             await CheckNameExists(input.Name);
-            var RiskAssessment = new RiskAssessment(GuidGenerator.Create(), input.Name, input.DisplayName,
+            var riskAssessment = new RiskAssessment(GuidGenerator.Create(), input.Name, input.DisplayName,
                 input.Script, input.Description, false, CurrentTenant.Id);
 
-            RiskAssessment = await _riskAssessmentRepository.InsertAsync(RiskAssessment);
-            return MapTo(RiskAssessment);
+            riskAssessment = await _riskAssessmentRepository.InsertAsync(riskAssessment);
+            return MapTo(riskAssessment);
         }
         private async Task CheckNameExists(string name)
         {
@@ -84,13 +84,13 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 await CheckNameExists(input.Name);
 
                 //修改 不为系统数据 才去修改同步到 风险结果表
-                var resultModel = await _riskAssessmentResultRepository.GetListAsync(null, null, null, id);
+                var results = await _riskAssessmentResultRepository.GetListAsync(null, null, null, id);
 
-                foreach (var item in resultModel)
+                foreach (var item in results)
                 {
                     item.SetRiskAssessmentName(input.Name);
                 }
-                if (resultModel != null && resultModel.Any()) await _riskAssessmentResultRepository.UpdateManyAsync(resultModel);
+                if (results != null && results.Any()) await _riskAssessmentResultRepository.UpdateManyAsync(results);
             }
 
             model.Update(input.Name, input.DisplayName, input.Script, input.Description);
