@@ -49,15 +49,15 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
 
             //判断当前人，对该业务是否已经提交过了评估信息，如果提交过了删除之前的
             #region 判断当前人，对该业务是否已经提交过了评估信息，如果提交过了删除之前的
-            var oldRiskAssessmentResult = await _riskAssessmentResultRepository.GetListAsync(input.BusinessDataId,input.BusinessTypeName,submiterId: CurrentUser.GetId());
-            if (oldRiskAssessmentResult is not null)
+            var oldRiskAssessmentResults = await _riskAssessmentResultRepository.GetListAsync(input.BusinessDataId,input.BusinessTypeName,submiterId: CurrentUser.GetId());
+            if (oldRiskAssessmentResults is not null)
             {
-                var oldcalcResult = await _riskAssessmentCalcResultRepository.FindBySubmiterAsync(CurrentUser.GetId(), input.BusinessDataId, input.BusinessTypeName);
-                if (oldcalcResult is not null)
+                var oldCalcResult = await _riskAssessmentCalcResultRepository.FindBySubmiterAsync(CurrentUser.GetId(), input.BusinessDataId, input.BusinessTypeName);
+                if (oldCalcResult is not null)
                 {
-                    await _riskAssessmentCalcResultRepository.DeleteAsync(oldcalcResult);
+                    await _riskAssessmentCalcResultRepository.DeleteAsync(oldCalcResult);
                 }
-                await _riskAssessmentResultRepository.DeleteManyAsync(oldRiskAssessmentResult);
+                await _riskAssessmentResultRepository.DeleteManyAsync(oldRiskAssessmentResults);
             }
             #endregion
 
@@ -98,12 +98,12 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                     CurrentTenant.Id);
                 await _riskAssessmentResultRepository.InsertAsync(riskAssessmentResult);
             }
-            string strresult = string.Empty;
+            string calcResultText = string.Empty;
             try
             {
                 calcScript = calcScript.Replace("[", "").Replace("]", "");
-                DataTable dt = new DataTable();
-                strresult = dt.Compute(calcScript, "").ToString();
+                DataTable dataTable = new DataTable();
+                calcResultText = dataTable.Compute(calcScript, "").ToString();
             }
             catch (Exception)
             {
@@ -112,7 +112,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
 
             //计算该条信息的风险等级，插入到计算表
             decimal scope = 0;
-            if (!decimal.TryParse(strresult, out scope))
+            if (!decimal.TryParse(calcResultText, out scope))
             {
                 throw new UserFriendlyException(L["CalcResultError"]);
             }
@@ -145,12 +145,12 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
             {
                 return result;
             }
-            decimal avgscope = data.Average(t => t.Scope);
-            var rank = await _riskRankRepository.FindByScopeAsync(avgscope);
+            decimal avgScope = data.Average(t => t.Scope);
+            var rank = await _riskRankRepository.FindByScopeAsync(avgScope);
 
             result.RiskRankName = rank?.Name;
             result.RiskRankColor = rank?.Color;
-            result.AvgScope= avgscope;
+            result.AvgScope= avgScope;
             result.RiskRankAcceptabilityId = rank?.AcceptabilityId;
             result.RiskRankAcceptability= rank?.Acceptability;
             result.RiskRankMeasure = rank?.Measure;
@@ -226,13 +226,13 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
         public async Task<List<RiskAssessmentCalcResultDto>> GetListCalcResultByBusinessDataIdAsync(string businessDataId, string busunessTypeName = null)
         {
             //获取评分计算表的风险等级分数
-            var avgData = await _riskAssessmentCalcResultRepository.GetListAsync(businessDataId, busunessTypeName);
+            var calcResults = await _riskAssessmentCalcResultRepository.GetListAsync(businessDataId, busunessTypeName);
             List<RiskAssessmentCalcResultDto> result = new();
-            if (avgData.IsNullOrEmpty())
+            if (calcResults.IsNullOrEmpty())
             {
                 return result;
             }
-            foreach (var item in avgData)
+            foreach (var item in calcResults)
             {
                 var data = await _riskAssessmentResultRepository.GetListAsync(item.BusinessDataId, item.BusinessTypeName, item.SubmiterId, item.RiskAssessmentId);
                 result.Add(new RiskAssessmentCalcResultDto()
@@ -265,7 +265,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
             }
             foreach (var item in data)
             {
-                var resultdata = await _riskAssessmentResultRepository.GetListAsync(item.BusinessDataId, item.BusinessTypeName, item.SubmiterId, item.RiskAssessmentId);
+                var results = await _riskAssessmentResultRepository.GetListAsync(item.BusinessDataId, item.BusinessTypeName, item.SubmiterId, item.RiskAssessmentId);
                 result.Add(new RiskAssessmentCalcResultDto()
                 {
                     Scope = item.Scope,
@@ -274,7 +274,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                     SubmiterName = item.SubmiterName,
                     CreationTime = item.CreationTime,
                     SubmiterId = item.SubmiterId,
-                    Items = ObjectMapper.Map<List<RiskAssessmentResult>, List<RiskAssessmentResultDto>>(resultdata)
+                    Items = ObjectMapper.Map<List<RiskAssessmentResult>, List<RiskAssessmentResultDto>>(results)
                 });
             }
             return result;
