@@ -61,9 +61,9 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
             // A null grading list is allowed and yields a scope with no gradings.
             if (input.RiskLatitudeScopeGradings != null)
             {
-                foreach (var temp in input.RiskLatitudeScopeGradings)
+                foreach (var grading in input.RiskLatitudeScopeGradings)
                 {
-                    model.AddGrading(temp);
+                    model.AddGrading(grading);
                 }
             }
 
@@ -79,7 +79,7 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
         {
             // Returns a match only for the same latitude and scope value; equal values under other
             // latitudes do not clash.
-            var item = await _riskLatitudeScopeRepository.FindByScopeAsync(latitudeId, (decimal)scope);
+            var item = await _riskLatitudeScopeRepository.FindByScopeAsync(latitudeId, scope);
 
             if (item != null)
             {
@@ -109,24 +109,24 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
                 await CheckScopeExists(model.LatitudeId, (decimal)input.Scope);
             }
 
-            var gradinglist = new List<RiskLatitudeScopeGrading>();
+            var gradings = new List<RiskLatitudeScopeGrading>();
             if (input.RiskLatitudeScopeGradings != null)
             {
                 // Grouping by the texts themselves finds repeated descriptions; any repeat rejects
                 // the whole update before the old gradings are replaced.
-                var temp = input.RiskLatitudeScopeGradings.GroupBy(t => t).Where(t => t.Count() > 1).FirstOrDefault();
-                if (temp != null)
+                var duplicate = input.RiskLatitudeScopeGradings.GroupBy(t => t).Where(t => t.Count() > 1).FirstOrDefault();
+                if (duplicate != null)
                 {
                     throw new UserFriendlyException(L["RiskLatitudeScopeGradingsExists"]);
                 }
 
-                foreach (var temp1 in input.RiskLatitudeScopeGradings)
+                foreach (var grading in input.RiskLatitudeScopeGradings)
                 {
-                    gradinglist.Add(new RiskLatitudeScopeGrading(model.Id, temp1));
+                    gradings.Add(new RiskLatitudeScopeGrading(model.Id, grading));
                 }
             }
             // The submitted list replaces all gradings, so a null or empty list clears them.
-            model.SetGrading(gradinglist);
+            model.SetGrading(gradings);
             model.Update((decimal)input.Scope, input.Description);
 
             return MapTo(model);
@@ -201,8 +201,8 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
 
         public async Task<List<RiskLatitudeScopeDto>> GetListAsync(Guid riskLatitudeId)
         {
-            var item = await _riskLatitudeScopeRepository.GetListAsync(riskLatitudeId);
-            return ObjectMapper.Map<List<RiskLatitudeScope>, List<RiskLatitudeScopeDto>>(item);
+            var scopes = await _riskLatitudeScopeRepository.GetListAsync(riskLatitudeId);
+            return ObjectMapper.Map<List<RiskLatitudeScope>, List<RiskLatitudeScopeDto>>(scopes);
         }
 
 
@@ -219,13 +219,13 @@ namespace Jalrinix.DeviceManagement.RiskAssessments
 
                 item.RiskLatitudeScopeGradings.ForEach(grading =>
                 {
-                    var get = new RiskLatitudeScopeGradingDto()
+                    var gradingDto = new RiskLatitudeScopeGradingDto()
                     {
                         Scope = item.Scope,
                         LatitudeScopeId = item.Id,
                         Description = grading.Description
                     };
-                    result.Add(get);
+                    result.Add(gradingDto);
                 });
 
 
