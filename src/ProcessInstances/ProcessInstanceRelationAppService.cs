@@ -21,8 +21,8 @@ namespace Jalrinix.DeviceManagement.ProcessInstances
         {
             // FindAsync yields null when no relation matches, and fails when more than one does,
             // so each instance id should have at most one relation.
-            var instance = await processInstanceRelations.FindAsync(t => t.InstaceId == instanceId);
-            return ObjectMapper.Map<ProcessInstanceRelation, ProcessInstanceRelationDto>(instance);
+            var relation = await processInstanceRelations.FindAsync(t => t.InstaceId == instanceId);
+            return ObjectMapper.Map<ProcessInstanceRelation, ProcessInstanceRelationDto>(relation);
         }
     }
 }
