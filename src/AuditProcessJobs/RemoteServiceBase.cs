@@ -68,9 +68,8 @@ namespace Jalrinix.DeviceManagement.AuditProcessJobs
             // to deserialize.
             if (response.Headers.Contains(AbpHttpConsts.AbpErrorFormat))
             {
-                var jsonSerializer = JsonSerializer;
                 var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var remoteServiceErrorResponse = jsonSerializer.Deserialize<RemoteServiceErrorResponse>(content);
+                var remoteServiceErrorResponse = JsonSerializer.Deserialize<RemoteServiceErrorResponse>(content);
                 throw new AbpRemoteCallException(remoteServiceErrorResponse.Error);
             }
 
