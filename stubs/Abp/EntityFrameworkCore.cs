@@ -1,4 +1,4 @@
-// Stand-in for Volo.Abp.EntityFrameworkCore: the DbContext base (filters, audit, soft delete, extra properties, events) and repositories.
+// Stand-in for Volo.Abp.EntityFrameworkCore: the DbContext base (filters, audit, soft delete, extra properties, events).
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -184,7 +184,7 @@ namespace Volo.Abp.EntityFrameworkCore
             }
         }
 
-        private void SetCreationProperties(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, DateTime now, Guid? userId)
+        private void SetCreationProperties(EntityEntry entry, DateTime now, Guid? userId)
         {
             var entity = entry.Entity;
             if (entity is IMultiTenant && entry.Metadata.FindProperty("TenantId") != null
@@ -202,7 +202,7 @@ namespace Volo.Abp.EntityFrameworkCore
             }
         }
 
-        private static void SetModificationAuditProperties(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, DateTime now, Guid? userId)
+        private static void SetModificationAuditProperties(EntityEntry entry, DateTime now, Guid? userId)
         {
             if (entry.Entity is IHasModificationTime)
             {

@@ -1,4 +1,4 @@
-// Stand-in for ABP's small service packages: Users, Guids, Timing, Json, ObjectMapping/AutoMapper, Localization, Caching, Settings.
+// Stand-in for ABP's small service packages: Users, Guids, Timing, Json, ObjectMapping/AutoMapper, Localization, Caching.
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -67,9 +67,9 @@ namespace System.Security.Principal
 {
     public static class AbpClaimsIdentityExtensions
     {
-        public static Guid? FindUserId(this System.Security.Claims.ClaimsPrincipal principal)
+        public static Guid? FindUserId(this ClaimsPrincipal principal)
         {
-            var value = principal?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
+            var value = principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             return Guid.TryParse(value, out var id) ? id : null;
         }
     }

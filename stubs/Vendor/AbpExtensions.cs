@@ -1,4 +1,4 @@
-// Stand-in for the vendor's AbpExtensions library: entity keys (an entity id is a dictionary stored as JSON, an owner is a type/id pair) and namespaces src imports without using a type of them.
+// Stand-in for the vendor's AbpExtensions library: entity keys (an entity id is a dictionary stored as JSON, an owner is a type/id pair), enum descriptions, user full names, chart series, the Excel exporter base, and namespaces src imports without using a type of them.
 using System.Text.Json;
 using Volo.Abp.DependencyInjection;
 
