@@ -297,7 +297,7 @@ namespace Volo.Abp.Data
 
     public class DataFilter<TFilter> : IDataFilter<TFilter> where TFilter : class
     {
-        // One switch a filter type, per async flow; enabled unless a scope disabled it.
+        // One switch per filter type and async flow; enabled unless a scope disabled it.
         private static readonly AsyncLocal<bool?> State = new AsyncLocal<bool?>();
 
         public bool IsEnabled => State.Value ?? true;
