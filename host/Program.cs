@@ -1,7 +1,6 @@
 using Jalrinix.DeviceManagement;
 using Volo.Abp;
 using Volo.Abp.Autofac;
-using Volo.Abp.Modularity;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(AbpAutofacServiceProviderFactory.Create());

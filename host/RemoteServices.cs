@@ -35,7 +35,7 @@ namespace Jalrinix.DeviceManagement
                 using var body = await ReadBodyAsync(http.Request);
                 var candidates = serviceType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .Where(m => !m.IsSpecialName && m.DeclaringType != typeof(object)
-                                && string.Equals(m.Name.EndsWith("Async") ? m.Name[..^5] : m.Name, method, StringComparison.OrdinalIgnoreCase))
+                                && string.Equals(m.Name.EndsWith("Async") ? m.Name[..^"Async".Length] : m.Name, method, StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(m => m.GetParameters().Count(p => Find(body.RootElement, p.Name).HasValue))
                     .ThenBy(m => m.GetParameters().Length)
                     .ToList();
