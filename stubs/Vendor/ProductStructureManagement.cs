@@ -6,6 +6,7 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
+
 namespace Jalrinix.ProductStructureManagement.ProductStructures
 {
     public enum ProductType

@@ -642,9 +642,9 @@ namespace Jalrinix.WorkList.Works
             foreach (var itemDto in input.Items)
             {
                 var item = await _items.InsertAsync(new WorkListItem(GuidGenerator.Create(), work.Id, itemDto, CurrentTenant.Id), autoSave: true);
-                foreach (var att in itemDto.Attachments)
+                foreach (var attachment in itemDto.Attachments)
                 {
-                    await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id),
+                    await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), attachment.FileToken, attachment.FileName, attachment.FileType, attachment.FileSize, attachment.SortNum, CurrentTenant.Id),
                         ItemTypeName, item.Id.ToString());
                 }
             }
@@ -702,9 +702,9 @@ namespace Jalrinix.WorkList.Works
             item.ResultState = result.ResultState;
             item.Remark = result.Remark;
             item.ExtraResult = result.ExtraResult;
-            foreach (var att in result.Attachments)
+            foreach (var attachment in result.Attachments)
             {
-                await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), att.FileToken, att.FileName, att.FileType, att.FileSize, att.SortNum, CurrentTenant.Id),
+                await _attachmentManager.LinkAsync(new Attachment(GuidGenerator.Create(), attachment.FileToken, attachment.FileName, attachment.FileType, attachment.FileSize, attachment.SortNum, CurrentTenant.Id),
                     ItemTypeName, item.Id.ToString());
             }
             await LazyServiceProvider.LazyGetRequiredService<IDistributedEventBus>().PublishAsync(ToEventData(await _works.GetAsync(item.WorkId), item, result));
