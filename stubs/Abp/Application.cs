@@ -1,4 +1,4 @@
-// Stand-in for Volo.Abp.Ddd.Application(.Contracts): application service bases and DTOs.
+// Stand-in for Volo.Abp.Ddd.Application(.Contracts): application service bases, DTOs and the DDD modules (the domain one registers repositories, data filters and the localizer).
 using System.Linq.Dynamic.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
