@@ -5,7 +5,7 @@ namespace Jalrinix.DeviceManagement.Purchase
 {
     public interface IPurchaseApplayAppService : IApplicationService
     {
-        Task<CreateUpdatePurchaseApplyDto> GetPurchaseApplayAsync(Guid[] ids);
+        Task<CreateUpdatePurchaseApplayDto> GetPurchaseApplayAsync(Guid[] ids);
         Task<List<WorkOrderItemDto>> GetWorkOrderItemsAsync(Guid id);
     }
 }

@@ -47,7 +47,7 @@ namespace Jalrinix.DeviceManagement.Purchase
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
-        public async Task<CreateUpdatePurchaseApplyDto> GetPurchaseApplayAsync(Guid[] ids)
+        public async Task<CreateUpdatePurchaseApplayDto> GetPurchaseApplayAsync(Guid[] ids)
         {
             // Unknown ids are skipped silently; only when none of them exist is an error raised.
             List<DeviceMainteabceWorkOrder> entities = new();
@@ -64,8 +64,8 @@ namespace Jalrinix.DeviceManagement.Purchase
                 throw new UserFriendlyException("当前查询无数据!");
             }
 
-            List<CreateUpdatePurchaseApplyBusinessDto> orders = new();
-            List<CreateUpdatePurchaseApplyItemDto> items = new();
+            List<CreateUpdatePurchaseApplayBusinessDto> orders = new();
+            List<CreateUpdatePurchaseApplayItemDto> items = new();
             foreach (var entity in entities)
             {
                 orders.Add(new()
@@ -113,7 +113,7 @@ namespace Jalrinix.DeviceManagement.Purchase
                         // Lines are merged by product and device, so the same material for the
                         // same device from several work orders or items becomes one line. Example:
                         // 2 and 3 units at price 10 give one line of 5 units, total 50.
-                        CreateUpdatePurchaseApplyItemDto? purchaseApply = items.FirstOrDefault(s => s.ProductId == product.Id && s.DeviceId == device.DeviceId);
+                        CreateUpdatePurchaseApplayItemDto? purchaseApply = items.FirstOrDefault(s => s.ProductId == product.Id && s.DeviceId == device.DeviceId);
                         if (purchaseApply == null)
                         {
                             //向item集合添加新的item

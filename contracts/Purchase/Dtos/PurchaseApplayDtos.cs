@@ -1,7 +1,7 @@
 namespace Jalrinix.DeviceManagement.Purchase.Dtos
 {
     /// <summary>A purchase-request draft: the work orders it is for and the merged lines.</summary>
-    public class CreateUpdatePurchaseApplyDto
+    public class CreateUpdatePurchaseApplayDto
     {
         public string ApplayName { get; set; }
         public int BusinessType { get; set; }
@@ -9,18 +9,18 @@ namespace Jalrinix.DeviceManagement.Purchase.Dtos
         public Guid? DepartmentId { get; set; }
         public string UrgencyLevel { get; set; }
         public int Status { get; set; }
-        public List<CreateUpdatePurchaseApplyBusinessDto> Orders { get; set; }
-        public List<CreateUpdatePurchaseApplyItemDto> Items { get; set; }
+        public List<CreateUpdatePurchaseApplayBusinessDto> Orders { get; set; }
+        public List<CreateUpdatePurchaseApplayItemDto> Items { get; set; }
     }
 
-    public class CreateUpdatePurchaseApplyBusinessDto
+    public class CreateUpdatePurchaseApplayBusinessDto
     {
         public Guid BusinessId { get; set; }
         public string BusinessNo { get; set; }
         public string BusinessName { get; set; }
     }
 
-    public class CreateUpdatePurchaseApplyItemDto
+    public class CreateUpdatePurchaseApplayItemDto
     {
         public Guid ProductId { get; set; }
         public string ProductNo { get; set; }
